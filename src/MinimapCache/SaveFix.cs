@@ -331,7 +331,7 @@ internal static class SaveFix
 				} catch { }
 				finally { workerBusy = false; }
 			});
-			th.IsBackground = true; th.Name = "MinimapCache prewarm"; th.Priority = ThreadPriority.BelowNormal;
+			th.IsBackground = true; th.Name = "MinimapCache prewarm"; th.Priority = System.Threading.ThreadPriority.BelowNormal;
 			th.Start();
 		} catch (Exception e) { L.LogWarning("SaveHitchFix prewarm skipped: " + e.Message); }
 	}

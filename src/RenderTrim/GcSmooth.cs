@@ -486,7 +486,7 @@ namespace RenderTrim
                         string others = "";
                         try
                         {
-                            Patches pi = Harmony.GetPatchInfo(mi);
+                            HarmonyLib.Patches pi = Harmony.GetPatchInfo(mi);
                             if (pi != null)
                             {
                                 HashSet<string> owners = new HashSet<string>();

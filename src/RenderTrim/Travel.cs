@@ -125,7 +125,7 @@ namespace RenderTrim
             bool ok;
             var o = PatchGuard.ReplaceCalls(ins,
                 ci => (ci.opcode == OpCodes.Callvirt || ci.opcode == OpCodes.Call) && Equals(ci.operand, apply),
-                AccessTools.Method(typeof(Travel), "FogApply"), expect: 1, what: "Minimap.Explore fog Apply()", L: L, done: out ok);
+                AccessTools.Method(typeof(Travel), "FogApply"), expected: 1, what: "Minimap.Explore fog Apply()", log: L, ok: out ok);
             fogOk = ok;
             return o;
         }

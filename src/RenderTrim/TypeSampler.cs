@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using GcSmooth;
+using static RenderTrim.GcSmooth;
 
 namespace RenderTrim
 {
@@ -185,7 +185,7 @@ namespace RenderTrim
         {
             try
             {
-                Patches p = Harmony.GetPatchInfo(m);
+                HarmonyLib.Patches p = Harmony.GetPatchInfo(m);
                 if (p == null) return "";
                 var set = new SortedSet<string>();
                 foreach (Patch pp in p.Prefixes) set.Add(pp.owner);

@@ -65,7 +65,8 @@ namespace RiverheimCache
                 || typeof(Type).IsAssignableFrom(t) || typeof(MemberInfo).IsAssignableFrom(t))
                 throw new NotSupportedException("unsupported type " + t);
             if (t.IsArray) { Check(t.GetElementType()); return; }
-            if (t.IsGenericType) foreach (var g in t.GetGenericArguments()) Check(g);
+            // Constructed types only: a generic definition, written as its own type ref, has bare parameters.
+            if (t.IsConstructedGenericType) foreach (var g in t.GetGenericArguments()) Check(g);
             var asm = t.Assembly;
             var an = asm.GetName().Name;
             // Any type from the core library or the facade assemblies counts as BCL and is refused

@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Splatform;
 using System;
 using System.Collections.Generic;
 using System.Reflection.Emit;
@@ -531,7 +530,7 @@ namespace SpawnBudget
             float s = 0f;
             // Only assets kept without a ready or in-progress hidden copy are summed here.
             foreach (KeyValuePair<int, SoftReferenceableAssets.SoftReference<GameObject>> kv in locHeldRefs)
-                if (!preReady.ContainsKey(kv.Key) && !preOps.ContainsKey(kv.Key)) s += CopyMB(kv.Key);
+                if (!preReady.ContainsKey(kv.Key) && !preOps.ContainsKey(kv.Key)) s += CopyMB(kv.Key, null);
             return s;
         }
     }

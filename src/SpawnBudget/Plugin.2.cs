@@ -130,7 +130,7 @@ namespace SpawnBudget
             worldAtZs = zs; worldAtCount = n; worldAtT = Time.unscaledTime;
             worldAt.Clear();
             if (n == 0) return;
-            foreach (KeyValuePair<Vector2i, ZoneSystem.LocationInstance> kv in zs.m_locationInstances)
+            foreach (KeyValuePair<Vector2s, ZoneSystem.LocationInstance> kv in zs.m_locationInstances)
             {
                 if (kv.Value.m_location == null) continue;
                 int h = kv.Value.m_location.Hash;

@@ -595,5 +595,157 @@ namespace SpawnBudget
             // The first STATS report is due at 60, whatever ReportIntervalSeconds is set to.
             nextReport = 60f;
         }
+
+        void Update()
+        {
+            // First: the hitch line reads the stamps the last frame left, before this frame's ticks set new ones.
+            try { HitchTick(); } catch { }
+            try { CalmTick(); } catch { }
+            try
+            {
+                // Pre-instantiate results are collected and deferred activations run every frame,
+                // before the report check, so they are not tied to the reporting interval.
+                PollPreInst();
+                RunPendingLocActivation();
+            }
+            catch { }
+            try { LocWatchTick(); } catch { }
+            try { ReserveTick(); } catch { }
+            try { DropQueueTick(); } catch { }
+            try { SlimTick(); } catch { }
+            try { CollectTick(); } catch { }
+            try { ArFrameTick(); } catch { }
+            if (ReportSec == null)
+                return;
+            if (Time.realtimeSinceStartup < nextReport)
+                return;
+            // The report interval has a floor of 5 s, even if ReportIntervalSeconds is set lower.
+            nextReport = Time.realtimeSinceStartup + Mathf.Max(5f, ReportSec.Value);
+            Report();
+        }
+
+        // LogHitches: read one frame later, so the delta is the length of the frame named. The owner is an asset
+        // that landed in that frame (location asset, dungeon room), else the suspect tagged for it, else the
+        // heaviest entry of its frame ledger.
+        static void HitchTick()
+        {
+            if (!InGame()) return;
+            int f = Time.frameCount - 1;
+            double ms = Time.unscaledDeltaTime * 1000.0;
+            // MeasureRoomLoadFrames: every frame a room asset landed in is measured, slow or not.
+            bool dgLand = DgMeasureLand != null && DgMeasureLand.Value && dgLandFrame == f;
+            if (dgLand)
+            {
+                sDgLandFrames++;
+                if (ms > sDgLandMax) sDgLandMax = ms;
+            }
+            if (HitchMs == null || ms <= HitchMs.Value) return;
+            if (dgLand) sDgLandSlow++;
+            if (HitchOn == null || !HitchOn.Value) return;
+            bool locLand = locLandFrame == f;
+            double acct;
+            string first, what;
+            string breakdown = ValheimPerformanceFixes.FrameCost.Describe(f, 0.5, out acct, out first);
+            string tag = ValheimPerformanceFixes.FrameCost.TagAt(f, out what);
+            string owner = locLand ? "location-load" : dgLand ? "dungeon-load" : tag ?? first ?? "unknown";
+            sHitches++;
+            if (ms > sHitchMax) sHitchMax = ms;
+            int c;
+            hitchOwners.TryGetValue(owner, out c);
+            hitchOwners[owner] = c + 1;
+            if (locLand || dgLand) sLandHitch++;
+            if (locLand)
+            {
+                sLocLandHitch++;
+                LocRememberSlow(locLandHash, ms);
+            }
+            // The counts go on past 60 lines in a report interval; only the lines stop.
+            if (hitchLines >= 60) return;
+            hitchLines++;
+            // LocStallImport reads these lines back next session: "owner=location-load | ... location asset: NAME".
+            Log("HITCH " + ms.ToString("0") + " ms (frame " + f + "): owner=" + owner +
+                (locLand ? " | location asset: " + locLandName : "") +
+                (dgLand ? " | dungeon room asset landed: " + dgLandName : "") +
+                (tag != null ? " | suspect " + tag + (what != null ? " (" + what + ")" : "") : "") +
+                (breakdown.Length > 0 ? " | " + breakdown : ""));
+        }
+
+        static void Log(string s)
+        {
+            try { log?.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " " + s); }
+            catch { }
+            if (Mirror != null && Mirror.Value)
+            {
+                // Only patch status, engagement, dungeon, slow-location and error lines are
+                // mirrored to the BepInEx log; everything else goes only to SpawnBudget.log.
+                if (s.Contains("patch") || s.StartsWith("budget ENGAGED") || s.StartsWith("dungeon spread") ||
+                    s.StartsWith("dungeon room loads") || s.StartsWith("dungeon stagger") || s.StartsWith("SLOW location") ||
+                    s.StartsWith("DungeonGenerator") || s.Contains("threw"))
+                {
+                    try { BLog?.LogInfo(s); }
+                    catch { }
+                }
+            }
+        }
+
+        static bool Loading()
+        {
+            Player lp = Player.m_localPlayer;
+            if (lp == null || lp.IsDead() || lp.IsTeleporting())
+                return true;
+            Hud hud = Hud.instance;
+            // The loading screen only counts while it is fully opaque (alpha >= 0.99), so a fading
+            // screen already counts as in-game.
+            return hud != null && hud.m_loadingScreen != null &&
+                   hud.m_loadingScreen.gameObject.activeInHierarchy &&
+                   hud.m_loadingScreen.alpha >= 0.99f;
+        }
+
+        static bool InGame()
+        {
+            // The result is cached per frame so that the loading-to-in-game edge, which starts the
+            // STATS tail, is counted once per frame. Repeated calls within a frame return the same
+            // answer.
+            int f = Time.frameCount;
+            if (f == phaseFrame)
+                return phaseIn;
+            phaseFrame = f;
+            try
+            {
+                if (ZNet.instance == null || ZNet.instance.IsServer())
+                {
+                    phaseIn = false;
+                    return false;
+                }
+                bool l = Loading();
+                if (wasLoading && !l)
+                {
+                    tailUntil = Time.unscaledTime + TailSec.Value;
+                    sTails++;
+                }
+                wasLoading = l;
+                phaseIn = !l;
+            }
+            catch { phaseIn = false; }
+            return phaseIn;
+        }
+
+        // 1.5.1: before the player has spawned / before the loading screen has been gone for a short grace,
+        // heavy serialization, prewarm, room-load stagger and the zone throttle stay off.
+        static bool Settled()
+        {
+            if (!InGame())
+            {
+                settledSince = -1f;
+                return false;
+            }
+            try { if (Player.m_localPlayer == null) { settledSince = -1f; return false; } }
+            catch { settledSince = -1f; return false; }
+            float t = Time.unscaledTime;
+            // The grace timer starts on the first in-game call with a player present. Any loading
+            // frame or missing player resets it.
+            if (settledSince < 0f) settledSince = t;
+            return (t - settledSince) >= (SettleGrace != null ? SettleGrace.Value : 10f);
+        }
     }
 }

@@ -514,6 +514,13 @@ namespace SpawnBudget
             catch { }
             return true;
         }
+        // a location in or next to a zone with player builds spawns unsplit and undelayed (DelayPost, LocPre)
+        private static void ProxySpawnCtx(LocationProxy __instance)
+        {
+            try { pbProxyHere = __instance != null && PbNearPos(__instance.transform.position); }
+            catch { pbProxyHere = false; }
+        }
+        private static Exception ProxySpawnFin(Exception __exception) { pbProxyHere = false; return __exception; }
         private static Exception LocFin(Exception __exception) { LocRestore(); return __exception; }
         private static void LocPost(int hash)
         {
@@ -527,6 +534,7 @@ namespace SpawnBudget
             sLocSpawns++; double ms = locSw.Elapsed.TotalMilliseconds;
             if (Settled()) WbCharge(ms);
             if (InGame()) ValheimPerformanceFixes.FrameCost.Add("location", ms, LocName(hash) + (deferred ? " (instantiate)" : ""));
+            ValheimPerformanceFixes.FrameCost.MarkWorldBuild("location " + LocName(hash));
             // Deferred spawns are not recorded, because their time leaves out activation; a low
             // reading would make IsHeavy drop the location and stop the split.
             if (!deferred) locLastMs[hash] = ms;

@@ -2,7 +2,9 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using UnityEngine;
 
 namespace SpawnBudget;
@@ -122,6 +124,7 @@ public partial class Plugin : ValheimPerformanceFixes.ModuleBehaviour
 				ValheimPerformanceFixes.FrameCost.AddOwn("zone", zdt, zoneAcc0, "zone build");
 			}
 		}
+		if (__result) ValheimPerformanceFixes.FrameCost.MarkWorldBuild("zone");
 		if (__result && mode == ZoneSystem.SpawnMode.Client)
 		{
 			zoneFrame = Time.frameCount;
@@ -430,12 +433,116 @@ public partial class Plugin : ValheimPerformanceFixes.ModuleBehaviour
 		catch (System.Exception e) { Log("dungeon stagger setup failed, vanilla: " + e.Message); return true; }
 	}
 
+	static IEnumerator StaggerLoads(DungeonGenerator dg, Array rooms)
+	{
+		dgLoading++;
+		Stopwatch wall = Stopwatch.StartNew();
+		string name = dg.name;
+		// The job lets a save flush request the rest at once (FlushDgLoads); the flight counts this
+		// dungeon's loads still out, dgInFlightAll those of all dungeons.
+		DgLoadJob job = new DgLoadJob { dg = dg, rooms = rooms, n = rooms.Length };
+		dgLoadJobs.Add(job);
+		RoomFlight flight = new RoomFlight { name = name };
+		int n = job.n;
+		int frames = 0;
+		int uniq = 0;
+		int wbWait = 0;
+		double frameMaxMs = 0;
+		HashSet<SoftReferenceableAssets.AssetID> started = new HashSet<SoftReferenceableAssets.AssetID>();
+		try
+		{
+			while (!job.done && job.i < n)
+			{
+				if (dg == null)
+				{
+					Log("dungeon stagger aborted (generator destroyed): " + name);
+					yield break;
+				}
+				// SoftEntry waits for a frame where no other heavy job is claimed, then claims
+				// the slot itself.
+				if (SoftDungeon() && HeavyBusyOther("dungeon"))
+				{
+					yield return null;
+					continue;
+				}
+				// BudgetLoadRequests: wait for the shared world budget, at most MaxWaitFrames.
+				bool budgeted = DgBudgetIssue != null && DgBudgetIssue.Value;
+				bool wGo = !budgeted || WbCanStart();
+				if (!wGo && wbWait < (DgMaxWait != null ? DgMaxWait.Value : 30))
+				{
+					wbWait++;
+					sDgWaitFrames++;
+					yield return null;
+					continue;
+				}
+				if (!wGo) sDgForcedStarts++;
+				wbWait = 0;
+				if (SoftDungeon())
+					TryClaimHeavy("dungeon");
+				frames++;
+				int issued = 0;
+				Stopwatch sw = Stopwatch.StartNew();
+				double wallMs = (DgSoftEntry != null && DgSoftEntry.Value) ? DgWallMs.Value : 9999.0;
+				if (budgeted) wallMs = Math.Min(wallMs, DgBudgetMs.Value);
+				while (job.i < n)
+				{
+					SoftReferenceableAssets.SoftReference<GameObject> prefab = ((DungeonDB.RoomData)fRd.GetValue(rooms.GetValue(job.i))).m_prefab;
+					bool isNew = !started.Contains(prefab.m_assetID);
+					int maxLoads = SoftDungeon() ? 1 : DgMaxLoads.Value;
+					// GlobalLoadsInFlight: the limit counts the loads of all dungeons.
+					int inFlight = DgGlobalFlight != null && DgGlobalFlight.Value ? dgInFlightAll : flight.inFlight;
+					// A load for a new unique prefab waits while the in-flight or
+					// issued-this-frame limit is reached. SoftEntry forces that limit to 1.
+					// After 600 issue frames the limit is ignored so the coroutine cannot
+					// hang.
+					if (isNew && (inFlight >= maxLoads || issued >= maxLoads) && frames < 600)
+						break;
+					if (sw.Elapsed.TotalMilliseconds >= wallMs)
+						break;
+					if (isNew)
+					{
+						started.Add(prefab.m_assetID);
+						uniq++;
+						flight.inFlight++;
+						dgInFlightAll++;
+						issued++;
+					}
+					// Each unique prefab counts down the in-flight loads only once, on its first
+					// callback, and then forwards to vanilla's OnRoomLoaded.
+					RoomLoadHandler h = new RoomLoadHandler { counted = isNew, dg = dg, flight = flight };
+					heldRefs(dg).Add(prefab);
+					job.i++;
+					prefab.LoadAsync(new SoftReferenceableAssets.LoadedHandler(h.OnLoaded));
+					if (dg == null)
+						yield break;
+				}
+				if (sw.Elapsed.TotalMilliseconds > frameMaxMs)
+					frameMaxMs = sw.Elapsed.TotalMilliseconds;
+				if (budgeted) WbCharge(sw.Elapsed.TotalMilliseconds);
+				if (!job.done && job.i < n)
+					yield return null;
+			}
+			// A save flush requested the rest itself (FlushDgLoads).
+			if (job.done) { Log("dungeon room loads finished by save flush: " + name + " rooms=" + n + " issueFrames=" + frames); yield break; }
+			sDgStaggered++;
+			if (frameMaxMs > sDgStaggerWall)
+				sDgStaggerWall = frameMaxMs;
+			Log("dungeon room loads staggered: " + name + " rooms=" + n + " uniquePrefabs=" + uniq + " issueFrames=" + frames +
+				" wallTotal=" + wall.ElapsedMilliseconds + "ms frameMax=" + frameMaxMs.ToString("0") + "ms");
+			// VerifyRoomsAfterStagger: once the dungeon is built, check its rooms (and finish it if it hangs).
+			if (DgVerify != null && DgVerify.Value) inst.StartCoroutine(DgCheckRooms(dg, rooms, name));
+		}
+		finally { job.done = true; dgLoadJobs.Remove(job); dgLoading--; }
+	}
+
 	/// <summary>The total cost already accounted in FrameCost, read at the start of a dungeon step.</summary>
 	private static double dgAccounted { get { return ValheimPerformanceFixes.FrameCost.Total; } }
 
 	/// <summary>Charges a dungeon step's own cost to 'dungeon': the part not already accounted underneath.</summary>
 	private static double DgAccount(double ms, double accountedAtStart, string what)
 	{
+		// A dungeon build step ran in this frame (read by GC smoothing and DropNSpawn pacing).
+		ValheimPerformanceFixes.FrameCost.MarkWorldBuild("dungeon " + what);
 		return ValheimPerformanceFixes.FrameCost.AddOwn("dungeon", ms, accountedAtStart, what);
 	}
 
@@ -829,5 +936,168 @@ public partial class Plugin : ValheimPerformanceFixes.ModuleBehaviour
 		}
 		catch { }
 		return __exception;
+	}
+
+	/// <summary>Puts the save flush in front of a save or shutdown method; the patch is the Plugin method named patchName.</summary>
+	private static void HookFlush(Harmony h, System.Type type, string method, string patchName)
+	{
+		try
+		{
+			System.Reflection.MethodInfo m = AccessTools.DeclaredMethod(type, method);
+			if (m == null) { Log("save safety: " + type.Name + "." + method + " not found, no flush before it"); return; }
+			h.Patch(m, prefix: new HarmonyMethod(typeof(Plugin), patchName) { priority = Priority.First });
+			flushHooks.Add(m);
+		}
+		catch (System.Exception e) { Log("save safety: flush patch on " + type.Name + "." + method + " failed: " + e.Message); }
+	}
+
+	private static void FlushSaveWorld() { SaveFlush("world save"); }
+	private static void FlushSave() { SaveFlush("save"); }
+	private static void FlushNetShutdown() { SaveFlush("network shutdown"); }
+	private static void FlushGameShutdown() { SaveFlush("game shutdown"); }
+
+	/// <summary>
+	/// Finishes at once what is still being built over several frames: locations waiting to be switched on,
+	/// dungeons whose rooms are still being placed, room loads not yet requested, and held drops.
+	/// </summary>
+	private static void SaveFlush(string why)
+	{
+		if (SfFlush == null || !SfFlush.Value || flushing) return;
+		// While set, new drops go straight through (DqPre) instead of into the queue being emptied.
+		flushing = true;
+		int locs = 0, dgs = 0, loads = 0, drops = dq.Count;
+		try
+		{
+			bool snap = locPendingSnap.Count > 0;
+			for (int i = 0; i < locPendingAct.Count; i++)
+			{
+				GameObject g = locPendingAct[i];
+				if (g == null || g.activeSelf) continue;
+				try { g.SetActive(true); locs++; snap = true; }
+				catch (Exception e) { Log("save flush: location activation threw: " + e.Message); }
+			}
+			locPendingAct.Clear();
+			if (snap) { try { SnapToGround.SnappAll(); } catch (Exception e) { Log("save flush: SnapToGround threw: " + e.Message); } }
+			locPendingSnap.Clear();
+			locPendingNames.Clear();
+			// SpreadSpawn and StaggerLoads see job.done and stop.
+			foreach (DgJob j in dgJobs.ToArray()) if (!j.done && FlushDgJob(j)) dgs++;
+			foreach (DgLoadJob lj in dgLoadJobs.ToArray()) if (!lj.done) loads += FlushDgLoads(lj);
+			DqFlush(why);
+		}
+		catch (Exception e) { Log("save flush threw (" + why + "): " + e.Message); }
+		finally { flushing = false; }
+		if (locs + dgs + loads + drops == 0) return;
+		sFlushes++;
+		Log("save safety: flushed before " + why + ": " + locs + " location(s) switched on, " + dgs + " dungeon(s) finished, " + loads + " room load(s) requested, " + drops + " held drop(s)");
+	}
+
+	/// <summary>Places a spread dungeon's remaining rooms, then its ground snap and release, as SpreadSpawn would.</summary>
+	private static bool FlushDgJob(DgJob job)
+	{
+		DungeonGenerator dg = job.dg;
+		if (dg == null) return false; // SpreadSpawn drops it
+		bool batch = false;
+		try { if (dnsBeginD != null) batch = dnsBeginD.Invoke(dg); } catch { }
+		try
+		{
+			while (job.i < job.n)
+			{
+				object rd0 = job.rooms.GetValue(job.i);
+				job.i++;
+				try { placeRoomD.Invoke(dg, (DungeonDB.RoomData)fRd.GetValue(rd0), (Vector3)fPos.GetValue(rd0), (Quaternion)fRot.GetValue(rd0), null, ZoneSystem.SpawnMode.Client); }
+				catch (Exception e) { Log("save flush: PlaceRoom threw (room " + (job.i - 1) + "): " + e.Message); }
+			}
+			try { SnapToGround.SnappAll(); }
+			catch (Exception e) { Log("save flush: dungeon SnapToGround threw: " + e.Message); }
+		}
+		finally { if (batch) { try { dnsEndD.Invoke(); } catch { } } }
+		loadedRooms.Invoke(dg) = null;
+		try { releaseD.Invoke(dg); }
+		catch (Exception e) { Log("ReleaseHeldReferences threw: " + e.Message); }
+		job.done = true;
+		return true;
+	}
+
+	/// <summary>Requests a staggered dungeon's remaining room loads at once; the last one to land builds it at once (RoomLoadedPre).</summary>
+	private static int FlushDgLoads(DgLoadJob lj)
+	{
+		DungeonGenerator dg = lj.dg;
+		lj.done = true;
+		if (dg == null) return 0;
+		// Listed before the requests, since an asset already loaded may call back at once.
+		flushDg.Add(dg.GetInstanceID());
+		int n = 0;
+		while (lj.i < lj.n)
+		{
+			SoftReferenceableAssets.SoftReference<GameObject> prefab = ((DungeonDB.RoomData)fRd.GetValue(lj.rooms.GetValue(lj.i))).m_prefab;
+			lj.i++;
+			heldRefs(dg).Add(prefab);
+			prefab.LoadAsync(new SoftReferenceableAssets.LoadedHandler((SoftReferenceableAssets.AssetID id, SoftReferenceableAssets.LoadResult res) => onRoomLoaded(dg, id, res)));
+			n++;
+		}
+		return n;
+	}
+
+	private static int saveDepth;
+	private static double saveT0, saveAcc0;
+
+	/// <summary>Start of a save (prefix): nested saves keep the outer start.</summary>
+	private static void SaveTimePre()
+	{
+		if (saveDepth++ == 0)
+		{
+			saveT0 = coSw.Elapsed.TotalMilliseconds;
+			saveAcc0 = ValheimPerformanceFixes.FrameCost.Total;
+		}
+	}
+
+	/// <summary>End of a save (finalizer): its own time goes to "save" in the frame ledger, which hitch lines read.</summary>
+	private static Exception SaveTimeFin(Exception __exception, System.Reflection.MethodBase __originalMethod)
+	{
+		try
+		{
+			if (saveDepth > 0 && --saveDepth == 0)
+			{
+				string what = __originalMethod != null ? __originalMethod.DeclaringType.Name + "." + __originalMethod.Name : null;
+				ValheimPerformanceFixes.FrameCost.AddOwn("save", coSw.Elapsed.TotalMilliseconds - saveT0, saveAcc0, what);
+			}
+		}
+		catch { }
+		return __exception;
+	}
+
+	/// <summary>
+	/// After PrepareSave (postfix): a zone whose generation window is still open is left out of the save's
+	/// generated zones and its locations are saved as not placed, so an interrupted build is generated again.
+	/// </summary>
+	private static void CommitPost(ZoneSystem __instance)
+	{
+		if (SfCommit == null || !SfCommit.Value || genOpen.Count == 0 || __instance == null) return;
+		try
+		{
+			HashSet<Vector2s> gen = zsGenClone.Invoke(__instance);
+			List<ZoneSystem.LocationInstance> locs = zsLocClone.Invoke(__instance);
+			foreach (Vector2s z in new HashSet<Vector2s>(genOpen))
+			{
+				bool cut = gen != null && gen.Remove(z);
+				int unplaced = 0;
+				if (locs != null)
+				{
+					for (int i = 0; i < locs.Count; i++)
+					{
+						ZoneSystem.LocationInstance li = locs[i];
+						if (!li.m_placed || !ZoneSystem.GetZone(li.m_position).Equals(z)) continue;
+						li.m_placed = false;
+						locs[i] = li;
+						unplaced++;
+					}
+				}
+				if (!cut && unplaced == 0) continue;
+				sCommitCuts++;
+				Log("save safety: zone " + z + " is still being generated, saved as not generated" + (unplaced > 0 ? " with " + unplaced + " location(s) not placed" : ""));
+			}
+		}
+		catch (Exception e) { Log("save safety: commit gate threw: " + e.Message); }
 	}
 }

@@ -28,7 +28,7 @@ namespace SpawnBudget
                 if (!ArOn.Value || !ArrivalOk()) { arrivalWas = false; if (PbOn()) { try { PbScan(currentNearObjects, currentDistantObjects); } catch { } } return true; }
                 arrival = true;
                 // arrivalWas makes the log and counter fire once per arrival, not once per frame.
-                if (!arrivalWas) { arrivalWas = true; sArrEntered++; Log("arrival budget ENGAGED (" + ArBudget.Value.ToString("0") + " ms/frame, nearest first)"); }
+                if (!arrivalWas) { arrivalWas = true; sArrEntered++; Log("arrival budget ENGAGED (" + ArBudget.Value.ToString("0") + " ms/frame, nearest first)"); ArOpen(); }
             }
             else if (arrivalWas)
             {
@@ -217,6 +217,55 @@ namespace SpawnBudget
             currentNearObjects = empty;
             currentDistantObjects = empty;
             return false;
+        }
+        // closes a yielded frame: what the owner-aware mod spent creating objects after our prefix let it have the frame
+        static void CreateObjectsPost()
+        {
+            if (ovFrame != Time.frameCount || ovT0 < 0) return;
+            sOvMs += frameSw.Elapsed.TotalMilliseconds - ovT0;
+            ovT0 = -1d; ovFrame = -1;
+        }
+
+        static bool InTail()
+        {
+            return Time.unscaledTime < tailUntil;
+        }
+
+        /// <summary>
+        /// Resets the per-frame accumulators once per frame, whichever hook runs first. Every
+        /// budget check depends on this having run before it reads spawnMs or hmMs.
+        /// </summary>
+        static void NewFrame()
+        {
+            int f = Time.frameCount;
+            if (f == frame)
+                return;
+            // prevSpawnMs only carries over when the last recorded frame is the one just before;
+            // after a gap it is 0. The zone throttle reads it as the previous frame's cost.
+            prevSpawnMs = frame == f - 1
+                ? spawnMs
+                : 0; // previous completed frame's spawn cost, for the zone heavy-frame check
+            frame = f;
+            spawnMs = 0;
+            hmMs = 0;
+            hmRuns = 0;
+            frameSw.Restart();
+        }
+
+        static GameObject Create(ZNetScene zs, ZDO zdo, bool distant)
+        {
+            // Arrival frames: CoPost books objects only in game, so the arrival timing books each one on its owner.
+            long t0 = arrivalWas ? ArT0() : 0;
+            objSw.Restart();
+            GameObject go = createObj(zs, zdo);
+            objSw.Stop();
+            if (t0 != 0 && go != null) { string nm = go.name.Replace("(Clone)", ""); ArCost(t0, Owner(zs, zdo.GetPrefab(), nm), nm); }
+            sObjs++;
+            // An object that alone exceeds BudgetMs is counted as over-budget. This uses the fixed
+            // BudgetMs, not the adaptive budget.
+            if (objSw.Elapsed.TotalMilliseconds > BudgetMs.Value)
+                sOverOne++;
+            return go;
         }
 
         static List<ZDO> SortNow(List<ZDO> l, Comparison<ZDO> c)
@@ -465,6 +514,103 @@ namespace SpawnBudget
                 sb.Append(kv.Key).Append(':').Append(kv.Value);
             }
             return sb.ToString();
+        }
+
+        // ---- player builds stay vanilla (LeavePlayerBuildsVanilla) ----
+        // off where this PC builds everything at once anyway
+        static bool PbOn()
+        {
+            return SfBuilds != null && SfBuilds.Value && !OwnerAtOnce();
+        }
+        // anything a player built carries a creator
+        static bool PlayerBuilt(ZDO zdo)
+        {
+            return zdo != null && zdo.GetLong(creatorHash, 0L) != 0L;
+        }
+        // once per frame from the CreateObjects lists: zones holding player builds (pbZones), zones where some
+        // of them still wait to be created (pbNext), and whether any waits at all (pbPending)
+        static void PbScan(List<ZDO> near, List<ZDO> dist)
+        {
+            int f = Time.frameCount;
+            if (pbFrame == f) return;
+            pbFrame = f;
+            pbZones.Clear(); pbNext.Clear();
+            bool pending = false;
+            for (int k = 0; k < 2; k++)
+            {
+                List<ZDO> l = k == 0 ? near : dist;
+                if (l == null) continue;
+                for (int i = 0; i < l.Count; i++)
+                {
+                    ZDO z = l[i];
+                    if (!PlayerBuilt(z)) continue;
+                    Vector2s s = z.GetSector();
+                    pbZones.Add(s);
+                    if (!z.Created) { pbNext.Add(s); pending = true; }
+                }
+            }
+            pbPending = pending;
+        }
+        // the zone or one of its eight neighbours holds player builds
+        static bool PbNear(Vector2s zone)
+        {
+            if (pbZones.Count == 0 || !PbOn()) return false;
+            return PbIn(pbZones, zone);
+        }
+        static bool PbNearPos(Vector3 pos)
+        {
+            if (pbZones.Count == 0) return false;
+            return PbNear(ZoneSystem.GetZone(pos));
+        }
+        static bool PbIn(HashSet<Vector2s> set, Vector2s zone)
+        {
+            for (int dx = -1; dx <= 1; dx++)
+                for (int dy = -1; dy <= 1; dy++)
+                    if (set.Contains(new Vector2s(zone.x + dx, zone.y + dy))) return true;
+            return false;
+        }
+        // while player builds wait to load: first create what stands under and around them in the same or a
+        // neighbouring zone (location exteriors, location walls and stonework, terrain edits); the player
+        // pieces themselves are left to the game
+        static void PlaceBeforeBuilds(ZNetScene zs, List<ZDO> near, List<ZDO> dist)
+        {
+            if (pbNext.Count == 0 || zs == null) return;
+            ZoneSystem zsys = ZoneSystem.instance;
+            for (int k = 0; k < 2; k++)
+            {
+                List<ZDO> l = k == 0 ? near : dist;
+                if (l == null) continue;
+                for (int i = 0; i < l.Count; i++)
+                {
+                    ZDO z = l[i];
+                    if (z == null || z.Created) continue;
+                    byte kind = PbKindOf(zs, z.GetPrefab());
+                    if (kind == 0 || (kind == 2 && PlayerBuilt(z))) continue;
+                    Vector2s s = z.GetSector();
+                    if (!PbIn(pbNext, s) || (zsys != null && !zsys.IsZoneReadyForType(s, z.Type))) continue;
+                    if (Create(zs, z, k == 1) == null) continue;
+                    if (kind == 1) sPbFirstLoc++; else if (kind == 2) sPbFirstStone++; else sPbFirstTerrain++;
+                }
+            }
+        }
+        // per prefab, cached: 1 location exterior (proxy), 2 walls and stonework, 3 terrain edits, 0 anything else
+        static byte PbKindOf(ZNetScene zs, int hash)
+        {
+            byte k;
+            if (pbKind.TryGetValue(hash, out k)) return k;
+            k = 0;
+            if (hash == proxyHash) k = 1;
+            else
+            {
+                GameObject go = zs.GetPrefab(hash);
+                if (go != null)
+                {
+                    if (go.GetComponent<WearNTear>() != null) k = 2;
+                    else if (go.GetComponent<TerrainComp>() != null) k = 3;
+                }
+            }
+            pbKind[hash] = k;
+            return k;
         }
     }
 }

@@ -14,8 +14,6 @@ using UnityEngine.PlayerLoop;
 using UnityEngine.SceneManagement;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Riverheim;
-using Valheim;
 using EventSystem = UnityEngine.EventSystems.EventSystem;
 using ValheimPerformanceFixes;
 using ModuleBehaviour = ValheimPerformanceFixes.ModuleBehaviour;
@@ -223,6 +221,18 @@ namespace SpawnBudget {
                 " framesOver=" + sArSlow + " worst=" + sArWorst.ToString("0") + "ms | startupChecks " +
                 (ArEarly != null && ArEarly.Value ? (auditEarly ? "behind loading screen" : "pending") : "off (after settle)") +
                 (auditRechecked ? " rechecked" : "");
+        }
+
+        private void ArrivalConfig() {
+            String s = "Spawn Budget - Arrival Timing";
+            AtOn = Config.Bind(s, "Enabled", true,
+                "For a while after each teleport / respawn arrival, write every frame longer than LogFramesOverMs to SpawnBudget.log, with the time each part of the frame took (player loop phases), garbage collections and the lines other mods logged in that frame. Off = no arrival timing.");
+            ArSec = Config.Bind(s, "Seconds", 30f, new ConfigDescription(
+                "How long after an arrival the timing stays on (seconds).", new AcceptableValueRange<float>(5f, 300f)));
+            ArLogMs = Config.Bind(s, "LogFramesOverMs", 33f, new ConfigDescription(
+                "Frames longer than this (ms) get a line while the arrival timing is on (at most 60 lines per arrival).", new AcceptableValueRange<float>(16f, 500f)));
+            ArEarly = Config.Bind(s, "StartupChecksBehindLoadingScreen", true,
+                "Run the one-time startup checks behind the first loading screen, where their cost is not seen, instead of after the game has settled. Off = after settle.");
         }
 
         // ----- Hourly unused-asset collection deferred to a quiet moment -----

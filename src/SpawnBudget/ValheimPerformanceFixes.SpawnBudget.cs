@@ -101,30 +101,6 @@ namespace SpawnBudget
 
         // --- (d) location templates that drop the networked copies that were switched off ----------
 
-        private class SlEntry
-        {
-            public int hash;
-            public SlState state;
-            public int uses;
-            public float lastUse;
-            public AsyncInstantiateOperation<GameObject> op;    // template building
-            public IEnumerator work;
-            public GameObject template;
-            public GameObject asset;                            // identity of the prefab the template mirrors
-            public SoftReference<GameObject> sref;
-            public GameObject[] strippedSrc;
-            public GameObject[] mirSrc;                         // local activeSelf to copy from the prefab
-            public GameObject[] mirDst;
-            public string name;
-        }
-
-        private class PathPlan              // local activeSelf path from the root of a prefab
-        {
-            public GameObject asset;
-            public GameObject[] src;
-            public int[][] paths;
-        }
-
         private void SlimConfig()
         {
             SlOn = Config.Bind("Spawn Budget - Slim Location Models", "Enabled", true,
@@ -286,7 +262,7 @@ namespace SpawnBudget
             catch (Exception ex) { SlDrop(e, "state copy failed: " + ex.Message); return null; }
             // Load takes a reference on the prefab. If it fails, that reference is released and
             // the game does the spawn itself, so no load stays held.
-            if (original.Load() != LoadResult.Succeeded) { try { original.Release(); } catch { } return null; }
+            if (original.Load() != LoadResult.Success) { try { original.Release(); } catch { } return null; }
             GameObject go2 = null;
             try
             {

@@ -112,6 +112,8 @@ namespace ValheimPerformanceFixes
                     log.LogInfo("Config migration: no old config files found, using defaults");
                     return;
                 }
+                // This overwrites this plugin's config file with only the copied settings. Reload
+                // then reads them back, and any unlisted entry keeps its default.
                 File.WriteAllText(cfg.ConfigFilePath, body.ToString());
                 // Reading the written file back lets settings bound afterwards take the copied
                 // values instead of defaults.

@@ -1,0 +1,16 @@
+// Stand-in for the BepInEx loader: what the loader knows of one loaded plug-in.
+using System.Collections.Generic;
+
+namespace BepInEx
+{
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
+        public string TypeName { get; internal set; }
+        public string Location { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+
+        public override string ToString() => Metadata.Name + " " + Metadata.Version;
+    }
+}

@@ -16,7 +16,10 @@ namespace PerformanceFixes.Tests
     {
         internal static string Root;
 
-        internal static string Start(params Type[] companions)
+        internal static string Start(params Type[] companions) => Start(null, companions);
+
+        // beforeStart gets the new root folder, e.g. to write a .cfg the plug-in then reads
+        internal static string Start(Action<string> beforeStart, params Type[] companions)
         {
             // undo an earlier start in this process: its patches and its objects
             foreach (var method in Harmony.GetAllPatchedMethods())
@@ -25,6 +28,8 @@ namespace PerformanceFixes.Tests
             foreach (GameObject go in SceneManager.GetActiveScene().GetRootGameObjects())
                 UnityEngine.Object.DestroyImmediate(go);
             Root = Path.Combine(Path.GetTempPath(), "vpf-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+            beforeStart?.Invoke(Root);
             var types = new Type[companions.Length + 1];
             companions.CopyTo(types, 0);
             types[companions.Length] = typeof(ValheimPerformanceFixes.PerformanceFixesPlugin);

@@ -332,7 +332,8 @@ namespace SpawnBudget
                 // skips prefixes and postfixes.
                 MethodInfo rev = Harmony.ReversePatch(dqTarget, new HarmonyMethod(stub) { reversePatchType = HarmonyReversePatchType.Snapshot });
                 if (rev == null) { dqOff = "copy failed"; Log("drop queue off: copy of DropItems could not be made"); return false; }
-                dqRun = (DropItemsFn)Delegate.CreateDelegate(typeof(DropItemsFn), rev);
+                // The stub now runs the copy; a delegate can be bound to it (the copy itself may be a dynamic method).
+                dqRun = (DropItemsFn)Delegate.CreateDelegate(typeof(DropItemsFn), stub);
                 Log("drop queue ready (DropItems copy with IL changes by: " + (inf == null ? "-" : string.Join(",", inf.Transpilers.Select(x => x.owner))) + ")");
                 return true;
             }

@@ -19,7 +19,7 @@ namespace UnityEngine
             try
             {
                 GameObject copy = Build(original, null, map, pairs);
-                foreach (KeyValuePair<Component, Component> p in pairs) CopyFields(p.Key, p.Value, map);
+                foreach (KeyValuePair<Component, Component> p in pairs) { CopyEngineState(p.Key, p.Value, map); CopyFields(p.Key, p.Value, map); }
                 return copy;
             }
             finally { s_building = outer; }
@@ -46,6 +46,14 @@ namespace UnityEngine
             }
             foreach (Transform child in src.transform.m_children.ToArray()) Build(child.gameObject, t, map, pairs);
             return go;
+        }
+
+        // the engine's own components (renderers, mesh filters, ...) keep their state in the fields of their classes below Component / Behaviour
+        static void CopyEngineState(Component src, Component dst, Dictionary<Object, Object> map)
+        {
+            for (Type t = src.GetType(); t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t.Assembly == typeof(Object).Assembly; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly) f.SetValue(dst, CopyValue(f.GetValue(src), map));
         }
 
         // serialized fields (public or [SerializeField]) of the script classes, as a copy does

@@ -30,6 +30,7 @@ namespace ValheimPerformanceFixes.Lean
         internal static void Prepare(Harmony harmony)
         {
             h = harmony;
+            passM = null;
             var pass = AccessTools.DeclaredMethod(typeof(ZNetScene), "CreateDestroyObjects");
             var add = AccessTools.DeclaredMethod(typeof(ZDOMan), "CreateNewZDO");
             var remove = AccessTools.DeclaredMethod(typeof(ZDOMan), "DestroyZDO");
@@ -46,6 +47,7 @@ namespace ValheimPerformanceFixes.Lean
             h.Patch(remove, postfix: seen);
             h.Patch(prefab, postfix: seen);
             passM = pass;
+            patched = settled = false;
             Overlap.SetOurs(Feature.IdlePass, () => patched);
             Drive();
         }

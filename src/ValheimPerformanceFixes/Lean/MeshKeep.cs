@@ -50,6 +50,8 @@ namespace ValheimPerformanceFixes.Lean
                 return;
             }
             live = Lean.meshOn.Value;
+            kept.Clear();
+            Paused = false;
             Lean.meshOn.SettingChanged += (s, e) => { live = Lean.meshOn.Value; kept.Clear(); };
             h.Patch(colM, prefix: new HarmonyMethod(typeof(MeshKeep), "ColPre"), postfix: new HarmonyMethod(typeof(MeshKeep), "ColPost"));
             h.Patch(renM, prefix: new HarmonyMethod(typeof(MeshKeep), "RenPre"), postfix: new HarmonyMethod(typeof(MeshKeep), "RenPost"));

@@ -21,6 +21,7 @@ namespace ValheimPerformanceFixes.Lean
 
         internal static void Patch(Harmony h)
         {
+            kinds.Clear();
             var create = AccessTools.DeclaredMethod(typeof(ZNetScene), "CreateObjects", new[] { typeof(List<ZDO>), typeof(List<ZDO>) });
             if (!Lean.StandDown(create, "terrain edit protection"))
                 // Ahead of SpawnBudget's object budget, which is also a first prefix.

@@ -25,6 +25,7 @@ return 0;
 
 static Type Companion(string name) => name switch
 {
+    "DropNSpawn" => typeof(DropNSpawn.DropNSpawnPlugin),
     "Riverheim" => typeof(Riverheim.RiverheimPlugin),
     _ => throw new ArgumentException("unknown companion plug-in: " + name),
 };

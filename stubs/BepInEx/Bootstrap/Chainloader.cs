@@ -30,6 +30,10 @@ namespace BepInEx.Bootstrap
             {
                 console = new ConsoleLogListener();
                 BepInEx.Logging.Logger.Listeners.Add(console);
+                // the engine's own log goes into the loader's log
+                ManualLogSource unityLog = BepInEx.Logging.Logger.CreateLogSource("Unity Log");
+                Application.logMessageReceived += (text, stackTrace, type) => unityLog.Log(
+                    type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, text);
             }
             if (disk != null)
             {

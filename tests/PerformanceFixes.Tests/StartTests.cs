@@ -25,11 +25,15 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Start_with_companions_adds_the_optional_modules()
         {
-            Host.Start(typeof(Riverheim.RiverheimPlugin));
+            Host.Start(typeof(DropNSpawn.DropNSpawnPlugin), typeof(Riverheim.RiverheimPlugin));
             string log = Host.Log;
-            Assert.DoesNotContain("Riverheim Cache is off", log);
+            Assert.DoesNotContain("is off", log);
+            Assert.DoesNotContain("failed to start", log);
+            Assert.Contains("DropNSpawn 1.4.8 detected", log);
             Assert.Contains("RiverheimCache patches applied", log);
-            Assert.Contains("[Optional - Riverheim Cache - ", Host.Cfg);
+            string cfg = Host.Cfg;
+            Assert.Contains("[Optional - DropNSpawn Cache - ", cfg);
+            Assert.Contains("[Optional - Riverheim Cache - ", cfg);
         }
     }
 }

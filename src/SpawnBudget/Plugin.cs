@@ -588,12 +588,13 @@ namespace SpawnBudget {
         }
 
         // Zone spawns in client mode: terrain rebuilt inside them may be baked in the background
-        private static void BkZonePre(ZoneSystem.SpawnMode mode, out bool __state) { __state = mode == ZoneSystem.SpawnMode.Client; if (__state) bkZoneCtx++; }
+        // Keyed on mode, not __state: Harmony gives all patches of one class on a method one __state, and GenPre's window flag shares SpawnZone.
+        private static void BkZonePre(ZoneSystem.SpawnMode mode) { if (mode == ZoneSystem.SpawnMode.Client) bkZoneCtx++; }
         /// <summary>
         /// The counter nests. The finalizer undoes only an increment its own prefix made, and it
         /// runs even when SpawnZone throws, so the counter cannot stay raised.
         /// </summary>
-        private static Exception BkZoneFin(Exception __exception, bool __state) { if (__state && bkZoneCtx > 0) bkZoneCtx--; return __exception; }
+        private static Exception BkZoneFin(ZoneSystem.SpawnMode mode, Exception __exception) { if (mode == ZoneSystem.SpawnMode.Client && bkZoneCtx > 0) bkZoneCtx--; return __exception; }
 
         // Heightmap.CustomLateUpdate: terrain rebuilt inside it may be baked in the background
         private static void BkLatePre() { bkLateCtx++; }

@@ -252,10 +252,10 @@ namespace SpawnBudget
                 for (int i = 0; i < e.strippedSrc.Length; i++)
                 {
                     GameObject go = e.strippedSrc[i];
-                    // Objects stripped from the template were inactive in the prefab. If one is
-                    // now active or gone, the template would lack it, so only this spawn falls
-                    // back to the full prefab and the entry is kept.
-                    if (go == null || go.activeSelf) { sSlFallback++; return null; }
+                    // Objects stripped from the template were active in the prefab (SlBuild's dead
+                    // roots). If one is now switched off or gone, the template would lack it, so
+                    // only this spawn falls back to the full prefab and the entry is kept.
+                    if (go == null || !go.activeSelf) { sSlFallback++; return null; }
                 }
                 if (!ApplyMirror(cur, e.template, e.mirSrc, e.mirDst)) { SlDrop(e, "copy no longer matches the prefab"); return null; }
             }

@@ -227,7 +227,7 @@ public partial class Minimap : MonoBehaviour
         m_instance = this;
         m_explored = new BitArray(m_textureSize * m_textureSize);
         m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
-        m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
+        m_fogTexture = new Texture2D(m_textureSize, m_textureSize, TextureFormat.RGBA32, false);
         m_saveDirectory = Path.Combine(Application.persistentDataPath, "worlds_local") + Path.DirectorySeparatorChar;
         m_cachedMinimapMaskTexturePath = m_saveDirectory + "cacheMinimapMask";
         m_cachedMinimapBiomeTexturePath = m_saveDirectory + "cacheMinimapBiome";

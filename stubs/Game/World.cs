@@ -141,15 +141,17 @@ public partial class HeightmapBuilder
             HMBuildData job = null;
             lock (m_lock)
             {
-                if (m_toBuild.Count > 0 && m_ready.Count < 16) { job = m_toBuild[0]; m_toBuild.RemoveAt(0); }
+                if (m_toBuild.Count > 0) { job = m_toBuild[0]; m_toBuild.RemoveAt(0); }
             }
             if (job != null)
             {
                 Build(job);
                 job.m_readyTime = System.Diagnostics.Stopwatch.GetTimestamp();
-                lock (m_lock) m_ready.Add(job);
+                // only the newest 16 finished tiles are kept
+                lock (m_lock) { m_ready.Add(job); while (m_ready.Count > 16) m_ready.RemoveAt(0); }
             }
-            else Thread.Sleep(10);
+            // a pause after every tile
+            Thread.Sleep(10);
         }
     }
 

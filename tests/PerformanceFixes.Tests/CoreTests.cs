@@ -293,6 +293,7 @@ namespace PerformanceFixes.Tests
             double t0 = FrameCost.Total;
             double before = FrameCost.FrameMs(f, null);
             FrameCost.Add("test-inner", 2.0);
+            FrameCost.Add("test-next", 1.0, null, 1);
             Assert.Equal(3.0, FrameCost.AddOwn("test-outer", 5.0, t0, "span"), 6);
             Assert.Equal(before + 5.0, FrameCost.FrameMs(f, null), 6);
             Assert.True(FrameCost.AddOwn("test-outer", 1.0, t0) <= 0);

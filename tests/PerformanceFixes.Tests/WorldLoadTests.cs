@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using BepInEx.Configuration;
@@ -89,6 +89,8 @@ namespace PerformanceFixes.Tests
 
         static void Nothing() { }
 
+        static IEnumerable<CodeInstruction> Same(IEnumerable<CodeInstruction> ins) => ins;
+
         [Fact]
         public void A_part_stands_down_for_other_mods_code_changes_and_only_audits_their_other_patches()
         {
@@ -112,8 +114,6 @@ namespace PerformanceFixes.Tests
             Assert.DoesNotContain("loading zones patched", log);
             Assert.DoesNotContain("terrain worker: idle-only pause", log);
         }
-
-        static System.Collections.Generic.IEnumerable<CodeInstruction> Same(System.Collections.Generic.IEnumerable<CodeInstruction> ins) => ins;
 
         // Queues tiles for the terrain worker and waits until it has built them all.
         static int BuildTiles(HeightmapBuilder hb, int n, int x0)
@@ -147,6 +147,9 @@ namespace PerformanceFixes.Tests
                 // switched off: the game's own limit of 16 and its pause after every tile
                 Entry("18. Terrain Worker", "Enabled").BoxedValue = false;
                 lock (hb.m_lock) hb.m_ready.Clear();
+                // the worker may be inside a nap it counted before the switch
+                Thread.Sleep(30);
+                WL.Stats();
                 Assert.Equal(16, BuildTiles(hb, 30, 100));
                 Assert.Contains("terrainBusy=0 terrainIdle=0", WL.Stats());
             }

@@ -712,7 +712,7 @@ namespace SpawnBudget
             phaseFrame = f;
             try
             {
-                if (ZNet.instance == null || ZNet.instance.IsServer())
+                if (ZNet.instance == null || OwnerAtOnce())
                 {
                     phaseIn = false;
                     return false;

@@ -2,15 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.Scripting;
 using Xunit;
 
 namespace PerformanceFixes.Tests
 {
-    // RenderTrim's jobs, each driven from the plug-in's own start through the game's methods.
+    // RenderTrim's jobs run from Plugin.cs (object registration, shadows, props, trees, layers, LOD, grass,
+    // combat and pressure, UI warm-up, quick setup, kept settings, log filter), each driven from the plug-in's start.
     public class RenderTrimTests
     {
         internal static ConfigEntry<T> Entry<T>(string section, string key) =>
@@ -36,7 +35,6 @@ namespace PerformanceFixes.Tests
             var mesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(size, size, size)) };
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>();
-            go.SetActive(false);
             return go;
         }
 
@@ -141,6 +139,10 @@ namespace PerformanceFixes.Tests
             Assert.Equal(95f, tree.Value);
             Assert.Equal(6, Entry<int>("15. Teleport Terrain Prefetch", "MaxZones").Value);
             Assert.Equal("Default_small=190,item=120,effect=120,piece_nonsolid=190", Entry<string>("2. Layer Cull", "Distances").Value);
+            // SpawnBudget's budgets move with the slider too
+            Assert.Equal(6.5f, Entry<float>("Spawn Budget - General", "BudgetMs").Value);
+            Assert.Contains("Quick Setup: preset 75 applied: ", Host.Log);
+            Assert.Contains(" RenderTrim values, SpawnBudget ", Host.Log);
         }
 
         [Fact]
@@ -179,166 +181,6 @@ namespace PerformanceFixes.Tests
             Assert.False(forget.Value);
             Assert.DoesNotContain("rendertrim|", File.ReadAllText(file));
             Assert.Contains("Local settings: forgotten", Host.Log);
-        }
-
-        [Fact]
-        public void Stuck_animator_speed_is_reset_after_an_attack_ends_but_a_freeze_is_kept()
-        {
-            Host.Start();
-            Player p = SpawnPlayer(Vector3.zero);
-            Animator anim = p.GetComponent<Animator>();
-            p.StartAttack(new Attack { m_duration = 0.1f });
-            anim.speed = 1.6f;
-            Engine.Run(3);
-            Assert.Equal(1.6f, anim.speed);
-            Engine.Run(30);
-            Assert.Equal(1f, anim.speed);
-            Assert.Contains("[Animation Fixes] reset #", Host.Log);
-            Assert.Contains("animator speed 1.6 -> 1", Host.Log);
-
-            p.StartAttack(new Attack { m_duration = 0.1f });
-            anim.speed = 0f;
-            Engine.Run(33);
-            Assert.Equal(0f, anim.speed);
-        }
-
-        [Fact]
-        public void First_frame_after_an_inventory_open_leaves_the_side_panels_to_the_next_frame()
-        {
-            Host.Start();
-            SpawnPlayer(Vector3.zero);
-            var inv = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            Engine.Run(2);
-            inv.Show(null, 1);
-            Engine.RunFrame();
-            Assert.Equal("", inv.m_stats);
-            Engine.RunFrame();
-            Assert.Equal("hp 100", inv.m_stats);
-            Engine.Run(3);
-            string log = Host.Log;
-            Assert.Contains("inventory open +1 frame: Update=", log);
-            Assert.Contains("(split: container/stats/weights/recipe/repair left to the next frame)", log);
-
-            Entry<bool>("9. UI Warm-up", "SplitOpenUpdate").Value = false;
-            inv.Hide();
-            Engine.RunFrame();
-            inv.m_stats = "";
-            inv.Show(null, 1);
-            Engine.RunFrame();
-            Assert.Equal("hp 100", inv.m_stats);
-        }
-
-        [Fact]
-        public void Audio_sources_are_routed_to_the_vanilla_mixer_when_the_scene_loads()
-        {
-            Host.Start();
-            var mixer = new UnityEngine.Audio.AudioMixer { name = "Master" };
-            var sfx = mixer.AddGroup("SFX");
-            var gui = mixer.AddGroup("GUI");
-            var am = new GameObject("AudioMan");
-            am.AddComponent<AudioMan>().m_masterMixer = mixer;
-            var amSource = am.AddComponent<AudioSource>();
-            var foreign = new UnityEngine.Audio.AudioMixer { name = "Master(copy)" };
-            var modGui = foreign.AddGroup("gui");
-            var modOdd = foreign.AddGroup("ModGroup");
-            AudioSource unrouted = new GameObject("ModTorch").AddComponent<AudioSource>();
-            AudioSource modded = new GameObject("ModHorn").AddComponent<AudioSource>();
-            modded.outputAudioMixerGroup = modGui;
-            AudioSource odd = new GameObject("ModDrum").AddComponent<AudioSource>();
-            odd.outputAudioMixerGroup = modOdd;
-            AudioSource vanilla = new GameObject("Fire").AddComponent<AudioSource>();
-            vanilla.outputAudioMixerGroup = gui;
-
-            new GameObject("_NetScene").AddComponent<ZNetScene>();
-            Assert.Same(sfx, unrouted.outputAudioMixerGroup);
-            Assert.Same(gui, modded.outputAudioMixerGroup);
-            Assert.Same(sfx, odd.outputAudioMixerGroup);
-            Assert.Same(gui, vanilla.outputAudioMixerGroup);
-            Assert.Null(amSource.outputAudioMixerGroup);
-            Assert.Contains("audio routing sweep (ZNetScene.Awake): sources=", Host.Log);
-
-            // a sound effect made later is checked as it wakes
-            var fx = new GameObject("sfx_late");
-            fx.SetActive(false);
-            AudioSource late = fx.AddComponent<AudioSource>();
-            fx.AddComponent<ZSFX>();
-            late.outputAudioMixerGroup = modOdd;
-            fx.SetActive(true);
-            Assert.Same(sfx, late.outputAudioMixerGroup);
-        }
-
-        static TMP_FontAsset Font(string name, bool dynamic, string tableChars, string fileChars)
-        {
-            var f = new TMP_FontAsset { name = name + Guid.NewGuid().ToString("N").Substring(0, 6), atlasPopulationMode = dynamic ? AtlasPopulationMode.Dynamic : AtlasPopulationMode.Static };
-            foreach (char c in tableChars) f.characterTable.Add(new TMP_Character { unicode = c });
-            var file = new UnityEngine.Font(name);
-            var infos = new List<CharacterInfo>();
-            foreach (char c in fileChars) infos.Add(new CharacterInfo { index = c });
-            file.characterInfo = infos.ToArray();
-            f.sourceFontFile = file;
-            return f;
-        }
-
-        [Fact]
-        public void Missing_diamond_glyph_gets_the_cached_fix_the_frame_after_a_text_warns()
-        {
-            TMP_FontAsset font = Font("ItemFont", false, "\u25C6Rare ", "");
-            Host.Start(root =>
-            {
-                Directory.CreateDirectory(Path.Combine(root, "persistent"));
-                File.WriteAllText(Path.Combine(root, "persistent", "HitchFix.glyphs.txt"), font.name + "=alias\n");
-            });
-            var lines = CaptureGameLog();
-            var text = new GameObject("ItemName").AddComponent<TextMeshProUGUI>();
-            text.font = font;
-            text.text = "\u25C8 Rare";
-            Engine.Run(3);
-            Assert.Single(lines, l => l.Contains("u25C8"));
-            Assert.Contains("glyph: \u25C8 missing in font " + font.name + " (text ItemName), cached: alias", Host.Log);
-            Assert.True(font.HasCharacter('\u25C8'));
-            text.ForceMeshUpdate();
-            Assert.Single(lines, l => l.Contains("u25C8"));
-        }
-
-        [Fact]
-        public void Diamond_glyph_fix_tries_the_font_file_then_a_similar_glyph_then_a_fallback_font_then_replaces_it()
-        {
-            var symbols = new UnityEngine.Font("DejaVu Sans") { characterInfo = new[] { new CharacterInfo { index = '\u25C8' } } };
-            UnityEngine.Font.osInstalled.Add(symbols);
-            try
-            {
-                Host.Start();
-                typeof(RenderTrim.GlyphFix).GetField("symbolTried", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
-                Engine.Run(1);
-                TMP_FontAsset fromFile = Font("FileFont", true, "", "\u25C8");
-                TMP_FontAsset similar = Font("AliasFont", false, "\u25C6", "");
-                TMP_FontAsset bare = Font("BareFont", false, "", "");
-                RenderTrim.GlyphFix.Run(false);
-                Assert.True(fromFile.HasCharacter('\u25C8'));
-                Assert.Same(similar.characterLookupTable['\u25C6'], similar.characterLookupTable['\u25C8']);
-                Assert.Contains(bare.fallbackFontAssetTable, f => f.name == "RenderTrim symbols (DejaVu Sans)");
-                Assert.True(bare.HasCharacter('\u25C8', true));
-                string cache = File.ReadAllText(Path.Combine(Host.Root, "persistent", "HitchFix.glyphs.txt"));
-                Assert.Contains(fromFile.name + "=file", cache);
-                Assert.Contains(similar.name + "=alias", cache);
-                Assert.Contains(bare.name + "=fallback", cache);
-
-                // font files and the fallback font switched off: the texts get a replacement
-                Entry<bool>("9. UI Warm-up", "DiamondGlyphFromFontFiles").Value = false;
-                Entry<bool>("9. UI Warm-up", "DiamondGlyphFallbackFont").Value = false;
-                Engine.Run(1);
-                TMP_FontAsset fileOff = Font("FileFont", true, "x", "\u25C8");
-                var text = new GameObject("Label").AddComponent<TextMeshProUGUI>();
-                text.font = fileOff;
-                text.text = "\u25C8 Epic";
-                RenderTrim.GlyphFix.Run(false);
-                Assert.Equal("* Epic", text.text);
-                Assert.False(fileOff.HasCharacter('\u25C8'));
-                text.text = "\u25C8 Legendary";
-                Assert.Equal("* Legendary", text.text);
-                Assert.Contains(fileOff.name + "=none:", File.ReadAllText(Path.Combine(Host.Root, "persistent", "HitchFix.glyphs.txt")));
-            }
-            finally { UnityEngine.Font.osInstalled.Remove(symbols); }
         }
 
         [Fact]
@@ -387,15 +229,13 @@ namespace PerformanceFixes.Tests
             }
         }
 
-        [Fact]
-        public void Inventory_is_warmed_up_behind_the_loading_screen_after_spawn()
+        // The game, a black loading screen and an inventory screen, as at a world load before the player spawns.
+        internal static InventoryGui SpawnWorld(out CanvasGroup loading)
         {
-            Host.Start();
             new GameObject("_Game").AddComponent<Game>();
-            var hudGo = new GameObject("Hud");
-            var loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
+            loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
             loading.alpha = 1f;
-            hudGo.AddComponent<Hud>().m_loadingScreen = loading;
+            new GameObject("Hud").AddComponent<Hud>().m_loadingScreen = loading;
             var invGo = new GameObject("InventoryGui");
             var root = new GameObject("root");
             root.transform.SetParent(invGo.transform, false);
@@ -403,6 +243,14 @@ namespace PerformanceFixes.Tests
             var inv = invGo.AddComponent<InventoryGui>();
             inv.m_inventoryRoot = root.transform;
             inv.m_animator = invGo.AddComponent<Animator>();
+            return inv;
+        }
+
+        [Fact]
+        public void Inventory_is_warmed_up_behind_the_loading_screen_after_spawn()
+        {
+            Host.Start();
+            InventoryGui inv = SpawnWorld(out CanvasGroup loading);
             SpawnPlayer(Vector3.zero);
             Engine.Run(10);
             // the player is there, yet the screen stays black while the warm-up runs
@@ -417,6 +265,7 @@ namespace PerformanceFixes.Tests
             Assert.Contains("UI warm-up step 2e (behind loading screen): inventory opened for real", log);
             Assert.Contains("UI warm-up step 2e (open 2/2) (behind loading screen): real open done", log);
             Assert.Contains("UI warm-up step 3/3 (behind loading screen)", log);
+            Assert.Contains("spawn hold: done after", log);
 
             // the player's first open after it is checked once
             inv.Show(null, 1);
@@ -424,131 +273,96 @@ namespace PerformanceFixes.Tests
             Assert.Contains("inventory first-open safety check: state OK", Host.Log);
         }
 
-        static List<ItemDrop> Drops(int n)
+        [Fact]
+        public void Far_trees_lose_their_shadows_and_get_them_back_in_range()
         {
-            var drops = new List<ItemDrop>();
-            for (int i = 0; i < n; i++)
-            {
-                var go = new GameObject("Coins");
-                go.transform.position = new Vector3(i * 0.01f, 0f, 0f);
-                var nv = go.AddComponent<ZNetView>();
-                nv.m_zdo = new ZDO { m_owner = ZDOMan.GetSessionID() };
-                var d = go.AddComponent<ItemDrop>();
-                d.m_itemData.m_shared.m_name = "$item_coins";
-                d.m_itemData.m_shared.m_maxStackSize = 999;
-                drops.Add(d);
-            }
-            return drops;
+            Host.Start();
+            var cam = new GameObject("Main Camera").AddComponent<Camera>();
+            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+            scene.AddPrefab(Prefab("Beech1", 8f, typeof(TreeBase)));
+            MeshRenderer near = Create(scene, "Beech1", new Vector3(30f, 0f, 0f)).GetComponent<MeshRenderer>();
+            MeshRenderer far = Create(scene, "Beech1", new Vector3(200f, 0f, 0f)).GetComponent<MeshRenderer>();
+            Engine.Run(90);
+            Assert.Equal(ShadowCastingMode.On, near.shadowCastingMode);
+            Assert.Equal(ShadowCastingMode.Off, far.shadowCastingMode);
+            cam.transform.position = new Vector3(190f, 0f, 0f);
+            Engine.Run(90);
+            Assert.Equal(ShadowCastingMode.Off, near.shadowCastingMode);
+            Assert.Equal(ShadowCastingMode.On, far.shadowCastingMode);
         }
 
         [Fact]
-        public void A_loot_burst_above_the_threshold_is_stacked_at_once()
+        public void Layer_cull_distances_are_set_on_the_camera_and_only_lowered_when_raising_is_off()
         {
-            Host.Start();
-            new GameObject("_NetScene").AddComponent<ZNetScene>();
-            ItemDrop.s_instances.Clear();
-            List<ItemDrop> few = Drops(50);
-            Engine.Run(70);
-            Assert.Equal(50, ItemDrop.s_instances.Count);
-            few.AddRange(Drops(20));
-            Engine.Run(70);
-            Assert.Single(ItemDrop.s_instances);
-            Assert.Equal(70, ItemDrop.s_instances[0].m_itemData.m_stack);
+            Host.Start(WriteCfg("[2. Layer Cull]\nDistances = item=100,effect=abc,NoSuchLayer=50,piece_nonsolid=160\n"));
+            var cam = new GameObject("Main Camera").AddComponent<Camera>();
+            int item = LayerMask.NameToLayer("item"), piece = LayerMask.NameToLayer("piece_nonsolid"), effect = LayerMask.NameToLayer("effect");
+            float[] d = cam.layerCullDistances;
+            d[piece] = 120f;
+            cam.layerCullDistances = d;
+            Engine.Run(2);
+            Assert.Equal(100f, cam.layerCullDistances[item]);
+            Assert.Equal(160f, cam.layerCullDistances[piece]);
+            Assert.Equal(0f, cam.layerCullDistances[effect]);
+            // lower-only: the camera's own shorter distance is kept
+            Entry<bool>("2. Layer Cull", "AllowRaise").Value = false;
+            Engine.Run(3);
+            Assert.Equal(100f, cam.layerCullDistances[item]);
+            Assert.Equal(120f, cam.layerCullDistances[piece]);
         }
 
         [Fact]
-        public void Distant_terrain_is_rebuilt_a_few_tiles_per_frame()
+        public void Lod_bias_follows_the_multiplier_and_steps_down_while_fps_stays_below_target()
         {
-            Host.Start();
-            WorldGenerator.Initialize(new World("w", "seed"));
+            float before = QualitySettings.lodBias;
             try
             {
+                QualitySettings.lodBias = 1f;
+                Host.Start(WriteCfg("[6. LOD]\nLodBiasMultiplier = 2\n\n[6b. Auto Scale]\nTargetFps = 90\n"));
+                new GameObject("Main Camera").AddComponent<Camera>();
                 SpawnPlayer(Vector3.zero);
-                var go = new GameObject("TerrainLod");
-                go.SetActive(false);
-                var lod = go.AddComponent<TerrainLod>();
-                lod.m_terrainSize = 300f;
-                go.SetActive(true);
-                Engine.RunFrame();
-                Assert.Equal(3, lod.m_heightmaps.FindAll(h => h.m_state == TerrainLod.HeightmapState.Done).Count);
-                Assert.NotEqual(TerrainLod.HeightmapState.Done, lod.m_heightmapState);
                 Engine.Run(2);
-                Assert.True(lod.m_heightmaps.TrueForAll(h => h.m_state == TerrainLod.HeightmapState.Done));
-                Assert.Equal(TerrainLod.HeightmapState.Done, lod.m_heightmapState);
+                Assert.Equal(2f, QualitySettings.lodBias);
+                Assert.Contains("lodBias 1 x 2 -> 2", Host.Log);
+                Engine.Run(300);
+                Assert.Contains("AutoScale DOWN fps=60.0 < 90: lodScale=0.95 farScale=0.95", Host.Log);
+                Assert.True(QualitySettings.lodBias < 2f);
+                Entry<bool>("6b. Auto Scale", "Enabled").Value = false;
+                Entry<float>("6. LOD", "LodBiasMultiplier").Value = 1f;
+                Engine.Run(70);
+                Assert.Equal(1f, QualitySettings.lodBias);
             }
-            finally { WorldGenerator.Deitialize(); }
+            finally { QualitySettings.lodBias = before; }
         }
 
-        static int Count(string stats, string name) =>
-            int.Parse(System.Text.RegularExpressions.Regex.Match(stats, name + "=(\\d+)").Groups[1].Value);
-
         [Fact]
-        public void Map_fog_uploads_only_the_changed_square_with_a_full_upload_every_30th_time()
+        public void The_ab_key_switches_everything_off_and_back_on()
         {
             Host.Start();
-            var map = new GameObject("Minimap").AddComponent<Minimap>();
-            map.m_fogTexture = new Texture2D(map.m_textureSize, map.m_textureSize, TextureFormat.RGBA32, false);
-            RenderTrim.Travel.Stats();
-            string before = RenderTrim.Travel.Stats();
-            for (int i = 0; i < 30; i++) map.Explore(new Vector3(i * 300f - 4000f, 0f, 0f), 100f);
-            string after = RenderTrim.Travel.Stats();
-            Assert.Equal(29, Count(after, "partial") - Count(before, "partial"));
-            Assert.Equal(1, Count(after, "full") - Count(before, "full"));
-            Assert.True(map.m_explored[(map.m_textureSize / 2) * map.m_textureSize + map.m_textureSize / 2 - 4000 / 64]);
-
-            // a fog texture with mipmaps is always uploaded whole
-            map.m_fogTexture = new Texture2D(map.m_textureSize, map.m_textureSize);
-            map.Explore(new Vector3(0f, 0f, 3000f), 100f);
-            string last = RenderTrim.Travel.Stats();
-            Assert.Equal(Count(after, "partial"), Count(last, "partial"));
-            Assert.Equal(Count(after, "full") + 1, Count(last, "full"));
-        }
-
-        [Fact]
-        public void Far_characters_update_their_equipment_visuals_every_nth_frame()
-        {
-            Host.Start(WriteCfg("[24. Equipment Visual Updates]\nDistanceThrottle = true\n"));
-            new GameObject("GameCamera").AddComponent<GameCamera>();
-            new GameObject("_MonoUpdaters").AddComponent<MonoUpdaters>();
-            var near = new GameObject("Greyling").AddComponent<VisEquipment>();
-            near.transform.position = new Vector3(10f, 0f, 0f);
-            var far = new GameObject("Troll").AddComponent<VisEquipment>();
-            far.transform.position = new Vector3(100f, 0f, 0f);
-            Engine.Run(40);
-            Assert.Equal(40, near.m_updates);
-            Assert.Equal(10, far.m_updates);
-        }
-
-        [Fact]
-        public void Calm_frames_get_a_larger_incremental_gc_slice_unless_the_small_slice_is_on()
-        {
-            Host.Start(WriteCfg("[20. Memory Cleanup Smoothing]\nFrameBudgetMs = 16.7\n"));
-            SpawnPlayer(Vector3.zero);
-            Engine.Run(120);
-            Assert.True(GarbageCollector.incrementalTimeSliceNanoseconds > 3000000ul);
-            Entry<bool>("5. GC", "SmallIncrementalSlice").Value = true;
-            Engine.Run(5);
-            Assert.Equal(1000000ul, GarbageCollector.incrementalTimeSliceNanoseconds);
-            Entry<bool>("5. GC", "SmallIncrementalSlice").Value = false;
-            Engine.Run(5);
-            Assert.True(GarbageCollector.incrementalTimeSliceNanoseconds > 3000000ul);
-        }
-
-        [Fact]
-        public void A_finished_material_fade_is_not_updated_again_until_it_restarts()
-        {
-            Host.Start();
-            var fader = new GameObject("Portal").AddComponent<MaterialFader>();
-            var prop = new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.05f };
-            fader.m_fadeProperties.Add(prop);
-            fader.StartFade();
-            RenderTrim.Extras.Stats();
-            Engine.Run(30);
-            Assert.Equal(1f, prop.m_value);
-            Assert.Equal(26, Count(RenderTrim.Extras.Stats(), "fadeFramesSkipped"));
-            fader.StartFade();
-            Engine.Run(2);
-            Assert.True(prop.m_value > 0f && prop.m_value < 1f);
+            new GameObject("Main Camera").AddComponent<Camera>();
+            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+            scene.AddPrefab(Prefab("Rock_small", 0.5f));
+            scene.AddPrefab(Prefab("Pickable_Berry", 0.5f, typeof(Pickable)));
+            MeshRenderer rock = Create(scene, "Rock_small", Vector3.zero).GetComponent<MeshRenderer>();
+            MeshRenderer berry = Create(scene, "Pickable_Berry", new Vector3(300f, 0f, 0f)).GetComponent<MeshRenderer>();
+            Engine.Run(60);
+            Assert.False(berry.enabled);
+            try
+            {
+                Input.SetKey(KeyCode.LeftControl, true);
+                Input.SetKey(KeyCode.F12, true);
+                Engine.RunFrame();
+                Input.SetKey(KeyCode.F12, false);
+                Assert.Contains("A/B TOGGLE -> RenderTrim OFF", Host.Log);
+                Assert.Equal(ShadowCastingMode.On, rock.shadowCastingMode);
+                Assert.True(berry.enabled);
+                Input.SetKey(KeyCode.F12, true);
+                Engine.Run(60);
+            }
+            finally { Input.SetKey(KeyCode.F12, false); Input.SetKey(KeyCode.LeftControl, false); }
+            Assert.Contains("A/B TOGGLE -> RenderTrim ON", Host.Log);
+            Assert.Equal(ShadowCastingMode.Off, rock.shadowCastingMode);
+            Assert.False(berry.enabled);
         }
 
         [Fact]
@@ -568,81 +382,115 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
-        public void Effects_are_drawn_once_behind_the_loading_screen()
+        public void Background_loading_is_low_in_the_world_and_high_behind_a_loading_screen()
         {
             Host.Start();
-            Engine.Run(1);
             new GameObject("_ZNet").AddComponent<ZNet>();
             try
             {
-                var loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-                loading.alpha = 1f;
-                new GameObject("Hud").AddComponent<Hud>().m_loadingScreen = loading;
-                var fx = Prefab("vfx_player_hit", 1f);
-                fx.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Custom/Blood")), new Material(Shader.Find("Custom/Spark")) };
-                Player p = SpawnPlayer(Vector3.zero);
-                p.m_hitEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = fx } };
-                Engine.Run(5);
-                string log = Host.Log;
-                Assert.Contains("Loading warm-up queued (equipped x0, player fx, container: no gui, biome ", log);
-                Assert.Contains("): 1 prefabs", log);
-                Assert.Contains("Prewarm queue done: 1 prefabs, 2 material draws", log);
-            }
-            finally { WorldGenerator.Deitialize(); }
-        }
-
-        [Fact]
-        public void A_teleport_starts_building_the_terrain_of_the_nearest_destination_zones()
-        {
-            Host.Start();
-            WorldGenerator.Initialize(new World("w", "seed"));
-            try
-            {
-                var zonePrefab = new GameObject("_ZonePrefab");
-                var hmGo = new GameObject("Terrain");
-                hmGo.transform.SetParent(zonePrefab.transform, false);
-                Heightmap hm = hmGo.AddComponent<Heightmap>();
-                var zsGo = new GameObject("_ZoneSystem");
-                zsGo.AddComponent<ZoneSystem>().m_zonePrefab = zonePrefab;
-                HeightmapBuilder hb = HeightmapBuilder.instance;
-                lock (hb.m_lock) { hb.m_toBuild.Clear(); hb.m_ready.Clear(); }
+                new GameObject("_Game").AddComponent<Game>();
                 Player p = SpawnPlayer(Vector3.zero);
                 Engine.Run(2);
-
-                var target = new Vector3(6420f, 0f, 6400f);
-                Assert.True(p.TeleportTo(target, Quaternion.identity, true));
-                Vector2s zone = ZoneSystem.GetZone(target);
-                var requested = new List<Vector2s>();
-                lock (hb.m_lock)
-                    for (int dy = -1; dy <= 1; dy++)
-                        for (int dx = -1; dx <= 1; dx++)
-                        {
-                            var z = new Vector2s(zone.x + dx, zone.y + dy);
-                            Vector3 c = ZoneSystem.GetZonePos(z);
-                            if (hb.m_toBuild.Exists(d => d.IsEqual(c, hm.m_width, hm.m_scale, hm.IsDistantLod, WorldGenerator.instance))
-                                || hb.m_ready.Exists(d => d.IsEqual(c, hm.m_width, hm.m_scale, hm.IsDistantLod, WorldGenerator.instance)))
-                                requested.Add(z);
-                        }
-                Assert.InRange(requested.Count, 5, 6);
-                Assert.Contains(zone, requested);
-                Assert.Contains(new Vector2s(zone.x + 1, zone.y), requested);
+                Assert.Equal(UnityEngine.ThreadPriority.Low, Application.backgroundLoadingPriority);
+                p.m_teleporting = true;
+                Engine.Run(1);
+                Assert.Equal(UnityEngine.ThreadPriority.High, Application.backgroundLoadingPriority);
+                Entry<bool>("8. Streaming", "InWorldBackgroundLoadingLow").Value = false;
+                Engine.Run(1);
+                Assert.Equal(UnityEngine.ThreadPriority.Normal, Application.backgroundLoadingPriority);
             }
             finally { WorldGenerator.Deitialize(); }
         }
 
         [Fact]
-        public void Per_type_sampler_reports_the_calls_of_the_hooked_methods_in_the_memory_stats()
+        public void Memory_is_cleaned_up_once_the_pause_menu_has_been_open_long_enough()
         {
-            Host.Start(WriteCfg("[20. Memory Cleanup Smoothing]\nTypeSampler = true\nTypeSamplerHooks = VisEquipment.CustomUpdate, VisEquipment.UpdateColors, NoSuchType.Update\n"));
-            Assert.Contains("[Memory] per-type sampler on. Measuring: VisEquipment.CustomUpdate, VisEquipment.UpdateColors. Not found: NoSuchType.Update", Host.Log);
-            new GameObject("_MonoUpdaters").AddComponent<MonoUpdaters>();
-            new GameObject("Troll").AddComponent<VisEquipment>();
-            RenderTrim.GcSmooth.Stats();
-            Engine.Run(30);
-            string stats = RenderTrim.GcSmooth.Stats();
-            Assert.Contains("per-type: VisEquipment players=0 armorStands=0 creatures=1 |", stats);
-            Assert.Contains(" VisEquipment.CustomUpdate calls=", stats);
-            Assert.Contains(" VisEquipment.UpdateColors calls=", stats);
+            Host.Start(WriteCfg("[5. GC]\nHeadroomMB = 0\nMinGapSec = 0\n"));
+            SpawnPlayer(Vector3.zero);
+            Engine.Run(2);
+            var menu = new GameObject("Menu").AddComponent<Menu>();
+            byte[] grow = new byte[4 << 20];
+            try
+            {
+                menu.m_visible = true;
+                Engine.Run(30);
+                Assert.DoesNotContain("GC forced (menu:", Host.Log);
+                Engine.Run(90);
+                Assert.Contains("GC forced (menu:pauseMenu)", Host.Log);
+            }
+            finally { menu.m_visible = false; Game.m_paused = false; GC.KeepAlive(grow); }
+        }
+
+        [Fact]
+        public void Memory_is_cleaned_up_behind_the_next_black_screen()
+        {
+            Host.Start();
+            SpawnWorld(out CanvasGroup loading);
+            Player p = SpawnPlayer(Vector3.zero);
+            Engine.Run(300);
+            Assert.False(loading.gameObject.activeSelf);
+            byte[] grow = new byte[20 << 20];
+            p.m_sleeping = true;
+            Engine.Run(60);
+            Assert.Contains("GC forced (behind loading / teleport / respawn screen) grown=", Host.Log);
+            GC.KeepAlive(grow);
+        }
+
+        [Fact]
+        public void One_time_default_moves_switch_a_saved_small_gc_slice_off_only_once()
+        {
+            Host.Start(WriteCfg("[5. GC]\nSmallIncrementalSlice = true\n"));
+            Assert.False(Entry<bool>("5. GC", "SmallIncrementalSlice").Value);
+            Assert.Contains("setting moved to the new default: SmallIncrementalSlice true -> false", Host.Log);
+            Assert.Contains("2.3.8 SmallIncrementalSlice true->false", File.ReadAllText(Path.Combine(Host.Root, "persistent", "HitchFix.defaults.txt")));
+
+            Host.Start(root =>
+            {
+                WriteCfg("[5. GC]\nSmallIncrementalSlice = true\n")(root);
+                Directory.CreateDirectory(Path.Combine(root, "persistent"));
+                File.WriteAllText(Path.Combine(root, "persistent", "HitchFix.defaults.txt"), "2.3.8 SmallIncrementalSlice true->false\n");
+            });
+            Assert.True(Entry<bool>("5. GC", "SmallIncrementalSlice").Value);
+            Assert.Contains("GC slice: incremental garbage collector time per frame small 1.00 ms", Host.Log);
+        }
+
+        [Fact]
+        public void On_a_headless_server_only_the_drop_fixes_start()
+        {
+            try
+            {
+                Application.isBatchMode = true;
+                Host.Start();
+                Assert.Contains("RenderTrim: headless/dedicated server - disabled (only [12. Drop Fixes] runs)", Host.Log);
+                Assert.DoesNotContain("RenderTrim 2.2.1 start", Host.Log);
+                var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+                scene.AddPrefab(Prefab("Rock_small", 0.5f));
+                Assert.Equal(ShadowCastingMode.On, Create(scene, "Rock_small", Vector3.zero).GetComponent<MeshRenderer>().shadowCastingMode);
+            }
+            finally { Application.isBatchMode = false; }
+        }
+
+        [Fact]
+        public void A_warm_up_that_ran_with_the_world_visible_is_redone_behind_the_next_black_screen()
+        {
+            Host.Start();
+            SpawnWorld(out CanvasGroup loading);
+            loading.alpha = 0f;
+            loading.gameObject.SetActive(false);
+            Player p = SpawnPlayer(Vector3.zero);
+            Engine.Run(120);
+            string log = Host.Log;
+            Assert.Contains("UI warm-up step 2b (fallback ", log);
+            Assert.Contains("UI warm-up step 2e skipped (screen no longer black): it runs behind the next loading / teleport screen", log);
+            Assert.Contains("a full pass is redone behind the next loading screen", log);
+            Assert.DoesNotContain("UI warm-up redo", log);
+            p.m_sleeping = true;
+            Engine.Run(120);
+            log = Host.Log;
+            Assert.Contains("UI warm-up redo (behind loading screen): inventory(show/hide)", log);
+            Assert.Contains("UI warm-up redo (behind loading screen): inventory opened for real", log);
+            Assert.Contains("UI warm-up redo (behind loading screen): real open done", log);
+            Assert.False(InventoryGui.IsVisible());
         }
     }
 }

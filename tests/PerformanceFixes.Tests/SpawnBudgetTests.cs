@@ -55,7 +55,9 @@ namespace PerformanceFixes.Tests
         public void Teleport_arrival_engages_the_arrival_budget_and_opens_the_timing_window()
         {
             SpawnBudgetWorld.Start();
-            SpawnBudgetWorld.Build().Player.TeleportTo(new Vector3(400f, 0f, 0f), Quaternion.identity, true);
+            SpawnBudgetWorld w = SpawnBudgetWorld.Build();
+            Engine.Run(30);
+            w.Player.TeleportTo(new Vector3(400f, 0f, 0f), Quaternion.identity, true);
             Engine.Run(5);
             string[] lines = Lines;
             Assert.Contains(lines, l => l.StartsWith("arrival budget ENGAGED (25 ms/frame, nearest first)"));
@@ -67,10 +69,16 @@ namespace PerformanceFixes.Tests
         {
             SpawnBudgetWorld.Start();
             SpawnBudgetWorld.Build();
+            // engine time is process-wide: when this process is still short of 60 s, no report comes before
+            if (Time.realtimeSinceStartup < 59f)
+            {
+                Engine.Run((int)((59f - Time.realtimeSinceStartup) / Engine.FrameTime));
+                Assert.DoesNotContain(Lines, l => l.StartsWith("STATS "));
+            }
             RunToFirstReport();
             Assert.Contains(Lines, l => l.StartsWith("STATS 60s inGame=True objBudget=on |"));
         }
-    
+
         // ---- the jobs ----
 
         // n ZDOs of a prefab near the player (origin), 5..100 m away, made in shuffled order
@@ -162,13 +170,18 @@ namespace PerformanceFixes.Tests
             Engine.Run(90);
             Assert.False(SpawnBudgetPressure.Combat);
             Assert.Contains(Lines, l => l.StartsWith("combat mode EXIT after ") && l.EndsWith("s (no signal for 1s)"));
-            // the local player taking damage enters at once
-            w.Player.Damage(new HitData { m_damage = 1f });
-            Engine.Run(16);
+            // damage dealt by the local player enters at once, and so does damage taken
+            new GameObject("Boar").AddComponent<Character>().Damage(new HitData { m_damage = 1f, m_attackerCharacter = w.Player });
+            Engine.Run(30);
             Assert.True(SpawnBudgetPressure.Combat);
-            Assert.Contains("combat mode ENTER (damage)", Lines);
+            Engine.Run(150);   // a hit signals for 1 s, then CombatExitDelaySec without one
+            Assert.False(SpawnBudgetPressure.Combat);
+            w.Player.Damage(new HitData { m_damage = 1f });
+            Engine.Run(30);
+            Assert.True(SpawnBudgetPressure.Combat);
+            Assert.Equal(2, Lines.Count(l => l == "combat mode ENTER (damage)"));
         }
-    
+
         [Fact]
         public void Arrival_creates_objects_at_the_destination_nearest_first_under_its_own_budget()
         {
@@ -187,7 +200,6 @@ namespace PerformanceFixes.Tests
             int made = far.Count(z => z.Created);
             Assert.InRange(made, 5, 14);
             Assert.True(far.Where(z => z.Created).Max(z => z.GetPosition().x) < far.Where(z => !z.Created).Min(z => z.GetPosition().x), "not nearest first");
-            Assert.Contains(Lines, l => l.StartsWith("arrival budget ENGAGED (25 ms/frame"));
         }
 
         [Fact]
@@ -249,7 +261,7 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
-        public void A_host_spawns_at_once_without_the_budget()
+        public void A_host_spawns_at_once_unless_HostSpawnsAtOnce_is_off()
         {
             SpawnBudgetWorld.Start();
             SpawnBudgetWorld.Set(General, "PriorityRadius", 0f);
@@ -261,13 +273,20 @@ namespace PerformanceFixes.Tests
             RunUntil(() => near.Any(z => z.Created), 10);
             Assert.All(near, z => Assert.True(z.Created));
             Assert.DoesNotContain("budget ENGAGED (in-game, player spawned)", Lines);
+            // off: the host gets the in-game budget like a client
+            SpawnBudgetWorld.Set("Spawn Budget - Safety", "HostSpawnsAtOnce", false);
+            List<ZDO> more = Enumerable.Range(0, 20).Select(i => SpawnBudgetWorld.Zdo("Boulder", new Vector3(-10f - 3f * i, 0f, -10f))).ToList();
+            RunUntil(() => more.Any(z => z.Created), 10);
+            Assert.InRange(more.Count(z => z.Created), 1, 4);
+            Assert.Contains("budget ENGAGED (in-game, player spawned)", Lines);
+            Assert.DoesNotContain(Lines, l => l.StartsWith("arrival budget ENGAGED"));
         }
 
         [Fact]
         public void Diagnostics_log_starts_empty_each_start_after_the_prior_copy_was_read_and_logs_slow_objects()
         {
             SpawnBudgetWorld.Start(root => File.WriteAllText(Path.Combine(root, "BepInEx", "SpawnBudget.log"),
-                "11:00:00.000 line of the last session\n" +
+                "11:00:00.000 line of the earlier run\n" +
                 "11:00:01.000 HITCH 400 ms (frame 9): owner=location-load | location asset: MWL_SwampComplex1 (asset ready after 0.0 s)\n"));
             string[] lines = Lines;
             Assert.DoesNotContain(lines, l => l.Contains("earlier run"));
@@ -289,7 +308,7 @@ namespace PerformanceFixes.Tests
         public void Dungeon_rooms_load_one_new_prefab_at_a_time_and_are_placed_a_frame_each_when_slow()
         {
             SpawnBudgetWorld.Start();
-            SpawnBudgetWorld w = SpawnBudgetWorld.Build(rocks: 0, proxy: false, rooms: 4, roomMs: 6);
+            SpawnBudgetWorld.Build(rocks: 0, proxy: false, rooms: 4, roomMs: 6);
             Engine.Run(120);
             DungeonGenerator dg = SpawnBudgetWorld.Dungeon("DG_ForestCrypt", new Vector3(-20f, -100f, -20f));
             dg.Generate(3, ZoneSystem.SpawnMode.Client);
@@ -346,15 +365,17 @@ namespace PerformanceFixes.Tests
             DungeonGenerator b = SpawnBudgetWorld.Dungeon("DG_SunkenCrypt", new Vector3(20f, -100f, 20f));
             a.Generate(11, ZoneSystem.SpawnMode.Client);
             b.Generate(12, ZoneSystem.SpawnMode.Client);
+            // both dungeons' rooms arrive in the same frame; World Budget BudgetMs 5: the first job of a frame
+            // (a 6 ms room) uses it up, the other dungeon's room waits for a later frame
+            Func<int> placed = () => a.GetComponentsInChildren<Room>(true).Length + b.GetComponentsInChildren<Room>(true).Length;
+            RunUntil(() => placed() > 0, 30);
+            Assert.Equal(1, placed());
             Engine.Run(30);
-            string[] done = Lines.Where(l => l.StartsWith("dungeon spread done: ")).ToArray();
-            Assert.Equal(2, done.Length);
-            // World Budget BudgetMs 5: the first job of a frame (a 6 ms room) uses it up, the other dungeon waits
-            Assert.Contains(done, l => l.Contains(" budgetWaitFrames="));
+            Assert.Equal(2, Lines.Count(l => l.StartsWith("dungeon spread done: ")));
             Assert.Equal(2, a.GetComponentsInChildren<Room>(true).Length);
             Assert.Equal(2, b.GetComponentsInChildren<Room>(true).Length);
         }
-    
+
         // engine time is process-wide: the frames still missing to the first STATS report at 60 s
         static void RunToFirstReport() =>
             Engine.Run(Math.Max(0, (int)Math.Ceiling((60f - Time.realtimeSinceStartup) / Engine.FrameTime)) + 2);

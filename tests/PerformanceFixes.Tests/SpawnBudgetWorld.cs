@@ -29,13 +29,17 @@ namespace PerformanceFixes.Tests
 
         // Host.Start with SpawnBudget's static state as a fresh process has it (the module keeps its state in
         // statics: "budget ENGAGED" once, hitch line cap, phase stamps ...), so tests do not see each other's runs.
+        // The reset runs after the earlier start is torn down, before the loader starts.
         internal static string Start(Action<string> beforeStart = null, params Type[] companions)
         {
-            Fresh(typeof(SpawnBudget.Plugin));
-            Fresh(typeof(ValheimPerformanceFixes.SpawnBudgetPressure));
-            Fresh(typeof(ValheimPerformanceFixes.FrameCost));
-            Heavy.Ms.Clear();
-            return Host.Start(beforeStart, companions);
+            return Host.Start(root =>
+            {
+                Fresh(typeof(SpawnBudget.Plugin));
+                Fresh(typeof(ValheimPerformanceFixes.SpawnBudgetPressure));
+                Fresh(typeof(ValheimPerformanceFixes.FrameCost));
+                Heavy.Ms.Clear();
+                beforeStart?.Invoke(root);
+            }, companions);
         }
 
         static readonly Dictionary<Type, MethodInfo> initializers = new Dictionary<Type, MethodInfo>();

@@ -820,7 +820,6 @@ public partial class ClutterSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGrass(float dt, bool rebuildAll, Vector3 center)
     {
-        if (rebuildAll) ClearAll();
         RemoveFar(center);
         GeneratePatches(rebuildAll, center);
         m_oldPlayerPos = center;
@@ -894,7 +893,7 @@ public partial class ClutterSystem : MonoBehaviour
         m_patches.Clear();
     }
 
-    public void ResetGrass(Vector3 center, float radius) { m_forceRebuild = true; }
+    public void ResetGrass(Vector3 center, float radius) { ClearAll(); m_forceRebuild = true; }
 }
 
 /// <summary>Draws many copies of one mesh from a matrix array.</summary>

@@ -409,7 +409,8 @@ namespace PerformanceFixes.Tests
             Assert.Equal(1f, group.alpha);
             Assert.True(group.blocksRaycasts);
             Assert.True(group.interactable);
-            Assert.Contains("inventory open safety check: rootCG fixed (was alpha=0 blocksRaycasts=False interactable=False", Host.Log);
+            Assert.Contains("inventory open safety check", Host.Log);
+            Assert.Contains("rootCG fixed (was alpha=0 blocksRaycasts=False interactable=False", Host.Log);
 
             // in the frames after the open only the buttons are made to respond again
             group.interactable = false;

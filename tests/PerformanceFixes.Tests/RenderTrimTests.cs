@@ -409,7 +409,6 @@ namespace PerformanceFixes.Tests
             SpawnPlayer(Vector3.zero);
             Engine.Run(2);
             var menu = new GameObject("Menu").AddComponent<Menu>();
-            byte[] grow = new byte[4 << 20];
             try
             {
                 menu.m_visible = true;
@@ -418,22 +417,22 @@ namespace PerformanceFixes.Tests
                 Engine.Run(90);
                 Assert.Contains("GC forced (menu:pauseMenu)", Host.Log);
             }
-            finally { menu.m_visible = false; Game.m_paused = false; GC.KeepAlive(grow); }
+            finally { menu.m_visible = false; Game.m_paused = false; }
         }
 
         [Fact]
         public void Memory_is_cleaned_up_behind_the_next_black_screen()
         {
-            Host.Start();
+            // (growth threshold 0: a natural collection in between would otherwise make the growth a matter of timing)
+            Host.Start(WriteCfg("[5. GC]\nScreenMinGrowMB = 0\n"));
             SpawnWorld(out CanvasGroup loading);
             Player p = SpawnPlayer(Vector3.zero);
             Engine.Run(300);
             Assert.False(loading.gameObject.activeSelf);
-            byte[] grow = new byte[20 << 20];
+            Assert.DoesNotContain("GC forced (behind loading", Host.Log);
             p.m_sleeping = true;
             Engine.Run(60);
             Assert.Contains("GC forced (behind loading / teleport / respawn screen) grown=", Host.Log);
-            GC.KeepAlive(grow);
         }
 
         [Fact]

@@ -101,6 +101,32 @@ namespace SpawnBudget
 
         // --- (d) location templates that drop the networked copies that were switched off ----------
 
+#if SMALLER_COPY // left out of the build: Plugin.13.cs holds the fuller SlEntry and PathPlan (README)
+        private class SlEntry
+        {
+            public int hash;
+            public SlState state;
+            public int uses;
+            public float lastUse;
+            public AsyncInstantiateOperation<GameObject> op;    // template building
+            public IEnumerator work;
+            public GameObject template;
+            public GameObject asset;                            // identity of the prefab the template mirrors
+            public SoftReference<GameObject> sref;
+            public GameObject[] strippedSrc;
+            public GameObject[] mirSrc;                         // local activeSelf to copy from the prefab
+            public GameObject[] mirDst;
+            public string name;
+        }
+
+        private class PathPlan              // local activeSelf path from the root of a prefab
+        {
+            public GameObject asset;
+            public GameObject[] src;
+            public int[][] paths;
+        }
+#endif
+
         private void SlimConfig()
         {
             SlOn = Config.Bind("Spawn Budget - Slim Location Models", "Enabled", true,

@@ -419,5 +419,68 @@ namespace PerformanceFixes.Tests
             Assert.True(group.interactable);
             Assert.Equal(0.5f, group.alpha);
         }
+
+        [Fact]
+        public void A_full_grass_rebuild_is_built_nearest_first_a_few_patches_per_frame()
+        {
+            Host.Start();
+            var center = new Vector3(5f, 0f, 5f);
+            SpawnPlayer(center);
+            var cs = new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
+            Engine.Run(30);
+            // the grass override's 50 m radius over 10 m patches: 81 patches
+            var grid = new List<Vector2i>();
+            for (int y = -5; y <= 5; y++)
+                for (int x = -5; x <= 5; x++)
+                    if (new Vector2(x * 10f, y * 10f).magnitude <= cs.m_distance) grid.Add(new Vector2i(x, y));
+            Assert.Equal(81, grid.Count);
+            Assert.Equal(grid.Count, cs.m_patches.Count);
+
+            int before = Count(RenderTrim.Travel.Stats(), "grassSpreadFrames");
+            cs.ResetGrass(center, 0f);
+            var made = new List<int>();
+            while (cs.m_patches.Count < grid.Count && made.Count < 20)
+            {
+                int n = cs.m_patches.Count;
+                Engine.RunFrame();
+                made.Add(cs.m_patches.Count - n);
+                float farthestBuilt = 0f, nearestMissing = float.MaxValue;
+                foreach (Vector2i c in grid)
+                {
+                    float d = new Vector2(c.x, c.y).magnitude;
+                    if (cs.m_patches.ContainsKey(c)) farthestBuilt = Math.Max(farthestBuilt, d);
+                    else nearestMissing = Math.Min(nearestMissing, d);
+                }
+                Assert.True(farthestBuilt <= nearestMissing);
+            }
+            Assert.Equal(new[] { 8, 8, 8, 8, 8, 8, 8, 8, 8, 8, 1 }, made);
+            Assert.Equal(10, Count(RenderTrim.Travel.Stats(), "grassSpreadFrames") - before);
+            Engine.Run(3);
+            Assert.Equal(grid.Count, cs.m_patches.Count);
+            Assert.False(cs.m_forceRebuild);
+        }
+
+        [Fact]
+        public void A_full_grass_rebuild_stays_in_one_frame_in_the_main_menu_or_with_the_spread_off()
+        {
+            Host.Start();
+            var center = new Vector3(5f, 0f, 5f);
+            SpawnPlayer(center);
+            var cs = new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
+            Engine.Run(30);
+            int full = cs.m_patches.Count;
+            string before = RenderTrim.Travel.Stats();
+            cs.m_menuHack = true;
+            cs.ResetGrass(center, 0f);
+            Engine.RunFrame();
+            Assert.Equal(full, cs.m_patches.Count);
+
+            cs.m_menuHack = false;
+            Entry<bool>("3b. Grass", "SpreadFullRebuild").Value = false;
+            cs.ResetGrass(center, 0f);
+            Engine.RunFrame();
+            Assert.Equal(full, cs.m_patches.Count);
+            Assert.Equal(before, RenderTrim.Travel.Stats());
+        }
     }
 }

@@ -303,6 +303,10 @@ namespace PerformanceFixes.Tests
         {
             Start();
             Assert.True(Physics.reuseCollisionCallbacks);
+            // arrays of grass from earlier starts in this process are handed back first; then the pool starts empty
+            Engine.Run(30);
+            AccessTools.StaticFieldRefAccess<Stack<Matrix4x4[]>>(typeof(Alloc), "pool").Clear();
+            L.Stats();
 
             // a destroyed grass patch's array goes, cleared, to the next new patch
             var first = new GameObject("grass").AddComponent<InstanceRenderer>();

@@ -22,13 +22,6 @@ public partial class HitData
     public ZDOID m_attacker = ZDOID.None;
     public Character m_attackerCharacter;
 
-    public void SetAttacker(Character attacker)
-    {
-        m_attackerCharacter = attacker;
-        ZNetView nv = attacker != null ? attacker.GetComponent<ZNetView>() : null;
-        m_attacker = nv != null && nv.GetZDO() != null ? nv.GetZDO().m_uid : ZDOID.None;
-    }
-
     public Character GetAttacker()
     {
         if (m_attackerCharacter != null) return m_attackerCharacter;
@@ -441,25 +434,6 @@ public partial class DropTable
 
     public DropTable Clone() => new DropTable { m_drops = new List<DropData>(m_drops), m_dropMin = m_dropMin, m_dropMax = m_dropMax, m_dropChance = m_dropChance, m_oneOfEach = m_oneOfEach };
 
-    public List<GameObject> GetDropList()
-    {
-        var list = new List<GameObject>();
-        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return list;
-        var left = new List<DropData>(m_drops);
-        int n = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
-        for (int i = 0; i < n && left.Count > 0; i++)
-        {
-            float total = 0f; foreach (DropData d in left) total += d.m_weight;
-            float pick = UnityEngine.Random.Range(0f, total);
-            int k = 0;
-            for (; k < left.Count - 1; k++) { pick -= left[k].m_weight; if (pick <= 0f) break; }
-            DropData dd = left[k];
-            int stack = UnityEngine.Random.Range(dd.m_stackMin, dd.m_stackMax + 1);
-            for (int s = 0; s < stack; s++) list.Add(dd.m_item);
-            if (m_oneOfEach) left.RemoveAt(k);
-        }
-        return list;
-    }
 }
 
 public partial class Pickable : MonoBehaviour
@@ -633,13 +607,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
-
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (m_inventory.Count >= m_width * m_height) return false;
-        m_inventory.Add(item);
-        return true;
-    }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 

@@ -107,8 +107,6 @@ public static partial class ZDOExtraData
     public static bool Set(ZDOID zid, int hash, string value) => Store(s_strings, zid, hash, value);
 
     public static float GetFloat(ZDOID zid, int hash, float defaultValue = 0f) => Read(s_floats, zid, hash, defaultValue);
-    public static Vector3 GetVec3(ZDOID zid, int hash, Vector3 defaultValue) => Read(s_vec3, zid, hash, defaultValue);
-    public static Quaternion GetQuaternion(ZDOID zid, int hash, Quaternion defaultValue) => Read(s_quats, zid, hash, defaultValue);
     public static int GetInt(ZDOID zid, int hash, int defaultValue = 0) => Read(s_ints, zid, hash, defaultValue);
     public static long GetLong(ZDOID zid, int hash, long defaultValue = 0L) => Read(s_longs, zid, hash, defaultValue);
     public static string GetString(ZDOID zid, int hash, string defaultValue = "") => Read(s_strings, zid, hash, defaultValue);
@@ -146,8 +144,6 @@ public partial class ZDO
     private Quaternion m_rotation = Quaternion.identity;
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
-    public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; DataRevision++; } }
     public int GetPrefab() => m_prefab;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPrefab(int prefab) { if (m_prefab != prefab) { m_prefab = prefab; DataRevision++; } }
@@ -242,19 +238,15 @@ public partial class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     /// <summary>Writes the package's bytes GZip-compressed, prefixed with the compressed length.</summary>
     public void WriteCompressed(ZPackage pkg)

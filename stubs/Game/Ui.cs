@@ -97,8 +97,6 @@ public partial class Game : MonoBehaviour
         ZLog.Log("Player profile saved (" + map.Length + " map bytes)");
     }
 
-    public void StartSleep() { m_sleeping = true; m_sleepTimer = 0f; if (Player.m_localPlayer != null) Player.m_localPlayer.m_sleeping = true; }
-
     /// <summary>Everyone wakes up; waking saves the profile.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SleepStop()
@@ -377,12 +375,6 @@ public partial class Minimap : MonoBehaviour
         if (ZNet.instance != null) ZNet.instance.m_publicReferencePosition = inner.ReadBool();
     }
 
-    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
-    {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
-        m_pins.Add(pin);
-        return pin;
-    }
 }
 
 /// <summary>The slot grid of one inventory.</summary>

@@ -273,8 +273,6 @@ public partial class Heightmap : MonoBehaviour
         if (m_heights == null && m_doLateUpdate == 0) m_doLateUpdate = 1;
     }
 
-    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
-
     /// <summary>Builds every tile that has no heights yet, now.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ForceGenerateAll()
@@ -664,7 +662,6 @@ public partial class Room : MonoBehaviour
 {
     public Vector3Int m_size = new Vector3Int(8, 4, 8);
     public bool m_entrance;
-    public RoomConnection[] GetConnections() => GetComponentsInChildren<RoomConnection>(true);
 }
 
 /// <summary>Places a dungeon's rooms: plans them, loads their prefabs, then builds them.</summary>

@@ -12,7 +12,6 @@ namespace UnityEngine
         public AssetBundle() { lock (s_loaded) s_loaded.Add(this); }
         public bool isStreamedSceneAssetBundle { get; set; }
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() { lock (s_loaded) return s_loaded.Where(Object.IsAlive).ToArray(); }
-        public void AddAsset(Object asset) => m_assets.Add(asset);
         public bool Contains(string name) => m_assets.Any(a => a.name == name);
         public void Unload(bool unloadAllLoadedObjects)
         {

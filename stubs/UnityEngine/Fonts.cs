@@ -126,13 +126,6 @@ namespace TMPro
             return true;
         }
 
-        public bool TryAddCharacters(string characters, out string missingCharacters)
-        {
-            missingCharacters = "";
-            foreach (char c in characters ?? "")
-                if (!characterLookupTable.ContainsKey(c) && !AddFromFile(c)) missingCharacters += c;
-            return missingCharacters.Length == 0;
-        }
     }
 
     public abstract partial class TMP_Text : UnityEngine.UI.MaskableGraphic

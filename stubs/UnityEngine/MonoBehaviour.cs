@@ -41,10 +41,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in Engine.s_coroutines.ToArray()) if (c.m_owner == this && c.m_methodName == methodName) c.Stop();
         }
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Engine.s_coroutines.ToArray()) if (c.m_owner == this) c.Stop();
-        }
     }
 
     public partial class YieldInstruction { }

@@ -17,14 +17,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
     }
 
-    public partial struct RaycastHit
-    {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; set; }
-    }
-
     public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
@@ -63,7 +55,6 @@ namespace UnityEngine
         public Collider collider { get; }
         public GameObject gameObject => collider?.gameObject;
         public Transform transform => collider?.transform;
-        public Vector3 relativeVelocity { get; set; }
         public int contactCount => m_contacts.Length;
         // a fresh array on each read, as the engine hands it out
         public ContactPoint[] contacts => (ContactPoint[])m_contacts.Clone();

@@ -178,7 +178,6 @@ namespace UnityEngine
         {
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
         }
-        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) m_readable = false; }
@@ -245,14 +244,12 @@ namespace UnityEngine
         LOD[] m_lods = Array.Empty<LOD>();
         public bool enabled { get; set; } = true;
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
         public void RecalculateBounds() { }
     }
 
     public partial class Sprite : Object { }
     public partial class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
     }
 
     // Particle systems keep their state (playing, paused, emission, the modules' references); nothing is simulated.
@@ -316,7 +313,6 @@ namespace UnityEngine
             internal SubEmittersModule(ParticleSystem ps) { m_ps = ps; }
             public int subEmittersCount => m_ps.m_subEmitters.Count;
             public ParticleSystem GetSubEmitterSystem(int index) => m_ps.m_subEmitters[index];
-            public void AddSubEmitter(ParticleSystem subEmitter) => m_ps.m_subEmitters.Add(subEmitter);
         }
         public partial struct TriggerModule
         {
@@ -324,7 +320,6 @@ namespace UnityEngine
             internal TriggerModule(ParticleSystem ps) { m_ps = ps; }
             public int colliderCount => m_ps.m_triggerColliders.Count;
             public Component GetCollider(int index) => m_ps.m_triggerColliders[index];
-            public void AddCollider(Component collider) => m_ps.m_triggerColliders.Add(collider);
         }
         public partial struct CollisionModule
         {
@@ -332,7 +327,6 @@ namespace UnityEngine
             internal CollisionModule(ParticleSystem ps) { m_ps = ps; }
             public int planeCount => m_ps.m_collisionPlanes.Count;
             public Transform GetPlane(int index) => m_ps.m_collisionPlanes[index];
-            public void AddPlane(Transform transform) => m_ps.m_collisionPlanes.Add(transform);
         }
     }
 

@@ -20,7 +20,7 @@ namespace MinimapCache
     {
         private static ManualLogSource L;
         private static readonly string[] Files = { "cacheMinimapMask", "cacheMinimapBiome", "cacheMinimapHeight", "cacheMinimapMeta" };
-        private static bool done;
+        private static Minimap done;
         private static bool usingOurDir;
         private static string ourDir;
         private static string keyStr;
@@ -193,16 +193,16 @@ namespace MinimapCache
 
         private static void Pre(Minimap __instance)
         {
-            // done is set once the world is ready, so the setup and key hashing run at most once
-            // per session even though Update fires every frame.
-            if (done) return;
+            // done holds the Minimap set up once its world is ready, so the setup and key hashing run
+            // at most once per Minimap (each world joined has its own) even though Update fires every frame.
+            if (done == __instance) return;
             try
             {
                 var t = Traverse.Create(__instance);
                 // Returns without setting done until a world and generator exist, so later frames
                 // try again.
                 if (t.Field<bool>("m_hasGenerated").Value || WorldGenerator.instance == null || ZNet.World == null) return;
-                done = true;
+                done = __instance; usingOurDir = false;
                 string current = t.Field<string>("m_cachedMinimapMaskTexturePath").Value;
                 // A vanilla cache that already exists is left alone, and usingOurDir stays false,
                 // so none of the hooks below act.

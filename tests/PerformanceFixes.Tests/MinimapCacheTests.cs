@@ -25,8 +25,6 @@ namespace PerformanceFixes.Tests
         static void NewSession()
         {
             void Set(Type t, string field, object v) => t.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, v);
-            Set(typeof(MinimapCache.Plugin), "done", false);
-            Set(typeof(MinimapCache.Plugin), "usingOurDir", false);
             Type sf = typeof(MinimapCache.SaveFix);
             Set(sf, "verified", false);
             Set(sf, "fastOk", false);
@@ -97,6 +95,21 @@ namespace PerformanceFixes.Tests
             Assert.True(map.m_hasGenerated);
             Assert.Equal(65536, map.m_mapData.Length);
             Assert.Equal((global::Version.World)0, ZNet.World.m_worldVersion);   // put back after the load
+        }
+
+        [Fact]
+        public void A_second_world_in_the_same_game_gets_its_own_keyed_dir()
+        {
+            Start();
+            Minimap first = Join("Midgard");
+            Engine.RunFrame();
+            UnityEngine.Object.Destroy(first.gameObject);             // leave the world
+            Minimap map = Join("Asgard");
+            Engine.RunFrame();
+            string dir = CacheDir(Path.Combine(Application.persistentDataPath, "MinimapCache"), "Asgard");
+            Assert.Contains("Minimap cache MISS expected: no cache files in dir (first join with this key, or the dir was wiped) dir=" + dir, Host.Log);
+            Assert.Equal(dir + "cacheMinimapMask", map.m_cachedMinimapMaskTexturePath);
+            Assert.StartsWith("Asgard|", File.ReadAllText(dir + "key.txt"));
         }
 
         [Fact]

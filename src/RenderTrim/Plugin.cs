@@ -2217,7 +2217,9 @@ namespace RenderTrim
         private void WarmTick()
         {
             try { InvPreload.OpenTick(); } catch { }
-            if (!warmOn.Value && !invPreOn.Value) return;
+            // With both warm-ups off there is nothing to wait for: warmDone is set, so the clean-up
+            // behind screens (ScreenGcTick) still runs.
+            if (!warmOn.Value && !invPreOn.Value) { warmDone = true; return; }
             // Stamped every tick until done. HoldBlackNow reads it to see that the warm-up is
             // still running.
             if (!warmDone) warmTickFrame = Time.frameCount;

@@ -436,6 +436,16 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
+        public void Memory_is_cleaned_up_behind_a_black_screen_with_both_warm_ups_off()
+        {
+            Host.Start(WriteCfg("[5. GC]\nScreenMinGrowMB = 0\n[9. UI Warm-up]\nWarmupCanvases = false\nInventoryPreload = false\n"));
+            SpawnWorld(out _);
+            SpawnPlayer(Vector3.zero).m_sleeping = true;
+            Engine.Run(60);
+            Assert.Contains("GC forced (behind loading / teleport / respawn screen) grown=", Host.Log);
+        }
+
+        [Fact]
         public void One_time_default_moves_switch_a_saved_small_gc_slice_off_only_once()
         {
             Host.Start(WriteCfg("[5. GC]\nSmallIncrementalSlice = true\n"));

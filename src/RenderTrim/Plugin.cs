@@ -2562,7 +2562,8 @@ namespace RenderTrim
                 Active, shadowRecs.Count, trees.Count, statTreesTrimmed, statTreeTrimmedCasters, props.Count, statPropCulledNow,
                 parts.Count, statPartCulledNow, statPartPausedNow, statTagsReplaced, naturalGcs, forcedMenu, forcedIdle, forcedSmart,
                 VpoUnload.deferred, VpoUnload.ranLater, VpoUnload.allowed, ItemSnap.snaps, ItemSnap.supported,
-                LootStack.runs, LootStack.lastCount, GC.GetTotalMemory(false) >> 20, QualitySettings.lodBias));
+                LootStack.runs, LootStack.lastCount, GC.GetTotalMemory(false) >> 20, QualitySettings.lodBias)
+                + " | " + Travel.Stats() + " | " + Extras.Stats());
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Scripting;
@@ -310,6 +311,20 @@ namespace PerformanceFixes.Tests
             fader.StartFade();
             Engine.Run(2);
             Assert.True(prop.m_value > 0f && prop.m_value < 1f);
+        }
+
+        [Fact]
+        public void Travel_and_fade_counters_reach_the_stats_line()
+        {
+            Host.Start(WriteCfg("[0. General]\nStatsIntervalSec = 1\n"));
+            new GameObject("Main Camera").AddComponent<Camera>();
+            var fader = new GameObject("Portal").AddComponent<MaterialFader>();
+            fader.m_fadeProperties.Add(new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.05f });
+            fader.StartFade();
+            Engine.Run(70);
+            string stats = Host.Log.Split('\n').Last(l => l.Contains("STATS "));
+            Assert.Matches(@" \| fog partial=\d+ full=\d+ \| farTerrainSpreads=\d+ \| grassSpreadFrames=\d+ \| teleports=0 zonesPrefetched=0 fadeFramesSkipped=", stats);
+            Assert.True(Count(stats, "fadeFramesSkipped") > 50);
         }
 
         [Fact]

@@ -238,6 +238,23 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
+        public void Runtime_work_yields_the_frame_after_each_zone_build()
+        {
+            StartWith();
+            World(Bush("RaspberryBush"));
+            LocalPlayer();
+            new GameObject("_ZNet").AddComponent<ZNet>();
+            var zones = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            var yielded = typeof(DropNSpawnCache.DNS).GetField("buildYielded", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            long before = (long)yielded.GetValue(null);
+            int built;
+            try { Engine.Run(60); built = zones.m_zones.Count; Engine.RunFrame(); }
+            finally { WorldGenerator.Deitialize(); }
+            Assert.True(built > 5);
+            Assert.Equal(built, (long)yielded.GetValue(null) - before);
+        }
+
+        [Fact]
         public void Defer_holds_a_clients_runtime_work_until_DeferSec_after_the_world_is_ready()
         {
             StartWith("[Optional - DropNSpawn Cache - Pacing]\nDeferUntilAfterSpawn = true\nDeferSec = 1\n");

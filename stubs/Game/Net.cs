@@ -346,7 +346,8 @@ public partial class ZNet : MonoBehaviour
         m_connectionStatus = ConnectionStatus.Connected;
     }
 
-    public void OnDestroy() { if (instance == this) { instance = null; m_connectionStatus = ConnectionStatus.None; } }
+    // leaving the world: its session and its world generator end
+    public void OnDestroy() { if (instance == this) { instance = null; m_connectionStatus = ConnectionStatus.None; WorldGenerator.Deitialize(); } }
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;

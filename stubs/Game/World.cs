@@ -43,6 +43,7 @@ public partial class WorldGenerator
     public World m_world;
     private readonly float m_offset0, m_offset1;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public WorldGenerator(World world)
     {
         m_world = world;

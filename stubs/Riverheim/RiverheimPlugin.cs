@@ -1,5 +1,7 @@
-// Stand-in for the Riverheim world-generator plug-in: the plug-in class, which generates the world for a seed.
+// Stand-in for the Riverheim world-generator plug-in: the plug-in class, which generates the world for a seed
+// when the game makes the world generator of a world.
 using BepInEx;
+using HarmonyLib;
 using Riverheim.Pipeline;
 using Riverheim.Rendering;
 
@@ -16,7 +18,12 @@ namespace Riverheim
         private void Awake()
         {
             Instance = this;
+            new Harmony(Info.Metadata.GUID).Patch(AccessTools.Constructor(typeof(WorldGenerator), new[] { typeof(global::World) }),
+                postfix: new HarmonyMethod(typeof(RiverheimPlugin), nameof(WorldGeneratorMade)));
         }
+
+        // the game made the generator of a world: that world is generated for its seed
+        private static void WorldGeneratorMade(global::World world) => Instance.Generate(world.m_seed);
 
         // What a world load runs: the whole pipeline for the world's seed.
         public WorldRenderer Generate(int seed)

@@ -20,7 +20,7 @@ namespace PerformanceFixes.Tests
     {
         public void Dispose() => ZNet.World = null;
 
-        const int Seed = 4242;
+        static readonly int Seed = "seed".GetStableHashCode();
 
         static RiverheimPlugin Start(string world, string cfg = null)
         {
@@ -28,6 +28,14 @@ namespace PerformanceFixes.Tests
             else Host.Start(root => File.WriteAllText(Path.Combine(root, "BepInEx", "config", "vpf.ValheimPerformanceFixes.cfg"), cfg), typeof(RiverheimPlugin));
             ZNet.World = new World(world, "seed");
             return RiverheimPlugin.Instance;
+        }
+
+        // a world load as the game does it: the session for ZNet.World makes the world's generator (the last session left first)
+        static WorldRenderer Load()
+        {
+            if (ZNet.instance != null) UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
+            new GameObject("_ZNet").AddComponent<ZNet>();
+            return RiverheimPlugin.Instance.renderer;
         }
 
         static string CacheDir => Path.Combine(Paths.CachePath, "RiverheimCache");
@@ -56,19 +64,19 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void World_load_misses_saves_verifies_and_then_skips_the_pipeline()
         {
-            RiverheimPlugin rh = Start("Riverworld");
-            WorldRenderer computed = rh.Generate(Seed);               // the world load
+            Start("Riverworld");
+            WorldRenderer computed = Load();
             Assert.Contains("Riverheim cache MISS (", Host.Log);
             WaitFor("Riverheim cache SAVED");
             string file = Files("Riverworld").Single();
             Assert.Contains("(round-trip + 4096 samples OK): " + file, Host.Log);
 
-            AssertSameWorld(computed, rh.Generate(Seed));            // first use: verified against a normal compute
+            AssertSameWorld(computed, Load());                       // next load: verified against a normal compute
             Assert.Contains("VERIFY run: computing normally too and comparing", Host.Log);
             WaitFor("Riverheim cache VERIFIED");
             Assert.True(File.Exists(file + ".verified"));
 
-            WorldRenderer cached = rh.Generate(Seed);                // later joins: from the cache
+            WorldRenderer cached = Load();                           // later loads: from the cache
             Assert.Contains("(skipped pipeline) " + file, Host.Log);
             AssertSameWorld(computed, cached);
             Assert.Equal(1, Count("Riverheim cache VERIFIED"));
@@ -78,8 +86,8 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void A_damaged_or_foreign_cache_file_is_refused_and_replaced()
         {
-            RiverheimPlugin rh = Start("Damaged");
-            WorldRenderer computed = rh.Generate(Seed);
+            Start("Damaged");
+            WorldRenderer computed = Load();
             WaitFor("Riverheim cache SAVED");
             string file = Files("Damaged").Single();
             byte[] good = File.ReadAllBytes(file);
@@ -88,7 +96,7 @@ namespace PerformanceFixes.Tests
             {
                 int saves = Count("Riverheim cache SAVED");
                 File.WriteAllBytes(file, bytes);
-                AssertSameWorld(computed, rh.Generate(Seed));
+                AssertSameWorld(computed, Load());
                 Assert.Contains("Riverheim cache load failed, computing normally: System.IO.InvalidDataException: " + why, Host.Log);
                 for (int i = 0; i < 100 && Count("Riverheim cache SAVED") == saves; i++) Thread.Sleep(50);
                 Assert.Equal(saves + 1, Count("Riverheim cache SAVED"));
@@ -116,7 +124,7 @@ namespace PerformanceFixes.Tests
         public void A_cache_that_differs_from_the_normal_compute_is_marked_bad_for_good()
         {
             RiverheimPlugin rh = Start("Tampered");
-            rh.Generate(Seed);
+            Load();
             WaitFor("Riverheim cache SAVED");
             string file = Files("Tampered").Single();
 
@@ -132,13 +140,13 @@ namespace PerformanceFixes.Tests
                 w.Write(magic); w.Write(key); w.Write(payload.Length); w.Write(SHA256.HashData(payload)); w.Write(payload);
             }
 
-            rh.Generate(Seed);                                       // first use: verify run
+            Load();                                                  // first use: verify run
             WaitFor("Riverheim cache verification FAILED (data differs); cache disabled for this key");
             Assert.Equal("mismatch bytes=False samples=False", File.ReadAllText(file + ".bad"));
             Assert.False(File.Exists(file));
 
             int saves = Count("Riverheim cache SAVED");
-            rh.Generate(Seed);
+            Load();
             Assert.Contains("cache key previously failed verification; computing normally", Host.Log);
             Thread.Sleep(300);
             Assert.Equal(saves, Count("Riverheim cache SAVED"));
@@ -149,12 +157,12 @@ namespace PerformanceFixes.Tests
         public void A_changed_generation_config_gets_its_own_key_and_the_old_file_is_pruned()
         {
             RiverheimPlugin rh = Start("Tuned");
-            rh.Generate(Seed);
+            Load();
             WaitFor("Riverheim cache SAVED");
             string first = Files("Tuned").Single();
 
             rh.generationConfig.heights.noiseHeight = 31f;
-            rh.Generate(Seed);
+            Load();
             Assert.Contains("Riverheim cache MISS (", Host.Log.Substring(Host.Log.IndexOf("Riverheim cache SAVED")));
             for (int i = 0; i < 600 && Count("Riverheim cache SAVED") < 2; i++) Thread.Sleep(50);
             string second = Files("Tuned").Single();
@@ -165,24 +173,24 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Verify_settings_and_the_switch_decide_when_the_pipeline_still_runs()
         {
-            RiverheimPlugin rh = Start("Checked", "[Optional - Riverheim Cache - Safety]\nVerifyFirstLoad = false\nVerifyEveryLoad = true\nSamplePoints = 64\n");
-            rh.Generate(Seed);
+            Start("Checked", "[Optional - Riverheim Cache - Safety]\nVerifyFirstLoad = false\nVerifyEveryLoad = true\nSamplePoints = 64\n");
+            Load();
             WaitFor("Riverheim cache SAVED");
-            rh.Generate(Seed);
+            Load();
             WaitFor("Riverheim cache VERIFIED");
             File.Delete(Files("Checked").Single() + ".verified");
-            rh.Generate(Seed);
+            Load();
             for (int i = 0; i < 600 && Count("Riverheim cache VERIFIED") < 2; i++) Thread.Sleep(50);
             Assert.Equal(2, Count("Riverheim cache VERIFIED"));
             Assert.DoesNotContain("(skipped pipeline)", Host.Log);
 
             PerformanceFixesPlugin.Instance.Config.Bind("Optional - Riverheim Cache - Safety", "VerifyEveryLoad", false, "").Value = false;
-            rh.Generate(Seed);                                       // VerifyFirstLoad off: trusted at once
+            Load();                                                  // VerifyFirstLoad off: trusted at once
             Assert.Contains("(skipped pipeline)", Host.Log);
 
             PerformanceFixesPlugin.Instance.Config.Bind("Optional - Riverheim Cache - General", "Enabled", true, "").Value = false;
             int lines = Host.Log.Split('\n').Length;
-            rh.Generate(Seed);
+            Load();
             Assert.Equal(lines, Host.Log.Split('\n').Length);        // off: the pipeline runs untouched
         }
 

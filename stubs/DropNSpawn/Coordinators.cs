@@ -57,7 +57,7 @@ namespace DropNSpawn
             _gameDataRefreshCoroutine = null;
         }
 
-        // The per-frame runtime work: synced payloads, snapshot captures, live reconciles, about 1 ms a frame (at least one step).
+        // The per-frame runtime work: synced payloads, snapshot captures, live reconciles, RuntimeWorkMsPerFrame a frame (at least one step).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessUpdateFrame()
         {
@@ -70,7 +70,7 @@ namespace DropNSpawn
                     QueueGameDataRefresh(DropNSpawnPlugin.ReloadDomain.Object, "synced payload");
                 }
                 else if (!ObjectDropManager.BuildNextSnapshot() && !ObjectDropManager.ReconcileNext()) break;
-            } while (sw.Elapsed.TotalMilliseconds < 1.0);
+            } while (sw.Elapsed.TotalMilliseconds < DropNSpawnPlugin.RuntimeWorkMs.Value);
         }
 
         public bool HasPendingSnapshotBuildWork() => ObjectDropManager._pendingSnapshotBuild != null;

@@ -1,7 +1,10 @@
-// Stand-in for the DropNSpawn companion plug-in: the plug-in class, which starts its coordinators and runs their per-frame work.
+// Stand-in for the DropNSpawn companion plug-in: the plug-in class, which binds its settings, patches the game, starts its
+// coordinators and runs their per-frame work.
 using System.Collections.Generic;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
+using HarmonyLib;
 
 namespace DropNSpawn
 {
@@ -16,6 +19,7 @@ namespace DropNSpawn
 
         public PluginRuntimeWorkCoordinator _runtimeWorkCoordinator;
         public PluginReloadCoordinator _reloadCoordinator;
+        internal static ConfigEntry<float> RuntimeWorkMs;
 
         // refreshes asked for before the prefab tables existed; they run once the tables are there
         private static readonly HashSet<ReloadDomain> deferred = new HashSet<ReloadDomain>();
@@ -30,6 +34,15 @@ namespace DropNSpawn
             ObjectDropManager.Reset();
             NetworkPayloadSyncSupport.Reset();
             VneiCompatibility.Reset();
+            SpawnerManager.Reset();
+            RuntimeWorkMs = Config.Bind("General", "RuntimeWorkMsPerFrame", 1f, "Time per frame for the runtime work (synced payloads, snapshots, live reconciles); at least one step a frame.");
+            Config.Save();
+            var harmony = new Harmony(Info.Metadata.GUID);
+            harmony.Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.CreateObject)),
+                postfix: new HarmonyMethod(typeof(ObjectDropManager), nameof(ObjectDropManager.ObjectCreated)));
+            harmony.Patch(AccessTools.Method(typeof(DungeonGenerator), nameof(DungeonGenerator.Spawn)),
+                prefix: new HarmonyMethod(typeof(SpawnerManager), nameof(SpawnerManager.DungeonSpawnPre)),
+                finalizer: new HarmonyMethod(typeof(SpawnerManager), nameof(SpawnerManager.DungeonSpawnFin)));
             _runtimeWorkCoordinator = new PluginRuntimeWorkCoordinator(this);
             _reloadCoordinator = new PluginReloadCoordinator(this);
         }

@@ -165,6 +165,19 @@ namespace DropNSpawn
             return n;
         }
 
+        // Patched after ZNetScene.CreateObject: a ruled object the game creates is reconciled, when the rules were applied
+        // against the game data as it is now; otherwise it is tracked and a refresh (which reconciles the tracked ones) queued.
+        internal static void ObjectCreated(GameObject __result)
+        {
+            if (__result == null || !PrefabProfileCatalogState.TryGetReconcileKinds(GetPrefabName(__result), out LiveObjectComponentKind kinds)) return;
+            if (ComputeGameDataSignatureCore() == _lastAppliedGameDataSignature) QueueObjectInstanceReconcile(__result, kinds);
+            else
+            {
+                TrackObjectInstance(__result);
+                DropNSpawnPlugin.Instance._runtimeWorkCoordinator.QueueGameDataRefresh(DropNSpawnPlugin.ReloadDomain.Object, "game data changed");
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void QueueObjectInstanceReconcile(GameObject target, LiveObjectComponentKind kinds)
         {

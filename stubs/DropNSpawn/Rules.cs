@@ -48,7 +48,7 @@ namespace DropNSpawn
         {
             var sb = new StringBuilder();
             sb.Append(Item != null ? Item.name : "-").Append(' ').Append(Amount).Append(' ').Append(OverrideName);
-            if (ExtraDrops != null)
+            if (ExtraDrops != null && ExtraDrops.m_drops != null)
                 foreach (DropTable.DropData d in ExtraDrops.m_drops)
                     sb.Append(" extra ").Append(d.m_item != null ? d.m_item.name : "-").Append(' ').Append(d.m_stackMin).Append('-').Append(d.m_stackMax).Append(' ').Append(d.m_weight);
             return sb.ToString();

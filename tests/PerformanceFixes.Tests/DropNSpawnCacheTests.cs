@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using DropNSpawn;
 using UnityEngine;
 using ValheimPerformanceFixes;
@@ -209,8 +210,12 @@ namespace PerformanceFixes.Tests
             Assert.NotSame(full.m_drops, copy.m_drops);
             Assert.Equal(full.m_drops, copy.m_drops);
 
-            ObjectDropManager.CloneDropTable(new DropTable { m_drops = null });
-            ObjectDropManager.CloneDropTable(new DropTable { m_drops = null });
+            // a rule's extra-drops table without a list, applied to two prefabs: guarded at run time, logged once
+            var noList = new DropTable { m_drops = null };
+            World(Bush("BushA"), Bush("BushB"));
+            Rules(new ObjectDropEntry { Prefab = "BushA", Pickable = new PickableOverride { ExtraDrops = noList } },
+                  new ObjectDropEntry { Prefab = "BushB", Pickable = new PickableOverride { ExtraDrops = noList } });
+            Engine.Run(10);
             string log = Host.Log;
             int first = log.IndexOf("on (runtime)");
             Assert.True(first >= 0 && log.IndexOf("on (runtime)", first + 1) < 0);
@@ -290,16 +295,30 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
-        public void Stats_line_reports_the_counters_once_a_minute_when_they_changed()
+        public void Stats_line_counts_the_signature_hits_and_skipped_reconciles_of_the_bushes_the_game_creates()
         {
+            foreach (string counter in new[] { "sigHits", "pickSkip" })   // as a new game process has them
+                typeof(DropNSpawnCache.DNS).GetField(counter, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0L);
             StartWith();
-            GameObject bush = Bush("RaspberryBush");
-            World(bush);
+            World(Bush("RaspberryBush"));
             Rules(new ObjectDropEntry { Prefab = "RaspberryBush", Pickable = new PickableOverride { Amount = 3 } });
             Engine.Run(10);
-            ObjectDropManager.QueueObjectInstanceReconcile(Object.Instantiate(bush), Kind.Pickable);
-            Engine.Run(3600);
-            Assert.Matches(@"stats: signature cache hits=\d+ misses=[1-9]\d* \(avg miss [0-9.]+ ms\) \| pickable reconciles skipped=[1-9]\d* \| CloneDropTable guards=\d+", Host.Log);
+            new GameObject("_ZNet").AddComponent<ZNet>();
+            for (int i = 0; i < 3; i++) ZDOMan.instance.CreateNewZDO(new Vector3(i * 3f, 0f, 5f), "RaspberryBush".GetStableHashCode());
+            Engine.Run(3700);   // the game creates the bushes, DropNSpawn reconciles each; a minute on, the stats line
+            Assert.Matches(@"stats: signature cache hits=[1-9]\d* misses=[1-9]\d* \(avg miss [0-9.]+ ms\) \| pickable reconciles skipped=3 \| CloneDropTable guards=\d+", Host.Log);
+        }
+
+        [Fact]
+        public void DropNSpawn_config_reload_shows_in_the_sync_busy_check_until_it_is_done()
+        {
+            StartWith();
+            World(Bush("RaspberryBush"));
+            Engine.Run(5);
+            DropNSpawnPlugin.Instance._reloadCoordinator.QueueConfigReload();   // its config file was edited
+            Assert.Contains("reload", SyncWatch.BusyWhat());
+            Engine.Run(5);
+            Assert.DoesNotContain("reload", SyncWatch.BusyWhat());
         }
     }
 }

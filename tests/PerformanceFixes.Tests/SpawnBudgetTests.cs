@@ -330,6 +330,34 @@ namespace PerformanceFixes.Tests
             Assert.Contains(lines, l => l.StartsWith("dungeon spread done: DG_ForestCrypt rooms=4 frames=4 "));
         }
 
+        // notes the location-spawn context DropNSpawn has open while a room is built
+        sealed class ContextProbe : MonoBehaviour
+        {
+            internal static readonly List<string> Seen = new List<string>();
+            void Awake() => Seen.Add(DropNSpawn.SpawnerManager.CurrentLocation);
+        }
+
+        [Fact]
+        public void Dungeon_spread_with_DropNSpawn_builds_each_room_batch_in_the_location_spawn_context()
+        {
+            SpawnBudgetWorld.Start(null, typeof(DropNSpawn.DropNSpawnPlugin));
+            SpawnBudgetWorld.Build(rocks: 0, proxy: false, rooms: 0);
+            for (char c = 'A'; c < 'E'; c++)
+                DungeonDB.instance.m_rooms.Add(new DungeonDB.RoomData { m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(SoftReferenceableAssets.AssetBundleLoader.Instance.Register(
+                    "Room" + c, SpawnBudgetWorld.Prefab("Room" + c, 6, typeof(Room), typeof(ContextProbe)), "rooms")) });
+            Engine.Run(120);
+            var crypt = new GameObject("Crypt4");
+            crypt.AddComponent<Location>();
+            DungeonGenerator dg = SpawnBudgetWorld.Dungeon("DG_ForestCrypt", new Vector3(-20f, -100f, -20f));
+            dg.transform.SetParent(crypt.transform, true);
+            ContextProbe.Seen.Clear();
+            dg.Generate(3, ZoneSystem.SpawnMode.Client);
+            Engine.Run(60);
+            Assert.Contains(Lines, l => l.StartsWith("dungeon spread done: DG_ForestCrypt rooms=4 frames=4 "));
+            Assert.Equal(new[] { "Crypt4", "Crypt4", "Crypt4", "Crypt4" }, ContextProbe.Seen);
+            Assert.Null(DropNSpawn.SpawnerManager.CurrentLocation);
+        }
+
         [Fact]
         public void Dungeon_stagger_skips_excluded_and_modded_dungeons()
         {

@@ -27,5 +27,11 @@ static Type Companion(string name) => name switch
 {
     "DropNSpawn" => typeof(DropNSpawn.DropNSpawnPlugin),
     "Riverheim" => typeof(Riverheim.RiverheimPlugin),
+    "BalrondMonsterMayhem" => typeof(BalrondMonsterMayhem.MonsterMayhemPlugin),
+    "InventorySlots" => typeof(InventorySlots.InventorySlotsPlugin),
+    "BalrondAbsoluteOverhaul" => typeof(Balrond.AbsoluteOverhaulPlugin),
+    "BalrondItemRarity" => typeof(BalrondItemRarity.ItemRarityPlugin),
+    "ZenHoverItem" => typeof(ZenHoverItem.HoverItemPlugin),
+    "BalrondDualMastery" => typeof(Balrond.DualMastery.DualMasteryPlugin),
     _ => throw new ArgumentException("unknown companion plug-in: " + name),
 };

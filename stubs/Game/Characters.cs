@@ -1,4 +1,4 @@
-// Stand-in for the game's characters, items and drops (Character, Humanoid, Player, BaseAI, VisEquipment, ItemDrop, DropTable, ObjectDB).
+// Stand-in for the game's characters, items and drops (Character, Humanoid, Player, BaseAI, VisEquipment, ItemDrop, DropTable, ObjectDB, StatusEffect).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -344,6 +344,7 @@ public partial class VisEquipment : MonoBehaviour, IMonoUpdater
     }
 
     public void OnEnable() { Instances.Add(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDisable() { Instances.Remove(this); }
 
     public void CustomFixedUpdate(float deltaTime) { }
@@ -473,6 +474,7 @@ public partial class CharacterDrop : MonoBehaviour
         DropItems(GenerateDropList(), transform.position + m_spawnOffset, 0.5f, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         var list = new List<KeyValuePair<GameObject, int>>();
@@ -535,6 +537,7 @@ public partial class ItemDrop : MonoBehaviour
     public Rigidbody m_body;
     public float m_slowUpdateTimer;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -625,6 +628,8 @@ public partial class ObjectDB : MonoBehaviour
     public static ObjectDB instance => m_instance;
     public List<GameObject> m_items = new List<GameObject>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public Dictionary<int, StatusEffect> m_effectByHash = new Dictionary<int, StatusEffect>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -637,6 +642,8 @@ public partial class ObjectDB : MonoBehaviour
     {
         m_itemByHash.Clear();
         foreach (GameObject go in m_items) if (go != null) m_itemByHash[go.name.GetStableHashCode()] = go;
+        m_effectByHash.Clear();
+        foreach (StatusEffect se in m_StatusEffects) if (se != null) m_effectByHash[se.name.GetStableHashCode()] = se;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -648,7 +655,11 @@ public partial class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var go) ? go : null;
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+    public StatusEffect GetStatusEffect(int nameHash) => m_effectByHash.TryGetValue(nameHash, out var se) ? se : null;
 }
+
+/// <summary>A timed effect on a character (rested, wet, a mod's buff); ObjectDB registers them by name.</summary>
+public partial class StatusEffect : ScriptableObject { }
 
 /// <summary>Spawns its hit effect where it hits something.</summary>
 public partial class ImpactEffect : MonoBehaviour

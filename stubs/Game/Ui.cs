@@ -148,6 +148,7 @@ public partial class Hud : MonoBehaviour
     public CanvasGroup m_loadingScreen;
     public float m_fadeSpeed = 2f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_instance = this; }
     public void OnDestroy() { if (m_instance == this) m_instance = null; }
 

@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Balrond.DualMastery.Assets;
 using BalrondMonsterMayhem;
 using InventorySlots;
 using UnityEngine;

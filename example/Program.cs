@@ -15,7 +15,7 @@ for (int i = 0; i < args.Length; i++)
     else if (args[i] == "--with")
         foreach (string name in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
             plugins.Insert(0, Companion(name));
-    else { Console.Error.WriteLine("usage: [--root DIR] [--frames N] [--with DropNSpawn,Riverheim]"); return 2; }
+    else { Console.Error.WriteLine("usage: [--root DIR] [--frames N] [--with DropNSpawn,Riverheim,FiresGhettoNetworkMod,VPO]"); return 2; }
 }
 
 Chainloader.Start(root, plugins.ToArray());
@@ -27,5 +27,7 @@ static Type Companion(string name) => name switch
 {
     "DropNSpawn" => typeof(DropNSpawn.DropNSpawnPlugin),
     "Riverheim" => typeof(Riverheim.RiverheimPlugin),
+    "FiresGhettoNetworkMod" => typeof(FiresGhettoNetworkMod.FiresGhettoNetworkMod),
+    "VPO" => typeof(ValheimEngineOptimizer.VpoPlugin),
     _ => throw new ArgumentException("unknown companion plug-in: " + name),
 };

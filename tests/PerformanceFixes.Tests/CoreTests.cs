@@ -101,7 +101,7 @@ namespace PerformanceFixes.Tests
         // Overlap keeps its findings in static fields for the life of the process, and so do
         // SpawnBudget's fall-backs after its object budget or removal cap gave up; a fresh start of
         // the game begins without them.
-        static void FreshOverlap()
+        internal static void FreshOverlap()
         {
             Type t = typeof(Overlap);
             const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic;
@@ -178,11 +178,10 @@ namespace PerformanceFixes.Tests
         public void Overlap_cedes_a_feature_only_while_the_other_mod_really_does_the_job()
         {
             FreshOverlap();
-            ValheimEngineOptimizer.Modules.LargeSceneConfig.ShadowBudget = true;
-            ValheimEngineOptimizer.Modules.LargeSceneConfig.ShadowDistance = 50f;
-            ValheimEngineOptimizer.Modules.GCPatches.Enabled = true;
             Host.Start(typeof(ValheimEngineOptimizer.VpoPlugin));
+            ValheimEngineOptimizer.Modules.LargeSceneConfig.ShadowDistance.Value = 50f;
             Cede(Feature.TreeShadows, true);
+            Cede(Feature.Particles, true);
             Engine.Run(2);
             string log = Host.Log;
             // Auto Scale runs, so VPO's adaptive resolution is off in memory
@@ -194,9 +193,12 @@ namespace PerformanceFixes.Tests
             // not ceded: both run
             Assert.Contains("[Mod Overlap] Gc runs (ours): VPO GC control is on; both run (no overlap that needs switching off)", log);
             Assert.False(Overlap.Yield(Feature.Gc));
+            // VPO's particle optimizer hooks object creation under its Harmony id: ceded, ours steps aside
+            Assert.Contains("[Mod Overlap] Particles ceded: steps aside, VPO particle optimizer is on", log);
+            Assert.True(Overlap.Yield(Feature.Particles));
 
             // VPO's shadows now reach beyond ours: the trim runs again though ceded
-            ValheimEngineOptimizer.Modules.LargeSceneConfig.ShadowDistance = 100f;
+            ValheimEngineOptimizer.Modules.LargeSceneConfig.ShadowDistance.Value = 100f;
             Engine.Run(301);
             Assert.Contains("[Mod Overlap] TreeShadows ceded but runs: VPO shadow budget ends shadows at 100 m, beyond TreeShadowDistance", Host.Log);
             Assert.False(Overlap.Yield(Feature.TreeShadows));
@@ -346,55 +348,5 @@ namespace PerformanceFixes.Tests
             Engine.RunFrame();
             Assert.False(SyncWatch.Holding);
         }
-    }
-}
-
-namespace FiresGhettoNetworkMod
-{
-    // FiresGhettoNetworkMod as Overlap finds it: its GUID, its main type with its static config entries,
-    // and its patch on the game's object creation.
-    [BepInPlugin("com.Fire.FiresGhettoNetworkMod", "FiresGhettoNetworkMod", "1.0")]
-    public class FiresGhettoNetworkMod : BaseUnityPlugin
-    {
-        public static ConfigEntry<bool> ConfigEnableTimeSliceInstantiation;
-        public static ConfigEntry<int> ConfigClientMaxDestroysPerFrame;
-
-        private void Awake()
-        {
-            ConfigEnableTimeSliceInstantiation = Config.Bind("Instantiation", "Enable Time-Slice Instantiation", true, "");
-            ConfigClientMaxDestroysPerFrame = Config.Bind("Client", "Max Destroys Per Frame", 5, "");
-            new Harmony("com.Fire.FiresGhettoNetworkMod").Patch(AccessTools.DeclaredMethod(typeof(ZNetScene), "CreateObjects"),
-                postfix: new HarmonyMethod(typeof(FiresGhettoNetworkMod), nameof(Post)));
-        }
-
-        private static void Post() { }
-    }
-}
-
-namespace ValheimEngineOptimizer
-{
-    // ValheimPerformanceOverhaul (VPO) as Overlap finds it: its GUID and the static switches of its modules.
-    [BepInPlugin("com.Skarif.ValheimPerformanceOverhaul_WATER", "ValheimPerformanceOverhaul", "1.0")]
-    public class VpoPlugin : BaseUnityPlugin
-    {
-        private void Awake()
-        {
-            Modules.LargeSceneConfig.AdaptiveResolution = Config.Bind("Large Scene", "Adaptive Resolution", true, "");
-        }
-    }
-}
-
-namespace ValheimEngineOptimizer.Modules
-{
-    public static class LargeSceneConfig
-    {
-        public static ConfigEntry<bool> AdaptiveResolution;
-        public static bool ShadowBudget;
-        public static float ShadowDistance;
-    }
-
-    public static class GCPatches
-    {
-        public static bool Enabled;
     }
 }

@@ -32,14 +32,16 @@ namespace ValheimEngineOptimizer.Modules
         private void Update()
         {
             GpuTimingsAvailable = SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null;
-            if (!LargeSceneConfig.AdaptiveResolution.Value || !GpuTimingsAvailable) CurrentScale = 1f;
-            else
+            float scale = 1f;
+            if (LargeSceneConfig.AdaptiveResolution.Value && GpuTimingsAvailable)
             {
                 float targetMs = 1000f / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60), ms = Time.unscaledDeltaTime * 1000f;
-                if (ms > targetMs * 1.1f) CurrentScale = Mathf.Max(LargeSceneConfig.MinimumRenderScale.Value, CurrentScale - 0.05f);
-                else if (ms < targetMs * 0.9f) CurrentScale = Mathf.Min(1f, CurrentScale + 0.05f);
+                scale = ms > targetMs * 1.1f ? Mathf.Max(LargeSceneConfig.MinimumRenderScale.Value, CurrentScale - 0.05f)
+                    : ms < targetMs * 0.9f ? Mathf.Min(1f, CurrentScale + 0.05f) : CurrentScale;
             }
-            UpscaledFrameBuffer.m_renderScale = CurrentScale;
+            if (scale == CurrentScale) return;
+            CurrentScale = scale;
+            UpscaledFrameBuffer.m_renderScale = scale;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for VPO's memory modules: its GC control with the asset unload it runs every 300 s, and its memory
+// Stand-in for VPO's memory modules: its GC control (the asset unload it runs every 300 s), and its memory
 // manager with the cleanup it runs every 10 minutes.
 using BepInEx.Configuration;
 using UnityEngine;
@@ -13,7 +13,7 @@ namespace ValheimEngineOptimizer.Modules
 
         internal static void Bind(ConfigFile c)
         {
-            Enabled = c.Bind("GC", "Enabled", true, "Control garbage collection and unload unused assets on a schedule.");
+            Enabled = c.Bind("GC", "Enabled", true, "Unload unused assets on a schedule.");
             UnloadEverySec = c.Bind("GC", "Asset Unload Interval", 300f, "Seconds between asset unloads.");
             last = Time.unscaledTime;
         }

@@ -35,6 +35,11 @@ namespace ValheimEngineOptimizer
             gameObject.AddComponent<VPOMemoryManager>();
         }
 
-        private void Update() => GCPatches.Tick();
+        private void Update()
+        {
+            // the shadow budget: no shadow is drawn beyond its distance
+            if (LargeSceneConfig.ShadowBudget.Value) UnityEngine.QualitySettings.shadowDistance = LargeSceneConfig.ShadowDistance.Value;
+            GCPatches.Tick();
+        }
     }
 }

@@ -15,7 +15,7 @@ for (int i = 0; i < args.Length; i++)
     else if (args[i] == "--with")
         foreach (string name in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
             plugins.Insert(0, Companion(name));
-    else { Console.Error.WriteLine("usage: [--root DIR] [--frames N] [--with DropNSpawn,Riverheim]"); return 2; }
+    else { Console.Error.WriteLine("usage: [--root DIR] [--frames N] [--with DropNSpawn,Riverheim,FiresGhettoNetworkMod,VPO,BalrondMonsterMayhem,InventorySlots,BalrondAbsoluteOverhaul,BalrondItemRarity,ZenHoverItem,BalrondDualMastery]"); return 2; }
 }
 
 Chainloader.Start(root, plugins.ToArray());
@@ -33,5 +33,7 @@ static Type Companion(string name) => name switch
     "BalrondItemRarity" => typeof(BalrondItemRarity.ItemRarityPlugin),
     "ZenHoverItem" => typeof(ZenHoverItem.HoverItemPlugin),
     "BalrondDualMastery" => typeof(Balrond.DualMastery.DualMasteryPlugin),
+    "FiresGhettoNetworkMod" => typeof(FiresGhettoNetworkMod.FiresGhettoNetworkMod),
+    "VPO" => typeof(ValheimEngineOptimizer.VpoPlugin),
     _ => throw new ArgumentException("unknown companion plug-in: " + name),
 };

@@ -8,7 +8,8 @@ using UnityEngine.LowLevel;
 
 namespace UnityEngine
 {
-    // The host's handle on the loop: each RunFrame advances Time by one fixed step and walks the current player loop once.
+    // The host's handle on the loop: each RunFrame advances Time by one frame (1/60 s, or the last frame's work time when
+    // that is longer, as a vsync'd engine's frame lasts) and walks the current player loop once.
     public static partial class Engine
     {
         public const float FrameTime = 1f / 60f;
@@ -38,7 +39,7 @@ namespace UnityEngine
                 Time.BeginFrame();
                 RunSystem(LowLevel.PlayerLoop.s_current);
             }
-            finally { s_inFrame = false; }
+            finally { Time.EndFrame(); s_inFrame = false; }
         }
 
         static void RunSystem(PlayerLoopSystem system)
@@ -314,18 +315,20 @@ namespace UnityEngine
         static int s_frameCount;
         static double s_time, s_unscaledTime;
         static float s_deltaTime, s_unscaledDeltaTime;
-        static readonly Stopwatch s_sinceFrame = Stopwatch.StartNew();
+        // the wall time of the frame's work: runs from a frame's start to its end (the host's time between frames is no frame's)
+        static readonly Stopwatch s_sinceFrame = new Stopwatch();
         internal static bool s_inFixedTimeStep;
 
         internal static void BeginFrame()
         {
             s_frameCount++;
-            s_unscaledDeltaTime = Engine.FrameTime;
-            s_deltaTime = Math.Min(Engine.FrameTime * timeScale, maximumDeltaTime);
+            s_unscaledDeltaTime = (float)Math.Max(Engine.FrameTime, s_sinceFrame.Elapsed.TotalSeconds);
+            s_deltaTime = Math.Min(s_unscaledDeltaTime * timeScale, maximumDeltaTime);
             s_unscaledTime += s_unscaledDeltaTime;
             s_time += s_deltaTime;
             s_sinceFrame.Restart();
         }
+        internal static void EndFrame() => s_sinceFrame.Stop();
 
         public static int frameCount => s_frameCount;
         public static float time => (float)s_time;
@@ -337,15 +340,8 @@ namespace UnityEngine
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static bool inFixedTimeStep => s_inFixedTimeStep;
-        // the loop's time at the frame start plus the wall time spent in this frame, kept below the next frame's start
-        public static double realtimeSinceStartupAsDouble
-        {
-            get
-            {
-                double inFrame = Math.Min(s_sinceFrame.Elapsed.TotalSeconds, Engine.FrameTime * 0.999);
-                return s_unscaledTime + inFrame;
-            }
-        }
+        // the loop's time at the frame start plus the wall time of this frame's work so far
+        public static double realtimeSinceStartupAsDouble => s_unscaledTime + s_sinceFrame.Elapsed.TotalSeconds;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
     }
 }

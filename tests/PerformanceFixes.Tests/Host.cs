@@ -37,6 +37,13 @@ namespace PerformanceFixes.Tests
             return Root;
         }
 
+        // frames until the engine's clock has moved on by the seconds given (a frame lasts 1/60 s or longer)
+        internal static void RunFor(float seconds)
+        {
+            float until = Time.unscaledTime + seconds;
+            while (Time.unscaledTime < until) Engine.RunFrame();
+        }
+
         internal static string Log => File.ReadAllText(Path.Combine(Root, "BepInEx", "LogOutput.log"));
         internal static string Cfg => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", "vpf.ValheimPerformanceFixes.cfg"));
     }

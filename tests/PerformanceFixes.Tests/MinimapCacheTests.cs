@@ -317,9 +317,9 @@ namespace PerformanceFixes.Tests
             game.SavePlayerProfile(false, true);
             Assert.Contains("SaveHitchFix: deferring server rpc save (attacking), max 10 s", Host.Log);
             Assert.Equal(0, game.m_profileSaves);
-            Engine.Run(240);                                          // 3 s to calm down, 2 s more still under 5 s
+            Host.RunFor(4f);                                          // 3 s to calm down, 2 s more still under 5 s
             Assert.Equal(0, game.m_profileSaves);
-            Engine.Run(150);
+            Host.RunFor(2.5f);
             Assert.Equal(1, game.m_profileSaves);
             Assert.Contains("SaveHitchFix: running deferred server rpc save after", Host.Log);
             Assert.Contains("(combat over)", Host.Log);

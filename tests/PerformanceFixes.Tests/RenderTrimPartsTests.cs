@@ -303,9 +303,11 @@ namespace PerformanceFixes.Tests
             var prop = new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.05f };
             fader.m_fadeProperties.Add(prop);
             fader.StartFade();
-            RenderTrim.Extras.Stats();
-            Engine.Run(30);
+            for (int i = 0; i < 30 && prop.m_value < 1f; i++) Engine.RunFrame();
             Assert.Equal(1f, prop.m_value);
+            Engine.RunFrame();   // the frame that sees it finished
+            RenderTrim.Extras.Stats();
+            Engine.Run(26);
             Assert.Equal(26, Count(RenderTrim.Extras.Stats(), "fadeFramesSkipped"));
             fader.StartFade();
             Engine.Run(2);

@@ -318,14 +318,19 @@ namespace PerformanceFixes.Tests
             try
             {
                 QualitySettings.lodBias = 1f;
-                Host.Start(WriteCfg("[6. LOD]\nLodBiasMultiplier = 2\n\n[6b. Auto Scale]\nTargetFps = 90\n"));
+                Host.Start(WriteCfg("[6. LOD]\nLodBiasMultiplier = 2\n\n[6b. Auto Scale]\nEnabled = false\nHoldSec = 0.5\n"));
                 new GameObject("Main Camera").AddComponent<Camera>();
                 SpawnPlayer(Vector3.zero);
-                Engine.Run(2);
+                Host.RunFor(1.1f);   // (auto scale off: a scale left from an earlier start in this process goes back to 1)
                 Assert.Equal(2f, QualitySettings.lodBias);
                 Assert.Contains("lodBias 1 x 2 -> 2", Host.Log);
-                Engine.Run(300);
-                Assert.Contains("AutoScale DOWN fps=60.0 < 90: lodScale=0.95 farScale=0.95", Host.Log);
+                // a scene whose scripts take 30 ms a frame: under the default TargetFps 45
+                Entry<bool>("6b. Auto Scale", "Enabled").Value = true;
+                var slow = new GameObject("SlowScene").AddComponent<SlowScene>();
+                for (int i = 0; i < 300 && !Host.Log.Contains("AutoScale DOWN"); i++) Engine.RunFrame();
+                UnityEngine.Object.Destroy(slow.gameObject);
+                var m = System.Text.RegularExpressions.Regex.Match(Host.Log, @"AutoScale DOWN fps=(\d+\.\d) < 45: lodScale=0.95 farScale=0.95");
+                Assert.True(m.Success && float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) < 45f);
                 Assert.True(QualitySettings.lodBias < 2f);
                 Entry<bool>("6b. Auto Scale", "Enabled").Value = false;
                 Entry<float>("6. LOD", "LodBiasMultiplier").Value = 1f;
@@ -333,6 +338,11 @@ namespace PerformanceFixes.Tests
                 Assert.Equal(1f, QualitySettings.lodBias);
             }
             finally { QualitySettings.lodBias = before; }
+        }
+
+        sealed class SlowScene : MonoBehaviour
+        {
+            void Update() { var sw = System.Diagnostics.Stopwatch.StartNew(); while (sw.Elapsed.TotalMilliseconds < 30) { } }
         }
 
         [Fact]

@@ -25,16 +25,6 @@ namespace PerformanceFixes.Tests
         // ---- issue 8: the four results of the joined jobs ----
 
         [Fact]
-        public void Hitch_line_names_the_location_asset_that_landed_in_the_frame()
-        {
-            SpawnBudgetWorld.Start();
-            SpawnBudgetWorld.Set(Diag, "HitchMs", 16f);
-            SpawnBudgetWorld.Build();
-            Engine.Run(5);
-            Assert.Contains(Lines, l => l.StartsWith("HITCH 17 ms (frame ") && l.Contains("): owner=location-load | location asset: Crypt4"));
-        }
-
-        [Fact]
         public void Dungeon_room_loads_are_staggered_and_checked_afterwards()
         {
             SpawnBudgetWorld.Start();
@@ -129,6 +119,7 @@ namespace PerformanceFixes.Tests
             SpawnBudgetWorld.Set(General, "PriorityRadius", 0f);
             SpawnBudgetWorld.Set(Adaptive, "RiseSec", 0.5f);
             SpawnBudgetWorld.Set(Adaptive, "FallSec", 0.5f);
+            SpawnBudgetWorld.Set(Adaptive, "TargetFrameMs", 50f);   // the frame-time term stays out of it
             GameObject boulder = SpawnBudgetWorld.Prefab("Boulder", 1, typeof(ZNetView));
             SpawnBudgetWorld w = SpawnBudgetWorld.Build(rocks: 0, proxy: false, prefabs: boulder);
             RunUntil(() => w.Zones.IsActiveAreaLoaded(), 900);
@@ -388,9 +379,9 @@ namespace PerformanceFixes.Tests
             SpawnBudgetWorld.Build();
             RunToFirstReport();
             Assert.Single(Lines, l => l.StartsWith("STATS "));
-            Engine.Run(240);
+            Host.RunFor(4f);
             Assert.Single(Lines, l => l.StartsWith("STATS "));
-            Engine.Run(90);
+            Host.RunFor(1.5f);
             Assert.Equal(2, Lines.Count(l => l.StartsWith("STATS 1s inGame=True")));
         }
 
@@ -399,13 +390,22 @@ namespace PerformanceFixes.Tests
         {
             SpawnBudgetWorld.Start();
             SpawnBudgetWorld.Set(Diag, "ReportIntervalSeconds", 1000f);
-            SpawnBudgetWorld.Build();
+            SpawnBudgetWorld.Set(General, "PriorityRadius", 0f);
+            GameObject statue = SpawnBudgetWorld.Prefab("Statue", 60, typeof(ZNetView));
+            SpawnBudgetWorld.Build(prefabs: statue);
             RunToFirstReport();
-            // HitchMs 33: the 16.7 ms frames are no hitches
-            Assert.DoesNotContain(Lines, l => l.StartsWith("HITCH "));
+            // HitchMs 33: a frame that creates a 60 ms object is a hitch, and every line is for a frame over 33 ms
+            ZDO z = SpawnBudgetWorld.Zdo("Statue", new Vector3(5f, 0f, 5f));
+            RunUntil(() => z.Created, 300);
+            Engine.Run(2);
+            Assert.True(z.Created);
+            var hitches = Lines.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"^HITCH (\d+) ms \(frame ")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).ToList();
+            Assert.Contains(hitches, ms => ms >= 60);
+            Assert.All(hitches, ms => Assert.True(ms >= 33, ms + " ms"));
+            // HitchMs 16: every frame (1/60 s at least) is a hitch; the lines since the first report are capped
             SpawnBudgetWorld.Set(Diag, "HitchMs", 16f);
             Engine.Run(100);
-            Assert.Equal(60, Lines.Count(l => l.StartsWith("HITCH 17 ms (frame ")));
+            Assert.Equal(60, Lines.Skip(Index(Lines, "STATS ")).Count(l => l.StartsWith("HITCH ")));
         }
 
         [Fact]

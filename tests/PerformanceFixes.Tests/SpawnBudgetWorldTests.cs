@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SoftReferenceableAssets;
 using UnityEngine;
@@ -357,7 +358,7 @@ namespace PerformanceFixes.Tests
             Engine.Run(5);
             Assert.False(w.Crypt.m_prefab.IsLoaded);
 
-            w.Player.TeleportTo(new Vector3(500f, 0f, 500f), Quaternion.identity, true);   // a loading screen
+            w.Player.m_health = 0f;   // the respawn screen: a loading screen that lasts however long the frames take
             RunUntil(() => SpawnBudgetWorld.Log.Contains("location pre-instantiate ready: Crypt4"), 120);
             Assert.True(w.Crypt.m_prefab.IsLoaded);
             Assert.Contains("location assets behind this loading screen: requested 1 (Crypt4), 1 not in this world", SpawnBudgetWorld.Log);
@@ -375,12 +376,14 @@ namespace PerformanceFixes.Tests
         public void Location_asset_that_landed_in_a_hitch_is_remembered_and_saved()
         {
             var w = World();
-            SpawnBudgetWorld.Set("Spawn Budget - Diagnostics", "HitchMs", 16f);            // every 16.7 ms frame counts as a hitch
+            SpawnBudgetWorld.Set("Spawn Budget - Diagnostics", "HitchMs", 16f);            // every frame (1/60 s at least) counts as a hitch
             SpawnBudgetWorld.Set("Spawn Budget - Location Assets", "BigLocationMs", 0f);
             RunUntil(() => SpawnBudgetWorld.Log.Contains("slow location asset remembered: Crypt4"), 300);
-            Assert.Contains("slow location asset remembered: Crypt4 (17 ms", SpawnBudgetWorld.Log);
+            Assert.Matches(@"HITCH \d+ ms \(frame \d+\): owner=location-load \| location asset: Crypt4", SpawnBudgetWorld.Log);
+            int ms = int.Parse(Regex.Match(SpawnBudgetWorld.Log, @"slow location asset remembered: Crypt4 \((\d+) ms").Groups[1].Value);
+            Assert.True(ms >= 17, ms + " ms");
             RunUntil(() => File.Exists(SlowList) && File.ReadAllText(SlowList).Contains("Crypt4"), 400);   // saved ~3 s later
-            Assert.Contains("Crypt4\t17\t17\t0", File.ReadAllText(SlowList));
+            Assert.Contains("Crypt4\t" + ms + "\t" + ms + "\t0", File.ReadAllText(SlowList));
         }
 
         [Fact]
@@ -389,7 +392,7 @@ namespace PerformanceFixes.Tests
             var w = World();
             SpawnBudgetWorld.Set(Locs, "HeavyLocationTransforms", 0);
             SpawnBudgetWorld.Set("Spawn Budget - Location Assets", "CalmSecAfterAssetHitch", 0f);
-            SpawnBudgetWorld.Set(Locs, "LocationDeferIfFrameOverMs", 20f);   // the engine's frames are 16.7 ms
+            SpawnBudgetWorld.Set(Locs, "LocationDeferIfFrameOverMs", 200f);   // the engine's frames are 16.7 ms or a little longer
             RunUntil(() => SpawnBudgetWorld.Log.Contains("location pre-instantiate ready: Crypt4"));
             Assert.Contains("location pre-instantiate started: Crypt4", SpawnBudgetWorld.Log);
             GameObject asset = w.Crypt.m_prefab.Asset;
@@ -434,7 +437,7 @@ namespace PerformanceFixes.Tests
             });
             SpawnBudgetWorld.Set(General, "SettleGraceSec", 0f);
             SpawnBudgetWorld.Set("Spawn Budget - Location Assets", "CalmSecAfterAssetHitch", 0f);
-            SpawnBudgetWorld.Set(Locs, "LocationDeferIfFrameOverMs", 20f);
+            SpawnBudgetWorld.Set(Locs, "LocationDeferIfFrameOverMs", 200f);
             var w = SpawnBudgetWorld.Build();
             RunUntil(() => ProxyOf(w) != null && ProxyOf(w).m_instance != null);
             GameObject placed = ProxyOf(w).m_instance;

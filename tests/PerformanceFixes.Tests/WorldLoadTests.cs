@@ -36,6 +36,7 @@ namespace PerformanceFixes.Tests
             Assert.Contains("[WorldLoad] loading zones patched (enabled=True)", Host.Log);
             Entry("17. Loading Zones", "MaxZonesPerFrame").BoxedValue = 3;
             Entry("17. Loading Zones", "BudgetMs").BoxedValue = 200f;
+            Engine.Run(2);   // the first frames after a start (their time is no zone's: the next frame lasts as long as the last one's work)
             ZoneSystem zs = World(out Hud hud);
 
             // the game itself sets up one zone every 0.1 s, none in the first frame

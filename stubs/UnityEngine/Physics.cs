@@ -14,7 +14,30 @@ namespace UnityEngine
         // cooking data for a mesh collider's mesh: the stand-in has nothing to cook, the mesh is usable as it stands
         public static void BakeMesh(int meshID, bool convex) => BakeMesh(meshID, convex, MeshColliderCookingOptions.None);
         public static void BakeMesh(int meshID, bool convex, MeshColliderCookingOptions cookingOptions) { }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
+        // the live, enabled colliders of a layer in the mask: true when the ray enters the nearest one's bounds within maxDistance
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            float nearest = float.PositiveInfinity;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && Enters(c.bounds, origin, direction.normalized, out float t)) nearest = Math.Min(nearest, t);
+            return nearest <= maxDistance;
+        }
+
+        // slab test: the distance along the ray (from its origin on) where it enters the box
+        static bool Enters(Bounds b, Vector3 o, Vector3 d, out float enter)
+        {
+            float[] os = { o.x, o.y, o.z }, ds = { d.x, d.y, d.z }, mins = { b.min.x, b.min.y, b.min.z }, maxs = { b.max.x, b.max.y, b.max.z };
+            enter = 0f;
+            float exit = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(ds[i]) < 1e-8f) { if (os[i] < mins[i] || os[i] > maxs[i]) return false; continue; }
+                float t1 = (mins[i] - os[i]) / ds[i], t2 = (maxs[i] - os[i]) / ds[i];
+                enter = Math.Max(enter, Math.Min(t1, t2));
+                exit = Math.Min(exit, Math.Max(t1, t2));
+            }
+            return enter <= exit;
+        }
     }
 
     public partial class Collider : Component
@@ -26,6 +49,7 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+        public override Bounds bounds => sharedMesh != null ? sharedMesh.Placed(transform) : base.bounds;
         public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
     }
 

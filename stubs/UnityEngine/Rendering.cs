@@ -27,6 +27,14 @@ namespace UnityEngine
         public int vertexCount => m_vertices.Length;
         public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
+        // the world box around the mesh's bounds placed by a transform
+        internal Bounds Placed(Transform t)
+        {
+            var b = new Bounds(t.TransformPoint(bounds.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(t.TransformPoint(bounds.center + Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return b;
+        }
         public void Clear() { m_vertices = Array.Empty<Vector3>(); m_triangles = Array.Empty<int>(); bounds = default; normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>(); }
         public void RecalculateBounds()
         {
@@ -75,12 +83,7 @@ namespace UnityEngine
             get
             {
                 Mesh m = GetComponent<MeshFilter>()?.sharedMesh;
-                if (m == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds lb = m.bounds;
-                var b = new Bounds(transform.TransformPoint(lb.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
+                return m == null ? new Bounds(transform.position, Vector3.zero) : m.Placed(transform);
             }
             set { }
         }

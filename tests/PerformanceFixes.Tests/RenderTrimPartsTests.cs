@@ -208,6 +208,25 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
+        public void A_drop_under_the_ground_is_lifted_and_one_resting_on_a_piece_is_left_alone()
+        {
+            Host.Start();
+            ZoneSystem zs = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            List<ItemDrop> drops = Drops(2);
+            var floor = new GameObject("wood_floor") { layer = LayerMask.NameToLayer("piece") };
+            floor.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(2f, 0.2f, 2f)) };
+            float fell = zs.GetGroundHeight(Vector3.zero) - 3f, sunk = zs.GetGroundHeight(new Vector3(10f, 0f, 0f)) - 3f;
+            drops[0].transform.position = new Vector3(0f, fell, 0f);
+            drops[1].transform.position = new Vector3(10f, sunk, 0f);     // on a floor below the ground (a dug-in base)
+            floor.transform.position = new Vector3(10f, sunk - 0.6f, 0f);
+            int snaps = RenderTrim.ItemSnap.snaps, supported = RenderTrim.ItemSnap.supported;
+            Engine.Run(70);
+            Assert.Equal(fell + 3.5f, drops[0].transform.position.y, 3);
+            Assert.Equal(sunk, drops[1].transform.position.y);
+            Assert.Equal((snaps + 1, supported + 1), (RenderTrim.ItemSnap.snaps, RenderTrim.ItemSnap.supported));
+        }
+
+        [Fact]
         public void Distant_terrain_is_rebuilt_a_few_tiles_per_frame()
         {
             Host.Start();

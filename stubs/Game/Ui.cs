@@ -51,6 +51,15 @@ public partial class Game : MonoBehaviour
         go.transform.position = spawnPoint;
         Player p = go.GetComponent<Player>() ?? go.AddComponent<Player>();
         p.SetLocalPlayer();
+        // the map data the profile holds goes into the map
+        if (Minimap.instance != null && File.Exists(m_profilePath))
+        {
+            var profile = new ZPackage(File.ReadAllBytes(m_profilePath));
+            profile.ReadVector3();
+            profile.ReadBool();
+            byte[] map = profile.ReadByteArray();
+            if (map.Length > 0) Minimap.instance.LoadMapData(map);
+        }
         p.OnSpawned();
         return p;
     }
@@ -148,7 +157,15 @@ public partial class Hud : MonoBehaviour
     public CanvasGroup m_loadingScreen;
     public float m_fadeSpeed = 2f;
 
-    public void Awake() { m_instance = this; }
+    // the HUD comes with its loading screen, up (the session starts behind it)
+    public void Awake()
+    {
+        m_instance = this;
+        var screen = new GameObject("LoadingScreen");
+        screen.transform.SetParent(transform, false);
+        m_loadingScreen = screen.AddComponent<CanvasGroup>();
+        m_loadingScreen.alpha = 1f;
+    }
     public void OnDestroy() { if (m_instance == this) m_instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -447,6 +464,7 @@ public partial class InventoryGui : MonoBehaviour
         if (!m_visible) return;
         m_visible = false;
         m_currentContainer = null;
+        if (m_inventoryRoot != null) m_inventoryRoot.gameObject.SetActive(false);
         if (m_animator != null) m_animator.SetBool("visible", false);
         Player p = Player.m_localPlayer;
         if (p != null) m_closeInventoryEffects.Create(p.transform.position, Quaternion.identity);

@@ -59,12 +59,25 @@ namespace PerformanceFixes.Tests
             return new GameObject("_Minimap").AddComponent<Minimap>();
         }
 
+        // The session: the game spawns the player once the zone at the spawn point is loaded.
         static Game Play()
         {
             Game game = new GameObject("_Game").AddComponent<Game>();
-            Player p = new GameObject("Player").AddComponent<Player>();
-            p.SetLocalPlayer();
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            for (int i = 0; i < 60 && Player.m_localPlayer == null; i++) Engine.RunFrame();
+            Assert.NotNull(Player.m_localPlayer);
             return game;
+        }
+
+        // the character's profile from an earlier visit of this world, with the map as the game wrote it
+        static void Visited(Minimap map)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(Vector3.zero);
+            pkg.Write(false);
+            pkg.Write(Vanilla(map));
+            Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "characters"));
+            File.WriteAllBytes(Path.Combine(Application.persistentDataPath, "characters", "player.fch"), pkg.GetArray());
         }
 
         static string CacheDir(string root, string world) => Directory.GetDirectories(root, world + "_*").Single() + Path.DirectorySeparatorChar;
@@ -221,9 +234,9 @@ namespace PerformanceFixes.Tests
         {
             Start();
             Minimap map = Join("Niflheim");
-            Game game = Play();
             map.m_pins.Add(new Minimap.PinData { m_name = "home", m_pos = new Vector3(1, 2, 3), m_author = "me" });
-            map.LoadMapData(Vanilla(map));                          // player spawn
+            Visited(map);
+            Game game = Play();                                     // the spawn loads the profile's map
             Assert.Contains("SaveHitchFix: join self-check PASSED", Host.Log);
 
             game.SavePlayerProfile(false, false);
@@ -244,8 +257,8 @@ namespace PerformanceFixes.Tests
         {
             Start();
             Minimap map = Join("Muspelheim");
+            Visited(map);
             Play();
-            map.LoadMapData(Vanilla(map));
             void Expect(string why, Action change)
             {
                 change();
@@ -274,8 +287,8 @@ namespace PerformanceFixes.Tests
         {
             Start("[Minimap Cache - 2. Save Hitch Fix]\nPrewarmIntervalSec = 1\n");
             Minimap map = Join("Helheim");
+            Visited(map);
             Game game = Play();
-            map.LoadMapData(Vanilla(map));
             map.Explore(new Vector3(-300, 0, 200), 300);
             Engine.Run(70);
             for (int i = 0; i < 100 && (bool)typeof(MinimapCache.SaveFix).GetField("workerBusy", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); i++) Thread.Sleep(20);
@@ -348,8 +361,6 @@ namespace PerformanceFixes.Tests
             Join("Midgard2");
             Game game = Play();
             Hud hud = new GameObject("_Hud").AddComponent<Hud>();
-            hud.m_loadingScreen = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-            hud.m_loadingScreen.alpha = 1f;
 
             game.SavePlayerProfile(false, false);                     // screen still black: save now, keep it black
             Assert.Equal(1, game.m_profileSaves);

@@ -341,9 +341,7 @@ namespace PerformanceFixes.Tests
             new GameObject("_ZNet").AddComponent<ZNet>();
             try
             {
-                var loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-                loading.alpha = 1f;
-                new GameObject("Hud").AddComponent<Hud>().m_loadingScreen = loading;
+                new GameObject("Hud").AddComponent<Hud>();
                 var fx = Prefab("vfx_player_hit", 1f);
                 fx.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Custom/Blood")), new Material(Shader.Find("Custom/Spark")) };
                 Player p = SpawnPlayer(Vector3.zero);

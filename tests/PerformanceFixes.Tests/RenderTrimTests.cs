@@ -233,9 +233,7 @@ namespace PerformanceFixes.Tests
         internal static InventoryGui SpawnWorld(out CanvasGroup loading)
         {
             new GameObject("_Game").AddComponent<Game>();
-            loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-            loading.alpha = 1f;
-            new GameObject("Hud").AddComponent<Hud>().m_loadingScreen = loading;
+            loading = new GameObject("Hud").AddComponent<Hud>().m_loadingScreen;
             var invGo = new GameObject("InventoryGui");
             var root = new GameObject("root");
             root.transform.SetParent(invGo.transform, false);
@@ -266,6 +264,9 @@ namespace PerformanceFixes.Tests
             Assert.Contains("UI warm-up step 2e (open 2/2) (behind loading screen): real open done", log);
             Assert.Contains("UI warm-up step 3/3 (behind loading screen)", log);
             Assert.Contains("spawn hold: done after", log);
+            // RewarmAfterArrivalSec (4) after the arrival, on a calm frame, the inventory is warmed up again
+            for (int i = 0; i < 900 && !Host.Log.Contains("UI re-warm after arrival ("); i++) Engine.RunFrame();
+            Assert.Contains("UI re-warm after arrival (4 s, calm frame): ", Host.Log);
 
             // the player's first open after it is checked once
             inv.Show(null, 1);

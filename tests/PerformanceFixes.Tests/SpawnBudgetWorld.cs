@@ -101,8 +101,7 @@ namespace PerformanceFixes.Tests
             w.Crypt = new ZoneSystem.ZoneLocation { m_prefabName = "Crypt4", m_prefab = new SoftReference<GameObject>(loader.Register("Crypt4", crypt, "locations")) };
             w.Zones.AddLocation(w.Crypt);
             w.Hud = new GameObject("Hud").AddComponent<Hud>();
-            w.Hud.m_loadingScreen = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-            w.Hud.m_loadingScreen.gameObject.SetActive(false);
+            w.Hud.m_loadingScreen.gameObject.SetActive(false);   // in play: the session's loading screen is gone
             w.Player = new GameObject("Player").AddComponent<Player>();
             w.Player.SetLocalPlayer();
             w.Rocks(new Vector3(0f, 0f, 10f), rocks);

@@ -19,12 +19,7 @@ namespace PerformanceFixes.Tests
         {
             new GameObject("ZNet").AddComponent<ZNet>();
             ZoneSystem zs = new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
-            var hudGo = new GameObject("Hud");
-            hud = hudGo.AddComponent<Hud>();
-            var screen = new GameObject("LoadingScreen");
-            screen.transform.SetParent(hudGo.transform);
-            hud.m_loadingScreen = screen.AddComponent<CanvasGroup>();
-            hud.m_loadingScreen.alpha = 1f;
+            hud = new GameObject("Hud").AddComponent<Hud>();
             WL.Stats();
             return zs;
         }

@@ -257,13 +257,17 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Sync_work_runs_on_while_the_loading_screen_is_held()
         {
-            StartWith();
+            StartWith("[9. UI Warm-up]\nInventoryPreload = false\n");
             World(Bush("RaspberryBush"));
+            new GameObject("_ZNet").AddComponent<ZNet>();
+            new GameObject("_Game").AddComponent<Game>();
+            new GameObject("Hud").AddComponent<Hud>();   // its loading screen is up
             Engine.Run(5);
+            LocalPlayer();
+            Engine.RunFrame();                     // RenderTrim keeps the screen black after the spawn
             int frames = SyncWatch.behindFrames;
             NetworkPayloadSyncSupport.Receive(new List<ObjectDropEntry>());
             NetworkPayloadSyncSupport.Receive(new List<ObjectDropEntry>());
-            SyncWatch.MarkHolding();               // RenderTrim keeps the screen black for DropNSpawn's sync
             Engine.RunFrame();
             Assert.Equal(frames + 1, SyncWatch.behindFrames);
             Assert.False(NetworkPayloadSyncSupport.HasPendingWork());

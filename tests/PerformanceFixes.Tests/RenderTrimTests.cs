@@ -207,26 +207,24 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Spawn_budget_pressure_pulls_the_prop_distance_in()
         {
-            Host.Start();
-            var cam = new GameObject("Main Camera").AddComponent<Camera>();
-            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-            scene.AddPrefab(Prefab("Pickable_Berry", 0.5f, typeof(Pickable)));
-            GameObject berry = Create(scene, "Pickable_Berry", new Vector3(100f, 0f, 0f));
+            SpawnBudgetWorld.Start(WriteCfg("[Adaptive]\nShiftSec = 1\n\n[Spawn Budget - Adaptive]\nRiseSec = 0.5\nFallSec = 0.5\n\n[Spawn Budget - General]\nPriorityRadius = 0\n"));
+            new GameObject("Main Camera").AddComponent<Camera>();
+            GameObject boulder = SpawnBudgetWorld.Prefab("Boulder", 2, typeof(ZNetView));
+            SpawnBudgetWorld w = SpawnBudgetWorld.Build(rocks: 0, proxy: false, prefabs: boulder);
+            w.Scene.AddPrefab(Prefab("Pickable_Berry", 0.5f, typeof(Pickable)));
+            MeshRenderer berry = Create(w.Scene, "Pickable_Berry", new Vector3(110f, 0f, 0f)).GetComponent<MeshRenderer>();
             Engine.Run(60);
-            Assert.True(berry.GetComponent<MeshRenderer>().enabled);
-            try
-            {
-                ValheimPerformanceFixes.SpawnBudgetPressure.Value = 1f;
-                Engine.Run(420);
-                Assert.Equal(60f, RenderTrim.Adaptive.range);
-                Assert.True(RenderTrim.Adaptive.fromSB);
-                Assert.False(berry.GetComponent<MeshRenderer>().enabled);
-            }
-            finally
-            {
-                ValheimPerformanceFixes.SpawnBudgetPressure.Value = 0f;
-                RenderTrim.Adaptive.range = 120f;
-            }
+            Assert.True(berry.enabled);
+            // a backlog of objects to create nearby: SpawnBudget's pressure pulls the distance in, and lets it out once it is gone
+            var backlog = new List<ZDO>();
+            for (int i = 0; i < 600; i++)
+                backlog.Add(SpawnBudgetWorld.Zdo("Boulder", new Vector3(Mathf.Cos(i) * (5f + i % 90), 0f, Mathf.Sin(i) * (5f + i % 90))));
+            for (int i = 0; i < 300 && berry.enabled; i++) Engine.RunFrame();
+            Assert.False(berry.enabled);
+            Assert.True(RenderTrim.Adaptive.fromSB);
+            Assert.True(RenderTrim.Adaptive.range < 95f);   // hidden beyond the range + HideHysteresis (15 m)
+            for (int i = 0; i < 900 && RenderTrim.Adaptive.range < 119f; i++) Engine.RunFrame();
+            Assert.True(berry.enabled);
         }
 
         // The game, a black loading screen and an inventory screen, as at a world load before the player spawns.

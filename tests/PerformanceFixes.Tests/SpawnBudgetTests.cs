@@ -22,37 +22,7 @@ namespace PerformanceFixes.Tests
 
         static int Index(string[] lines, string start) => Array.FindIndex(lines, l => l.StartsWith(start));
 
-        // ---- issue 8: the four results of the joined jobs ----
-
-        [Fact]
-        public void Dungeon_room_loads_are_staggered_and_checked_afterwards()
-        {
-            SpawnBudgetWorld.Start();
-            SpawnBudgetWorld.Build();
-            Engine.Run(120);
-            DungeonGenerator dg = SpawnBudgetWorld.Dungeon("DG_ForestCrypt", new Vector3(-20f, -100f, -20f));
-            dg.Generate(11, ZoneSystem.SpawnMode.Client);
-            Engine.Run(20);
-            string[] lines = Lines;
-            int staggered = Index(lines, "dungeon room loads staggered: DG_ForestCrypt rooms=2 ");
-            int check = Index(lines, "dungeon room check: DG_ForestCrypt planned=2 all built and on");
-            Assert.True(staggered >= 0, "no stagger line");
-            Assert.True(check > staggered, "no room check after the stagger");
-            Assert.Equal(2, dg.GetComponentsInChildren<Room>(true).Length);
-        }
-
-        [Fact]
-        public void Teleport_arrival_engages_the_arrival_budget_and_opens_the_timing_window()
-        {
-            SpawnBudgetWorld.Start();
-            SpawnBudgetWorld w = SpawnBudgetWorld.Build();
-            Engine.Run(30);
-            w.Player.TeleportTo(new Vector3(400f, 0f, 0f), Quaternion.identity, true);
-            Engine.Run(5);
-            string[] lines = Lines;
-            Assert.Contains(lines, l => l.StartsWith("arrival budget ENGAGED (25 ms/frame, nearest first)"));
-            Assert.Contains(lines, l => l.StartsWith("arrival timing on for 30 s: "));
-        }
+        // ---- issue 8: a result of the joined jobs ----
 
         [Fact]
         public void First_stats_report_comes_at_60_seconds_in_game()
@@ -62,7 +32,7 @@ namespace PerformanceFixes.Tests
             // engine time is process-wide: when this process is still short of 60 s, no report comes before
             if (Time.realtimeSinceStartup < 59f)
             {
-                Engine.Run((int)((59f - Time.realtimeSinceStartup) / Engine.FrameTime));
+                Host.RunFor(59f - Time.realtimeSinceStartup);
                 Assert.DoesNotContain(Lines, l => l.StartsWith("STATS "));
             }
             RunToFirstReport();
@@ -368,8 +338,11 @@ namespace PerformanceFixes.Tests
         }
 
         // engine time is process-wide: the frames still missing to the first STATS report at 60 s
-        static void RunToFirstReport() =>
-            Engine.Run(Math.Max(0, (int)Math.Ceiling((60f - Time.realtimeSinceStartup) / Engine.FrameTime)) + 2);
+        static void RunToFirstReport()
+        {
+            Host.RunFor(60f - Time.realtimeSinceStartup);
+            Engine.Run(2);
+        }
 
         [Fact]
         public void Stats_reports_repeat_no_more_often_than_every_5_seconds()

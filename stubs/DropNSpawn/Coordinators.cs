@@ -87,11 +87,6 @@ namespace DropNSpawn
             this.plugin = plugin;
         }
 
-        public void QueueConfigReload()
-        {
-            if (_configReloadCoroutine == null) _configReloadCoroutine = plugin.StartCoroutine(ProcessQueuedConfigReload());
-        }
-
         private IEnumerator ProcessQueuedConfigReload()
         {
             yield return null;

@@ -49,13 +49,6 @@ namespace UnityEngine
             main?.Invoke(text, stackTrace, type);
         }
 
-        // the engine's quit: quitting listeners, then OnApplicationQuit on the behaviours
-        public static void Quit()
-        {
-            quitting?.Invoke();
-            foreach (MonoBehaviour mb in Engine.s_behaviours.ToArray()) Engine.Send(mb, "OnApplicationQuit");
-        }
-
         static string s_root;
         // folder under which the engine keeps its data; a host may set it before the plug-ins start
         public static string dataRoot

@@ -13,12 +13,6 @@ namespace UnityEngine
         public bool isStreamedSceneAssetBundle { get; set; }
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() { lock (s_loaded) return s_loaded.Where(Object.IsAlive).ToArray(); }
         public bool Contains(string name) => m_assets.Any(a => a.name == name);
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (Object a in m_assets) Engine.DestroyNow(a);
-            lock (s_loaded) s_loaded.Remove(this);
-            Engine.DestroyNow(this);
-        }
     }
 
     public partial class Resources

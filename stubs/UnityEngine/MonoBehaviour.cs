@@ -23,24 +23,6 @@ namespace UnityEngine
             Engine.Advance(c);
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = Engine.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var c = StartCoroutine((IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
-            if (c != null) c.m_methodName = methodName;
-            return c;
-        }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in Engine.s_coroutines.ToArray()) if (c.m_owner == this && c.m_routine == routine) c.Stop();
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine c in Engine.s_coroutines.ToArray()) if (c.m_owner == this && c.m_methodName == methodName) c.Stop();
-        }
     }
 
     public partial class YieldInstruction { }
@@ -60,30 +42,12 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
     }
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_WaitUntil = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntil < 0f) m_WaitUntil = Time.realtimeSinceStartup + waitTime;
-                bool wait = Time.realtimeSinceStartup < m_WaitUntil;
-                if (!wait) m_WaitUntil = -1f;
-                return wait;
-            }
-        }
-        public override void Reset() { m_WaitUntil = -1f; }
-    }
 
     // A running coroutine: a stack of iterators (nested IEnumerators run inside their parent) and what the top one waits for.
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
         internal readonly IEnumerator m_routine;
-        internal string m_methodName;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal object m_wait;
         internal int m_waitFrame;

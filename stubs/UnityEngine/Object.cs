@@ -127,9 +127,7 @@ namespace UnityEngine
             return original is GameObject ? copy : map[original];
         }
 
-        public static AsyncInstantiateOperation<T> InstantiateAsync<T>(T original) where T : Object => new AsyncInstantiateOperation<T>(() => Instantiate(original));
         public static AsyncInstantiateOperation<T> InstantiateAsync<T>(T original, Transform parent) where T : Object => new AsyncInstantiateOperation<T>(() => Instantiate(original, parent));
-        public static AsyncInstantiateOperation<T> InstantiateAsync<T>(T original, Vector3 position, Quaternion rotation) where T : Object => new AsyncInstantiateOperation<T>(() => Instantiate(original, position, rotation));
         public static AsyncInstantiateOperation<T> InstantiateAsync<T>(T original, Transform parent, Vector3 position, Quaternion rotation) where T : Object => new AsyncInstantiateOperation<T>(() => Instantiate(original, position, rotation, parent));
 
         // scene objects: components (or game objects) of the game objects in the world, active only unless asked

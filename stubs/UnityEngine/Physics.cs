@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public static bool reuseCollisionCallbacks { get; set; }
         // cooking data for a mesh collider's mesh: the stand-in has nothing to cook, the mesh is usable as it stands
-        public static void BakeMesh(int meshID, bool convex) => BakeMesh(meshID, convex, MeshColliderCookingOptions.None);
         public static void BakeMesh(int meshID, bool convex, MeshColliderCookingOptions cookingOptions) { }
         // the live, enabled colliders of a layer in the mask: true when the ray enters the nearest one's bounds within maxDistance
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

@@ -115,23 +115,10 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        static readonly List<string> s_propertyNames = new List<string>();
         readonly Dictionary<int, Texture> m_textures = new Dictionary<int, Texture>();
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { shader = source.shader; foreach (var kv in source.m_textures) m_textures[kv.Key] = kv.Value; name = source.name; }
         public Shader shader { get; set; }
-        internal static int PropertyId(string name)
-        {
-            lock (s_propertyNames)
-            {
-                int i = s_propertyNames.IndexOf(name);
-                if (i < 0) { s_propertyNames.Add(name); i = s_propertyNames.Count - 1; }
-                return i;
-            }
-        }
-        public void SetTexture(string name, Texture value) => SetTexture(PropertyId(name), value);
-        public void SetTexture(int nameID, Texture value) => m_textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(PropertyId(name));
         public Texture GetTexture(int nameID) => m_textures.TryGetValue(nameID, out Texture t) ? t : null;
         public int[] GetTexturePropertyNameIDs() => m_textures.Keys.ToArray();
     }

@@ -31,18 +31,6 @@ namespace UnityEngine
             for (Transform t = this; t != null; t = t.m_parent) if (t == parent) return true;
             return false;
         }
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform c in t.m_children) if (c.name == part) { next = c; break; }
-                if (next == null) return null;
-                t = next;
-            }
-            return t;
-        }
         public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);

@@ -319,10 +319,10 @@ namespace PerformanceFixes.Tests
         {
             Host.Start();
             var fader = new GameObject("Portal").AddComponent<MaterialFader>();
-            var prop = new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.05f };
+            var prop = new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.5f };
             fader.m_fadeProperties.Add(prop);
             fader.StartFade();
-            for (int i = 0; i < 30 && prop.m_value < 1f; i++) Engine.RunFrame();
+            for (int i = 0; i < 60 && prop.m_value < 1f; i++) Engine.RunFrame();
             Assert.Equal(1f, prop.m_value);
             Engine.RunFrame();   // the frame that sees it finished
             RenderTrim.Extras.Stats();

@@ -117,9 +117,9 @@ namespace PerformanceFixes.Tests
             Assert.DoesNotContain("Quick Setup: preset", Host.Log);
 
             Entry<int>("0. Quick Setup", "Preset").Value = 0;
-            Engine.Run(20);
+            Host.RunFor(0.3f);
             Assert.Equal(99f, tree.Value);
-            Engine.Run(30);
+            Host.RunFor(0.5f);
             Assert.Equal(45f, tree.Value);
             Assert.Equal(70f, Entry<float>("3. Small Prop Cull", "Distance").Value);
             Assert.Equal("Default_small=110,item=70,effect=70,piece_nonsolid=110", Entry<string>("2. Layer Cull", "Distances").Value);
@@ -262,8 +262,8 @@ namespace PerformanceFixes.Tests
             Assert.Contains("UI warm-up step 2e (open 2/2) (behind loading screen): real open done", log);
             Assert.Contains("UI warm-up step 3/3 (behind loading screen)", log);
             Assert.Contains("spawn hold: done after", log);
-            // RewarmAfterArrivalSec (4) after the arrival, on a calm frame, the inventory is warmed up again
-            for (int i = 0; i < 900 && !Host.Log.Contains("UI re-warm after arrival ("); i++) Engine.RunFrame();
+            // RewarmAfterArrivalSec (4) after the arrival, on a calm frame (within the 60 s after), the inventory is warmed up again
+            for (float until = Time.unscaledTime + 64f; Time.unscaledTime < until && !Host.Log.Contains("UI re-warm after arrival ("); ) Engine.RunFrame();
             Assert.Contains("UI re-warm after arrival (4 s, calm frame): ", Host.Log);
 
             // the player's first open after it is checked once

@@ -209,14 +209,14 @@ namespace PerformanceFixes.Tests
             Assert.NotNull(ProxyOf(w));
 
             w.Player.transform.position = new Vector3(192f, 0f, 0f);   // the location's zone is now 3 zones away: out of the area
-            Engine.Run(30);
+            Host.RunFor(0.5f);
             Assert.NotNull(ProxyOf(w));
             Assert.Contains("location(s) kept loaded at area edge (hysteresis): 1 -> Crypt4", SpawnBudgetWorld.Log);
             RunUntil(() => ProxyOf(w) == null, 120);
             Assert.Null(ProxyOf(w));                                   // unloaded once KeepLoadedSec is over
 
             w.Player.transform.position = new Vector3(100f, 0f, 0f);   // back in range within ReloadCooldownSec
-            Engine.Run(30);
+            Host.RunFor(0.5f);
             Assert.Null(ProxyOf(w));
             Assert.Contains("location re-spawn suppressed (hysteresis, unloaded", SpawnBudgetWorld.Log);
             RunUntil(() => ProxyOf(w) != null, 900);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: colliders, rigid bodies, joints and collisions as plain data (no simulation).
+// Stand-in for the Unity engine: colliders, rigid bodies, joints and collisions as plain data (no simulation; raycasts test collider bounds).
 using System;
 using System.Collections.Generic;
 

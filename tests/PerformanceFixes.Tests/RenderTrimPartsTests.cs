@@ -209,6 +209,25 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
+        public void A_drop_under_the_ground_is_lifted_and_one_resting_on_a_piece_is_left_alone()
+        {
+            Host.Start();
+            ZoneSystem zs = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            List<ItemDrop> drops = Drops(2);
+            var floor = new GameObject("wood_floor") { layer = LayerMask.NameToLayer("piece") };
+            floor.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(2f, 0.2f, 2f)) };
+            float fell = zs.GetGroundHeight(Vector3.zero) - 3f, sunk = zs.GetGroundHeight(new Vector3(10f, 0f, 0f)) - 3f;
+            drops[0].transform.position = new Vector3(0f, fell, 0f);
+            drops[1].transform.position = new Vector3(10f, sunk, 0f);     // on a floor below the ground (a dug-in base)
+            floor.transform.position = new Vector3(10f, sunk - 0.6f, 0f);
+            int snaps = RenderTrim.ItemSnap.snaps, supported = RenderTrim.ItemSnap.supported;
+            Engine.Run(70);
+            Assert.Equal(fell + 3.5f, drops[0].transform.position.y, 3);
+            Assert.Equal(sunk, drops[1].transform.position.y);
+            Assert.Equal((snaps + 1, supported + 1), (RenderTrim.ItemSnap.snaps, RenderTrim.ItemSnap.supported));
+        }
+
+        [Fact]
         public void Distant_terrain_is_rebuilt_a_few_tiles_per_frame()
         {
             Host.Start();
@@ -301,12 +320,14 @@ namespace PerformanceFixes.Tests
         {
             Host.Start();
             var fader = new GameObject("Portal").AddComponent<MaterialFader>();
-            var prop = new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.05f };
+            var prop = new MaterialFader.FadeProperty { m_start = 0f, m_end = 1f, m_duration = 0.5f };
             fader.m_fadeProperties.Add(prop);
             fader.StartFade();
-            RenderTrim.Extras.Stats();
-            Engine.Run(30);
+            for (int i = 0; i < 60 && prop.m_value < 1f; i++) Engine.RunFrame();
             Assert.Equal(1f, prop.m_value);
+            Engine.RunFrame();   // the frame that sees it finished
+            RenderTrim.Extras.Stats();
+            Engine.Run(26);
             Assert.Equal(26, Count(RenderTrim.Extras.Stats(), "fadeFramesSkipped"));
             fader.StartFade();
             Engine.Run(2);
@@ -335,9 +356,7 @@ namespace PerformanceFixes.Tests
             new GameObject("_ZNet").AddComponent<ZNet>();
             try
             {
-                var loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-                loading.alpha = 1f;
-                new GameObject("Hud").AddComponent<Hud>().m_loadingScreen = loading;
+                new GameObject("Hud").AddComponent<Hud>();
                 var fx = Prefab("vfx_player_hit", 1f);
                 fx.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Custom/Blood")), new Material(Shader.Find("Custom/Spark")) };
                 Player p = SpawnPlayer(Vector3.zero);

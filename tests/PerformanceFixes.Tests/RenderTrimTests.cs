@@ -117,9 +117,9 @@ namespace PerformanceFixes.Tests
             Assert.DoesNotContain("Quick Setup: preset", Host.Log);
 
             Entry<int>("0. Quick Setup", "Preset").Value = 0;
-            Engine.Run(20);
+            Host.RunFor(0.3f);
             Assert.Equal(99f, tree.Value);
-            Engine.Run(30);
+            Host.RunFor(0.5f);
             Assert.Equal(45f, tree.Value);
             Assert.Equal(70f, Entry<float>("3. Small Prop Cull", "Distance").Value);
             Assert.Equal("Default_small=110,item=70,effect=70,piece_nonsolid=110", Entry<string>("2. Layer Cull", "Distances").Value);
@@ -207,35 +207,31 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Spawn_budget_pressure_pulls_the_prop_distance_in()
         {
-            Host.Start();
-            var cam = new GameObject("Main Camera").AddComponent<Camera>();
-            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-            scene.AddPrefab(Prefab("Pickable_Berry", 0.5f, typeof(Pickable)));
-            GameObject berry = Create(scene, "Pickable_Berry", new Vector3(100f, 0f, 0f));
+            SpawnBudgetWorld.Start(WriteCfg("[Adaptive]\nShiftSec = 1\n\n[Spawn Budget - Adaptive]\nRiseSec = 0.5\nFallSec = 0.5\n\n[Spawn Budget - General]\nPriorityRadius = 0\n"));
+            new GameObject("Main Camera").AddComponent<Camera>();
+            GameObject boulder = SpawnBudgetWorld.Prefab("Boulder", 2, typeof(ZNetView));
+            SpawnBudgetWorld w = SpawnBudgetWorld.Build(rocks: 0, proxy: false, prefabs: boulder);
+            w.Scene.AddPrefab(Prefab("Pickable_Berry", 0.5f, typeof(Pickable)));
+            MeshRenderer berry = Create(w.Scene, "Pickable_Berry", new Vector3(110f, 0f, 0f)).GetComponent<MeshRenderer>();
             Engine.Run(60);
-            Assert.True(berry.GetComponent<MeshRenderer>().enabled);
-            try
-            {
-                ValheimPerformanceFixes.SpawnBudgetPressure.Value = 1f;
-                Engine.Run(420);
-                Assert.Equal(60f, RenderTrim.Adaptive.range);
-                Assert.True(RenderTrim.Adaptive.fromSB);
-                Assert.False(berry.GetComponent<MeshRenderer>().enabled);
-            }
-            finally
-            {
-                ValheimPerformanceFixes.SpawnBudgetPressure.Value = 0f;
-                RenderTrim.Adaptive.range = 120f;
-            }
+            Assert.True(berry.enabled);
+            // a backlog of objects to create nearby: SpawnBudget's pressure pulls the distance in, and lets it out once it is gone
+            var backlog = new List<ZDO>();
+            for (int i = 0; i < 600; i++)
+                backlog.Add(SpawnBudgetWorld.Zdo("Boulder", new Vector3(Mathf.Cos(i) * (5f + i % 90), 0f, Mathf.Sin(i) * (5f + i % 90))));
+            for (int i = 0; i < 300 && berry.enabled; i++) Engine.RunFrame();
+            Assert.False(berry.enabled);
+            Assert.True(RenderTrim.Adaptive.fromSB);
+            Assert.True(RenderTrim.Adaptive.range < 95f);   // hidden beyond the range + HideHysteresis (15 m)
+            for (int i = 0; i < 900 && RenderTrim.Adaptive.range < 119f; i++) Engine.RunFrame();
+            Assert.True(berry.enabled);
         }
 
         // The game, a black loading screen and an inventory screen, as at a world load before the player spawns.
         internal static InventoryGui SpawnWorld(out CanvasGroup loading)
         {
             new GameObject("_Game").AddComponent<Game>();
-            loading = new GameObject("LoadingScreen").AddComponent<CanvasGroup>();
-            loading.alpha = 1f;
-            new GameObject("Hud").AddComponent<Hud>().m_loadingScreen = loading;
+            loading = new GameObject("Hud").AddComponent<Hud>().m_loadingScreen;
             var invGo = new GameObject("InventoryGui");
             var root = new GameObject("root");
             root.transform.SetParent(invGo.transform, false);
@@ -266,6 +262,9 @@ namespace PerformanceFixes.Tests
             Assert.Contains("UI warm-up step 2e (open 2/2) (behind loading screen): real open done", log);
             Assert.Contains("UI warm-up step 3/3 (behind loading screen)", log);
             Assert.Contains("spawn hold: done after", log);
+            // RewarmAfterArrivalSec (4) after the arrival, on a calm frame (within the 60 s after), the inventory is warmed up again
+            for (float until = Time.unscaledTime + 64f; Time.unscaledTime < until && !Host.Log.Contains("UI re-warm after arrival ("); ) Engine.RunFrame();
+            Assert.Contains("UI re-warm after arrival (4 s, calm frame): ", Host.Log);
 
             // the player's first open after it is checked once
             inv.Show(null, 1);
@@ -318,14 +317,19 @@ namespace PerformanceFixes.Tests
             try
             {
                 QualitySettings.lodBias = 1f;
-                Host.Start(WriteCfg("[6. LOD]\nLodBiasMultiplier = 2\n\n[6b. Auto Scale]\nTargetFps = 90\n"));
+                Host.Start(WriteCfg("[6. LOD]\nLodBiasMultiplier = 2\n\n[6b. Auto Scale]\nEnabled = false\nHoldSec = 0.5\n"));
                 new GameObject("Main Camera").AddComponent<Camera>();
                 SpawnPlayer(Vector3.zero);
-                Engine.Run(2);
+                Host.RunFor(1.1f);   // (auto scale off: a scale left from an earlier start in this process goes back to 1)
                 Assert.Equal(2f, QualitySettings.lodBias);
                 Assert.Contains("lodBias 1 x 2 -> 2", Host.Log);
-                Engine.Run(300);
-                Assert.Contains("AutoScale DOWN fps=60.0 < 90: lodScale=0.95 farScale=0.95", Host.Log);
+                // a scene whose scripts take 30 ms a frame: under the default TargetFps 45
+                Entry<bool>("6b. Auto Scale", "Enabled").Value = true;
+                var slow = new GameObject("SlowScene").AddComponent<SlowScene>();
+                for (int i = 0; i < 300 && !Host.Log.Contains("AutoScale DOWN"); i++) Engine.RunFrame();
+                UnityEngine.Object.Destroy(slow.gameObject);
+                var m = System.Text.RegularExpressions.Regex.Match(Host.Log, @"AutoScale DOWN fps=(\d+\.\d) < 45: lodScale=0.95 farScale=0.95");
+                Assert.True(m.Success && float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) < 45f);
                 Assert.True(QualitySettings.lodBias < 2f);
                 Entry<bool>("6b. Auto Scale", "Enabled").Value = false;
                 Entry<float>("6. LOD", "LodBiasMultiplier").Value = 1f;
@@ -333,6 +337,11 @@ namespace PerformanceFixes.Tests
                 Assert.Equal(1f, QualitySettings.lodBias);
             }
             finally { QualitySettings.lodBias = before; }
+        }
+
+        sealed class SlowScene : MonoBehaviour
+        {
+            void Update() { var sw = System.Diagnostics.Stopwatch.StartNew(); while (sw.Elapsed.TotalMilliseconds < 30) { } }
         }
 
         [Fact]

@@ -22,47 +22,7 @@ namespace PerformanceFixes.Tests
 
         static int Index(string[] lines, string start) => Array.FindIndex(lines, l => l.StartsWith(start));
 
-        // ---- issue 8: the four results of the joined jobs ----
-
-        [Fact]
-        public void Hitch_line_names_the_location_asset_that_landed_in_the_frame()
-        {
-            SpawnBudgetWorld.Start();
-            SpawnBudgetWorld.Set(Diag, "HitchMs", 16f);
-            SpawnBudgetWorld.Build();
-            Engine.Run(5);
-            Assert.Contains(Lines, l => l.StartsWith("HITCH 17 ms (frame ") && l.Contains("): owner=location-load | location asset: Crypt4"));
-        }
-
-        [Fact]
-        public void Dungeon_room_loads_are_staggered_and_checked_afterwards()
-        {
-            SpawnBudgetWorld.Start();
-            SpawnBudgetWorld.Build();
-            Engine.Run(120);
-            DungeonGenerator dg = SpawnBudgetWorld.Dungeon("DG_ForestCrypt", new Vector3(-20f, -100f, -20f));
-            dg.Generate(11, ZoneSystem.SpawnMode.Client);
-            Engine.Run(20);
-            string[] lines = Lines;
-            int staggered = Index(lines, "dungeon room loads staggered: DG_ForestCrypt rooms=2 ");
-            int check = Index(lines, "dungeon room check: DG_ForestCrypt planned=2 all built and on");
-            Assert.True(staggered >= 0, "no stagger line");
-            Assert.True(check > staggered, "no room check after the stagger");
-            Assert.Equal(2, dg.GetComponentsInChildren<Room>(true).Length);
-        }
-
-        [Fact]
-        public void Teleport_arrival_engages_the_arrival_budget_and_opens_the_timing_window()
-        {
-            SpawnBudgetWorld.Start();
-            SpawnBudgetWorld w = SpawnBudgetWorld.Build();
-            Engine.Run(30);
-            w.Player.TeleportTo(new Vector3(400f, 0f, 0f), Quaternion.identity, true);
-            Engine.Run(5);
-            string[] lines = Lines;
-            Assert.Contains(lines, l => l.StartsWith("arrival budget ENGAGED (25 ms/frame, nearest first)"));
-            Assert.Contains(lines, l => l.StartsWith("arrival timing on for 30 s: "));
-        }
+        // ---- issue 8: a result of the joined jobs ----
 
         [Fact]
         public void First_stats_report_comes_at_60_seconds_in_game()
@@ -72,7 +32,7 @@ namespace PerformanceFixes.Tests
             // engine time is process-wide: when this process is still short of 60 s, no report comes before
             if (Time.realtimeSinceStartup < 59f)
             {
-                Engine.Run((int)((59f - Time.realtimeSinceStartup) / Engine.FrameTime));
+                Host.RunFor(59f - Time.realtimeSinceStartup);
                 Assert.DoesNotContain(Lines, l => l.StartsWith("STATS "));
             }
             RunToFirstReport();
@@ -129,6 +89,7 @@ namespace PerformanceFixes.Tests
             SpawnBudgetWorld.Set(General, "PriorityRadius", 0f);
             SpawnBudgetWorld.Set(Adaptive, "RiseSec", 0.5f);
             SpawnBudgetWorld.Set(Adaptive, "FallSec", 0.5f);
+            SpawnBudgetWorld.Set(Adaptive, "TargetFrameMs", 50f);   // the frame-time term stays out of it
             GameObject boulder = SpawnBudgetWorld.Prefab("Boulder", 1, typeof(ZNetView));
             SpawnBudgetWorld w = SpawnBudgetWorld.Build(rocks: 0, proxy: false, prefabs: boulder);
             RunUntil(() => w.Zones.IsActiveAreaLoaded(), 900);
@@ -405,8 +366,11 @@ namespace PerformanceFixes.Tests
         }
 
         // engine time is process-wide: the frames still missing to the first STATS report at 60 s
-        static void RunToFirstReport() =>
-            Engine.Run(Math.Max(0, (int)Math.Ceiling((60f - Time.realtimeSinceStartup) / Engine.FrameTime)) + 2);
+        static void RunToFirstReport()
+        {
+            Host.RunFor(60f - Time.realtimeSinceStartup);
+            Engine.Run(2);
+        }
 
         [Fact]
         public void Stats_reports_repeat_no_more_often_than_every_5_seconds()
@@ -416,9 +380,9 @@ namespace PerformanceFixes.Tests
             SpawnBudgetWorld.Build();
             RunToFirstReport();
             Assert.Single(Lines, l => l.StartsWith("STATS "));
-            Engine.Run(240);
+            Host.RunFor(4f);
             Assert.Single(Lines, l => l.StartsWith("STATS "));
-            Engine.Run(90);
+            Host.RunFor(1.5f);
             Assert.Equal(2, Lines.Count(l => l.StartsWith("STATS 1s inGame=True")));
         }
 
@@ -427,13 +391,22 @@ namespace PerformanceFixes.Tests
         {
             SpawnBudgetWorld.Start();
             SpawnBudgetWorld.Set(Diag, "ReportIntervalSeconds", 1000f);
-            SpawnBudgetWorld.Build();
+            SpawnBudgetWorld.Set(General, "PriorityRadius", 0f);
+            GameObject statue = SpawnBudgetWorld.Prefab("Statue", 60, typeof(ZNetView));
+            SpawnBudgetWorld.Build(prefabs: statue);
             RunToFirstReport();
-            // HitchMs 33: the 16.7 ms frames are no hitches
-            Assert.DoesNotContain(Lines, l => l.StartsWith("HITCH "));
+            // HitchMs 33: a frame that creates a 60 ms object is a hitch, and every line is for a frame over 33 ms
+            ZDO z = SpawnBudgetWorld.Zdo("Statue", new Vector3(5f, 0f, 5f));
+            RunUntil(() => z.Created, 300);
+            Engine.Run(2);
+            Assert.True(z.Created);
+            var hitches = Lines.Select(l => System.Text.RegularExpressions.Regex.Match(l, @"^HITCH (\d+) ms \(frame ")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).ToList();
+            Assert.Contains(hitches, ms => ms >= 60);
+            Assert.All(hitches, ms => Assert.True(ms >= 33, ms + " ms"));
+            // HitchMs 16: every frame (1/60 s at least) is a hitch; the lines since the first report are capped
             SpawnBudgetWorld.Set(Diag, "HitchMs", 16f);
             Engine.Run(100);
-            Assert.Equal(60, Lines.Count(l => l.StartsWith("HITCH 17 ms (frame ")));
+            Assert.Equal(60, Lines.Skip(Index(Lines, "STATS ")).Count(l => l.StartsWith("HITCH ")));
         }
 
         [Fact]

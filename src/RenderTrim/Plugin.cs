@@ -2533,7 +2533,13 @@ namespace RenderTrim
                 {
                     if (pr.ps == null) continue;
                     var tag = pr.ps.GetComponent(vpoTagType);
-                    if (tag != null) UnityEngine.Object.Destroy(tag);
+                    if (tag == null) continue;
+                    // Destroyed at once, so the tag does not cull once more this frame; its cull is undone
+                    // and PartTick culls again from the recorded emission.
+                    UnityEngine.Object.DestroyImmediate(tag);
+                    var em = pr.ps.emission;
+                    em.enabled = pr.origEmit;
+                    if (pr.origRate > 0f) em.rateOverTimeMultiplier = pr.origRate;
                 }
             }
         }

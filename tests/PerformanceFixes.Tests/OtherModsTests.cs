@@ -121,6 +121,41 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
+        public void Vpo_tagged_particles_are_culled_again_after_an_ab_cycle()
+        {
+            Host.Start(typeof(VpoPlugin));
+            Engine.Run(2);
+            var cam = new GameObject("Main Camera").AddComponent<Camera>();
+            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+            var fire = new GameObject("Fire");
+            fire.AddComponent<ParticleSystem>();
+            scene.AddPrefab(fire);
+            ParticleSystem far = RenderTrimTests.Create(scene, "Fire", new Vector3(100f, 0f, 0f)).GetComponent<ParticleSystem>();
+            ParticleSystem near = RenderTrimTests.Create(scene, "Fire", new Vector3(5f, 0f, 0f)).GetComponent<ParticleSystem>();
+            Engine.Run(60);
+            try
+            {
+                // A/B off: VPO's tags are back and cull the fire at 100 m; A/B on: RenderTrim takes over again
+                Input.SetKey(KeyCode.LeftControl, true);
+                Input.SetKey(KeyCode.F12, true);
+                Engine.RunFrame();
+                Input.SetKey(KeyCode.F12, false);
+                Engine.Run(60);
+                Assert.False(far.emission.enabled);
+                Input.SetKey(KeyCode.F12, true);
+                Engine.RunFrame();
+            }
+            finally { Input.SetKey(KeyCode.F12, false); Input.SetKey(KeyCode.LeftControl, false); }
+            Assert.Contains("A/B TOGGLE -> RenderTrim ON", Host.Log);
+            Engine.Run(60);
+            // the camera 5 m from the far fire: it emits, and the other one, now 90 m away, is culled
+            cam.transform.position = new Vector3(95f, 0f, 0f);
+            Engine.Run(60);
+            Assert.True(far.emission.enabled);
+            Assert.False(near.emission.enabled);
+        }
+
+        [Fact]
         public void Vpo_asset_unload_and_memory_cleanup_wait_in_the_world_for_the_next_loading_screen()
         {
             SpawnBudgetWorld.Start(null, typeof(VpoPlugin));

@@ -37,8 +37,6 @@ namespace ValheimPerformanceFixes
         internal const string Section = "0. Mod Overlap";
 
         const string VpoGuid = "com.Skarif.ValheimPerformanceOverhaul_WATER";
-        // VPO patches under this Harmony id, not under its GUID
-        const string VpoHarmony = "ValheimPerformanceOverhaul";
         const string FgnGuid = "com.Fire.FiresGhettoNetworkMod";
         const string FgnMain = "FiresGhettoNetworkMod." + "FiresGhettoNetworkMod";
         const string VpoNs = "ValheimEngineOptimizer.";
@@ -812,7 +810,7 @@ namespace ValheimPerformanceFixes
                         why = "VPO vegetation optimizer is off";
                         return false;
                     }
-                    if (!PatchedBy(AccessTools.DeclaredMethod(typeof(ClutterSystem), "Awake"), VpoHarmony))
+                    if (!PatchedBy(AccessTools.DeclaredMethod(typeof(ClutterSystem), "Awake"), VpoGuid))
                     {
                         why = "VPO vegetation optimizer is on but does not patch the grass";
                         return false;
@@ -828,7 +826,7 @@ namespace ValheimPerformanceFixes
                         why = "VPO particle optimizer is off";
                         return false;
                     }
-                    if (!PatchedBy(AccessTools.DeclaredMethod(typeof(ZNetScene), "CreateObject"), VpoHarmony))
+                    if (!PatchedBy(AccessTools.DeclaredMethod(typeof(ZNetScene), "CreateObject"), VpoGuid))
                     {
                         why = "VPO particle optimizer is on but its object hook is not in place";
                         return false;

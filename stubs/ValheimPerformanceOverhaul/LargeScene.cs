@@ -71,7 +71,7 @@ namespace ValheimEngineOptimizer.Modules
             {
                 nextCheck = Time.realtimeSinceStartup + 5f;
                 bool other = false;
-                foreach (Patch p in Harmony.GetPatchInfo(__originalMethod).Prefixes) if (p.owner != VpoPlugin.HarmonyId) other = true;
+                foreach (Patch p in Harmony.GetPatchInfo(__originalMethod).Prefixes) if (p.owner != VpoPlugin.GUID) other = true;
                 if (other != standDown) VpoPlugin.Log.LogInfo("sector scene cache " + (other ? "stands down: another mod patches the object pass" : "on"));
                 standDown = other;
             }

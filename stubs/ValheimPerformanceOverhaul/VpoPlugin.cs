@@ -1,5 +1,5 @@
 // Stand-in for ValheimPerformanceOverhaul (VPO): the plug-in class; its Awake binds its settings, applies its patches
-// under its Harmony id and starts its managers.
+// under its GUID and starts its managers.
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -12,7 +12,6 @@ namespace ValheimEngineOptimizer
     public class VpoPlugin : BaseUnityPlugin
     {
         public const string GUID = "com.Skarif.ValheimPerformanceOverhaul_WATER";
-        public const string HarmonyId = "ValheimPerformanceOverhaul";
         internal static ManualLogSource Log;
 
         private void Awake()
@@ -27,7 +26,7 @@ namespace ValheimEngineOptimizer
             GCPatches.Bind(Config);
             VPOMemoryManager.Bind(Config);
             SceneLODOptimizer.Bind(Config);
-            new Harmony(HarmonyId).PatchAll(typeof(VpoPlugin).Assembly);
+            new Harmony(GUID).PatchAll(typeof(VpoPlugin).Assembly);
             gameObject.AddComponent<SceneGpuBudgetManager>();
             gameObject.AddComponent<SceneLODOptimizer>();
             gameObject.AddComponent<RenderOptimizer>();

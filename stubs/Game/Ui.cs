@@ -51,15 +51,9 @@ public partial class Game : MonoBehaviour
         go.transform.position = spawnPoint;
         Player p = go.GetComponent<Player>() ?? go.AddComponent<Player>();
         p.SetLocalPlayer();
-        // the map data the profile holds goes into the map
-        if (Minimap.instance != null && File.Exists(m_profilePath))
-        {
-            var profile = new ZPackage(File.ReadAllBytes(m_profilePath));
-            profile.ReadVector3();
-            profile.ReadBool();
-            byte[] map = profile.ReadByteArray();
-            if (map.Length > 0) Minimap.instance.LoadMapData(map);
-        }
+        // the map data the profile holds for this world goes into the map
+        if (Minimap.instance != null && ProfileWorlds().TryGetValue(WorldName(), out var world) && world.map.Length > 0)
+            Minimap.instance.LoadMapData(world.map);
         p.OnSpawned();
         return p;
     }
@@ -90,16 +84,29 @@ public partial class Game : MonoBehaviour
         if (ZNet.instance != null) ZNet.instance.Save(false);
     }
 
-    /// <summary>Writes the local player's position and map to the profile file.</summary>
+    static string WorldName() => ZNet.World != null ? ZNet.World.m_name : "";
+
+    // the profile file: the count of worlds, then for each its name, the player's position, the logout flag and the map
+    Dictionary<string, (Vector3 position, bool logout, byte[] map)> ProfileWorlds()
+    {
+        var worlds = new Dictionary<string, (Vector3 position, bool logout, byte[] map)>();
+        if (!File.Exists(m_profilePath)) return worlds;
+        var profile = new ZPackage(File.ReadAllBytes(m_profilePath));
+        for (int n = profile.ReadInt(); n > 0; n--) worlds[profile.ReadString()] = (profile.ReadVector3(), profile.ReadBool(), profile.ReadByteArray());
+        return worlds;
+    }
+
+    /// <summary>Writes the local player's position and map in this world to the profile file, which keeps the other worlds'.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SavePlayerProfile(bool setLogoutPoint, bool isFromRpc)
     {
         Player p = Player.m_localPlayer;
-        var pkg = new ZPackage();
-        pkg.Write(p != null ? p.transform.position : Vector3.zero);
-        pkg.Write(setLogoutPoint);
         byte[] map = Minimap.instance != null ? Minimap.instance.GetMapData() : new byte[0];
-        pkg.Write(map);
+        var worlds = ProfileWorlds();
+        worlds[WorldName()] = (p != null ? p.transform.position : Vector3.zero, setLogoutPoint, map);
+        var pkg = new ZPackage();
+        pkg.Write(worlds.Count);
+        foreach (var w in worlds) { pkg.Write(w.Key); pkg.Write(w.Value.position); pkg.Write(w.Value.logout); pkg.Write(w.Value.map); }
         Directory.CreateDirectory(Path.GetDirectoryName(m_profilePath));
         File.WriteAllBytes(m_profilePath, pkg.GetArray());
         m_profileSaves++;

@@ -71,6 +71,8 @@ namespace PerformanceFixes.Tests
         static void Visited(Minimap map)
         {
             var pkg = new ZPackage();
+            pkg.Write(1);
+            pkg.Write(ZNet.World.m_name);
             pkg.Write(Vector3.zero);
             pkg.Write(false);
             pkg.Write(Vanilla(map));
@@ -110,19 +112,37 @@ namespace PerformanceFixes.Tests
             Assert.Equal((global::Version.World)0, ZNet.World.m_worldVersion);   // put back after the load
         }
 
+        // the logout saves the profile; the change to the start scene then takes the world's objects
+        static void Leave(Game game)
+        {
+            game.Logout();
+            foreach (MonoBehaviour mb in new MonoBehaviour[] { Player.m_localPlayer, game, Minimap.instance, ZNet.instance, ZoneSystem.instance })
+                UnityEngine.Object.Destroy(mb.gameObject);
+            Engine.RunFrame();
+        }
+
         [Fact]
-        public void A_second_world_in_the_same_game_gets_its_own_keyed_dir()
+        public void A_second_world_in_the_same_game_gets_its_own_keyed_dir_and_each_world_its_own_map()
         {
             Start();
-            Minimap first = Join("Midgard");
-            Engine.RunFrame();
-            UnityEngine.Object.Destroy(first.gameObject);             // leave the world
-            Minimap map = Join("Asgard");
-            Engine.RunFrame();
+            Minimap map = Join("Midgard");
+            Game game = Play();
+            var spawnArea = new System.Collections.BitArray(map.m_explored);
+            map.Explore(new Vector3(3000, 0, 3000), 300);
+            var midgard = new System.Collections.BitArray(map.m_explored);
+            Leave(game);
+            map = Join("Asgard");
+            game = Play();
             string dir = CacheDir(Path.Combine(Application.persistentDataPath, "MinimapCache"), "Asgard");
             Assert.Contains("Minimap cache MISS expected: no cache files in dir (first join with this key, or the dir was wiped) dir=" + dir, Host.Log);
             Assert.Equal(dir + "cacheMinimapMask", map.m_cachedMinimapMaskTexturePath);
             Assert.StartsWith("Asgard|", File.ReadAllText(dir + "key.txt"));
+            Assert.Equal(spawnArea.Cast<bool>(), map.m_explored.Cast<bool>());    // nothing of Midgard's map
+            map.Explore(new Vector3(-3000, 0, -3000), 300);
+            Leave(game);
+            map = Join("Midgard");
+            Play();                                                   // the spawn loads Midgard's map again
+            Assert.Equal(midgard.Cast<bool>(), map.m_explored.Cast<bool>());
         }
 
         [Fact]
@@ -259,6 +279,8 @@ namespace PerformanceFixes.Tests
             game.SavePlayerProfile(false, false);
             Assert.StartsWith("fast", MinimapCache.SaveFix.lastMapWhy);
             var profile = new ZPackage(File.ReadAllBytes(game.m_profilePath));
+            profile.ReadInt();
+            profile.ReadString();
             profile.ReadVector3();
             profile.ReadBool();
             byte[] saved = profile.ReadByteArray();

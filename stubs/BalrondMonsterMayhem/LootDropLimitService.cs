@@ -1,6 +1,6 @@
 // Stand-in for BalrondMonsterMayhem's loot limiter: a non-boss creature rolls only the drop rows its budget
-// allows (3 at 0 stars, +1 a star), picked at random within each chance class; trophies and
-// one-per-player rows are outside the budget.
+// allows (3 at 0 stars, +1 a star), picked at random within each chance class; a boss's budget is
+// unlimited; trophies and one-per-player rows are outside the budget.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -31,16 +31,17 @@ namespace BalrondMonsterMayhem
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static LootBudget GetBudget(Character character)
         {
+            if (character.m_faction == Character.Faction.Boss) return new LootBudget { Unlimited = true };
             int slots = 3 + Mathf.Max(0, character.GetLevel() - 1);
             return new LootBudget { TotalSlots = slots, CommonSlots = slots, BetterSlots = 1, RarePlusCap = 1 };
         }
 
-        // Before the roll: the creature keeps only the rows its budget allows; bosses keep them all.
+        // Before the roll: the creature keeps only the rows its budget allows.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static GenerationState Prepare(CharacterDrop drop)
         {
             var state = new GenerationState { Source = drop, OriginalDrops = drop.m_drops };
-            if (drop.m_character == null || drop.m_character.m_faction == Character.Faction.Boss) return state;
+            if (drop.m_character == null) return state;
             drop.m_drops = Limit(drop.m_drops, GetBudget(drop.m_character));
             state.Applied = true;
             return state;

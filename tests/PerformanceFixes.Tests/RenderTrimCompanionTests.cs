@@ -59,13 +59,13 @@ namespace PerformanceFixes.Tests
         }
 
         [Fact]
-        public void MonsterMayhem_drop_cap_is_lifted_or_raised_by_the_extra_slots()
+        public void MonsterMayhem_drop_cap_is_lifted_or_raised_by_the_extra_slots_and_a_boss_keeps_its_unlimited_budget()
         {
             Host.Start(typeof(MonsterMayhemPlugin));
-            int Kill()
+            int Kill(string name = "Troll", Character.Faction faction = Character.Faction.ForestMonsters)
             {
-                var troll = new GameObject("Troll");
-                troll.AddComponent<Character>();
+                var troll = new GameObject(name);
+                troll.AddComponent<Character>().m_faction = faction;
                 var drop = troll.AddComponent<CharacterDrop>();
                 for (int i = 0; i < 6; i++) drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = new GameObject("Hide" + i) });
                 int Dropped() => SceneManager.GetActiveScene().GetRootGameObjects().Count(g => g.name.StartsWith("Hide") && g.name.EndsWith("(Clone)"));
@@ -78,6 +78,8 @@ namespace PerformanceFixes.Tests
             Assert.Contains(" Troll lvl 1: 6/6 drop rows rolled in (cap bypassed)", Host.Log);
             Entry<int>("12. Drop Fixes", "ExtraSlotsInsteadOfDisable").Value = 2;
             Assert.Equal(5, Kill());
+            Assert.Equal(6, Kill("Eikthyr", Character.Faction.Boss));     // MM's unlimited budget is left as it is
+            Assert.Contains(" Eikthyr lvl 1: 6/6 drop rows rolled in (cap +2)", Host.Log);
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // The host's part: picks a root folder, starts the loader stand-in with the plug-in and the
-// companion stand-ins named on the command line, and runs the engine's frames.
+// companion stand-ins named on the command line, runs the engine's frames, then quits the engine.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +21,7 @@ for (int i = 0; i < args.Length; i++)
 Chainloader.Start(root, plugins.ToArray());
 // the loader's console listener prints the log as it is written
 UnityEngine.Engine.Run(frames);
+UnityEngine.Application.Quit();
 return 0;
 
 static Type Companion(string name) => name switch

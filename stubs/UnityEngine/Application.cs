@@ -49,6 +49,9 @@ namespace UnityEngine
             main?.Invoke(text, stackTrace, type);
         }
 
+        // the engine's quit: the quitting listeners run
+        public static void Quit() => quitting?.Invoke();
+
         static string s_root;
         // folder under which the engine keeps its data; a host may set it before the plug-ins start
         public static string dataRoot

@@ -77,7 +77,7 @@ namespace UnityEngine
             if (v is Array a)
             {
                 var c = (Array)a.Clone();
-                if (map != null && typeof(Object).IsAssignableFrom(a.GetType().GetElementType()))
+                if (!a.GetType().GetElementType().IsValueType)
                     for (int i = 0; i < c.Length; i++) c.SetValue(CopyValue(c.GetValue(i), map), i);
                 return c;
             }
@@ -87,6 +87,13 @@ namespace UnityEngine
                 var list = (IList)Activator.CreateInstance(vt);
                 foreach (object e in (IList)v) list.Add(CopyValue(e, map));
                 return list;
+            }
+            // a [Serializable] class of the scripts (not the framework's own, such as string): the copy gets its own, member by member
+            if (vt.IsClass && (vt.Attributes & TypeAttributes.Serializable) != 0 && vt.Assembly != typeof(object).Assembly && !vt.Assembly.FullName.StartsWith("System.", StringComparison.Ordinal))
+            {
+                object own = Activator.CreateInstance(vt, true);
+                CopyFields(v, own, map);
+                return own;
             }
             return v;
         }

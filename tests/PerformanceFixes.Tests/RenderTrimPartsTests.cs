@@ -197,15 +197,29 @@ namespace PerformanceFixes.Tests
         public void A_loot_burst_above_the_threshold_is_stacked_at_once()
         {
             Host.Start();
-            new GameObject("_NetScene").AddComponent<ZNetScene>();
             ItemDrop.s_instances.Clear();
-            List<ItemDrop> few = Drops(50);
+            var coins = new GameObject("Coins");   // the item's prefab, made before the session: no ZDO of its own
+            coins.AddComponent<ZNetView>();
+            ItemDrop prefab = coins.AddComponent<ItemDrop>();
+            prefab.m_itemData.m_shared.m_name = "$item_coins";
+            prefab.m_itemData.m_shared.m_maxStackSize = 999;
+            new GameObject("_ZNet").AddComponent<ZNet>();
+            new GameObject("_NetScene").AddComponent<ZNetScene>();
+            void Kill(int n)
+            {
+                var troll = new GameObject("Troll");
+                troll.AddComponent<Character>();
+                troll.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = coins, m_amountMin = n, m_amountMax = n });
+                troll.GetComponent<Character>().Damage(new HitData { m_damage = 1000f });
+            }
+            List<ItemDrop> Dropped() => ItemDrop.s_instances.Where(d => d != prefab).ToList();
+            Kill(50);
             Engine.Run(70);
-            Assert.Equal(50, ItemDrop.s_instances.Count);
-            few.AddRange(Drops(20));
+            Assert.Equal(50, Dropped().Count);
+            Kill(20);
             Engine.Run(70);
-            Assert.Single(ItemDrop.s_instances);
-            Assert.Equal(70, ItemDrop.s_instances[0].m_itemData.m_stack);
+            Assert.Equal(70, Assert.Single(Dropped()).m_itemData.m_stack);
+            Assert.Equal(1, prefab.m_itemData.m_stack);
         }
 
         [Fact]

@@ -445,6 +445,10 @@ public partial class ZNetScene : MonoBehaviour
         m_tempCurrentDistantObjects.Clear();
         ZDOMan.instance.FindSectorObjects(zone, ZNet.instance.m_activeArea, ZNet.instance.m_distantArea, m_tempCurrentObjects, m_tempCurrentDistantObjects);
         CreateObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
+        // the objects CreateObjects made with new ZDOs (a location's dungeon generator) are in the area too: they stay
+        m_tempCurrentObjects.Clear();
+        m_tempCurrentDistantObjects.Clear();
+        ZDOMan.instance.FindSectorObjects(zone, ZNet.instance.m_activeArea, ZNet.instance.m_distantArea, m_tempCurrentObjects, m_tempCurrentDistantObjects);
         RemoveObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
     }
 

@@ -269,10 +269,10 @@ namespace PerformanceFixes.Tests
         public void Dungeon_rooms_load_one_new_prefab_at_a_time_and_are_placed_a_frame_each_when_slow()
         {
             SpawnBudgetWorld.Start();
-            SpawnBudgetWorld.Build(rocks: 0, proxy: false, rooms: 4, roomMs: 6);
-            Engine.Run(120);
-            DungeonGenerator dg = SpawnBudgetWorld.Dungeon("DG_ForestCrypt", new Vector3(-20f, -100f, -20f));
-            dg.Generate(3, ZoneSystem.SpawnMode.Client);
+            SpawnBudgetWorld w = SpawnBudgetWorld.Build(rocks: 0, rooms: 4, roomMs: 6, dungeon: "DG_ForestCrypt");
+            // the proxy spawns Crypt4 and its generator starts the room loads
+            DungeonGenerator dg = null;
+            RunUntil(() => (dg = w.Scene.FindInstance(w.Proxy)?.GetComponent<LocationProxy>().m_instance?.GetComponentInChildren<DungeonGenerator>()) != null, 900);
             Assert.Empty(dg.GetComponentsInChildren<Room>(true));
             // RoomBudgetMs 5: a 6 ms room fills a frame on its own
             RunUntil(() => dg.GetComponentsInChildren<Room>(true).Length > 0, 30);

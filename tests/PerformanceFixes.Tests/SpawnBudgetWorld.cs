@@ -78,8 +78,9 @@ namespace PerformanceFixes.Tests
         }
 
         // prefabs: extra networked prefabs for ZNetScene, made before with Prefab(...) (before Build, so they get no ZDO);
-        // rooms: dungeon rooms RoomA, RoomB, ... in DungeonDB; roomMs > 0: each room takes that long to build
-        internal static SpawnBudgetWorld Build(int rocks = 30, bool proxy = true, int rooms = 2, double roomMs = 0, params GameObject[] prefabs)
+        // rooms: dungeon rooms RoomA, RoomB, ... in DungeonDB; roomMs > 0: each room takes that long to build;
+        // dungeon: the name of a dungeon generator (with its own ZNetView) inside the Crypt4 location
+        internal static SpawnBudgetWorld Build(int rocks = 30, bool proxy = true, int rooms = 2, double roomMs = 0, string dungeon = null, params GameObject[] prefabs)
         {
             var w = new SpawnBudgetWorld();
             GameObject rock = Prefab("Rock", 0, typeof(ZNetView));
@@ -87,6 +88,12 @@ namespace PerformanceFixes.Tests
             var roomPrefabs = new List<GameObject>();
             for (int i = 0; i < rooms; i++) roomPrefabs.Add(Prefab("Room" + (char)('A' + i), roomMs, typeof(Room)));
             GameObject crypt = Prefab("Crypt4", 0, typeof(Location));
+            if (dungeon != null)
+            {
+                DungeonGenerator dg = Dungeon(dungeon, new Vector3(0f, -100f, 0f));
+                dg.transform.SetParent(crypt.transform, false);
+                crypt.GetComponent<Location>().m_generator = dg;
+            }
             w.Net = new GameObject("ZNet").AddComponent<ZNet>();
             w.Net.m_isServer = false;
             w.Scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();

@@ -100,8 +100,8 @@ namespace PerformanceFixes.Tests
             Assert.False(lod.enabled);
         }
 
-        [Fact]
-        public void Vpo_particle_tags_are_replaced_and_far_emission_is_culled()
+        // the plug-in with VPO, a camera and a net scene with a "Fire" particle prefab
+        static (Camera, ZNetScene) FireScene()
         {
             Host.Start(typeof(VpoPlugin));
             Engine.Run(2);
@@ -110,6 +110,13 @@ namespace PerformanceFixes.Tests
             var fire = new GameObject("Fire");
             fire.AddComponent<ParticleSystem>();
             scene.AddPrefab(fire);
+            return (cam, scene);
+        }
+
+        [Fact]
+        public void Vpo_particle_tags_are_replaced_and_far_emission_is_culled()
+        {
+            (Camera cam, ZNetScene scene) = FireScene();
             GameObject f = RenderTrimTests.Create(scene, "Fire", new Vector3(200f, 0f, 0f));
             // VPO tags the new system, RenderTrim takes the tag off and culls the far emission itself
             Engine.Run(60);
@@ -123,13 +130,7 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Vpo_tagged_particles_are_culled_again_after_an_ab_cycle()
         {
-            Host.Start(typeof(VpoPlugin));
-            Engine.Run(2);
-            var cam = new GameObject("Main Camera").AddComponent<Camera>();
-            var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-            var fire = new GameObject("Fire");
-            fire.AddComponent<ParticleSystem>();
-            scene.AddPrefab(fire);
+            (Camera cam, ZNetScene scene) = FireScene();
             ParticleSystem far = RenderTrimTests.Create(scene, "Fire", new Vector3(100f, 0f, 0f)).GetComponent<ParticleSystem>();
             ParticleSystem near = RenderTrimTests.Create(scene, "Fire", new Vector3(5f, 0f, 0f)).GetComponent<ParticleSystem>();
             Engine.Run(60);

@@ -112,6 +112,8 @@ namespace RenderTrim
         internal static ConfigEntry<bool> statsLogOff;
 
         private bool abOff;
+        private bool masterSeen = true;
+        private bool partsWereOn = true;
         private Camera camC;
         private Harmony harmony;
         internal static Type vpoTagType;
@@ -766,6 +768,12 @@ namespace RenderTrim
                 L("A/B TOGGLE -> RenderTrim " + (abOff ? "OFF" : "ON"));
                 if (abOff) RestoreAll(); else ReapplyAll();
             }
+            // The master switch changed at runtime: put back or redo everything once, like the A/B key.
+            if (master.Value != masterSeen)
+            {
+                masterSeen = master.Value;
+                if (!abOff) { if (masterSeen) ReapplyAll(); else RestoreAll(); }
+            }
             // Runs once, on the first Update, after every module has bound its settings in Awake.
             if (!described)
             {
@@ -1210,7 +1218,9 @@ namespace RenderTrim
 
         private void PartTick(Vector3 cp)
         {
-            if (!partOn.Value || parts.Count == 0) return;
+            if (!partOn.Value) { if (partsWereOn) { partsWereOn = false; RestoreParts(); } return; }
+            if (!partsWereOn) { partsWereOn = true; DropVpoTags(); }
+            if (parts.Count == 0) return;
             // Whole list every 0.5 s, at least one system per frame.
             int toCheck = Mathf.Clamp(Mathf.CeilToInt(parts.Count * Time.unscaledDeltaTime / 0.5f), 1, parts.Count);
             float baseD = Eff(Ad(partDist.Value, false), cmbPart.Value);
@@ -2492,6 +2502,22 @@ namespace RenderTrim
             foreach (var p in props)
                 if (p.culled) SetProp(p, false);
             RestoreTrees();
+            RestoreParts();
+            if (layerCam != null && savedLayerCull != null) layerCam.layerCullDistances = savedLayerCull;
+            // Cleared so the next active tick saves the camera's distances again before writing.
+            layerCam = null;
+            if (baseBias > 0f)
+            {
+                // The base bias returns only if lodBias still holds the value set here.
+                if (Mathf.Approximately(QualitySettings.lodBias, appliedBias)) QualitySettings.lodBias = baseBias;
+                baseBias = appliedBias = -1f;
+            }
+            asLod = asFar = 1f;
+            nextVpoLod = 0f;
+        }
+
+        private static void RestoreParts()
+        {
             foreach (var pr in parts)
             {
                 if (pr.ps == null) continue;
@@ -2506,17 +2532,6 @@ namespace RenderTrim
                     pr.ps.gameObject.AddComponent(vpoTagType);
             }
             statPartCulledNow = statPartPausedNow = 0;
-            if (layerCam != null && savedLayerCull != null) layerCam.layerCullDistances = savedLayerCull;
-            // Cleared so the next active tick saves the camera's distances again before writing.
-            layerCam = null;
-            if (baseBias > 0f)
-            {
-                // The base bias returns only if lodBias still holds the value set here.
-                if (Mathf.Approximately(QualitySettings.lodBias, appliedBias)) QualitySettings.lodBias = baseBias;
-                baseBias = appliedBias = -1f;
-            }
-            asLod = asFar = 1f;
-            nextVpoLod = 0f;
         }
 
         /// <summary>
@@ -2527,20 +2542,23 @@ namespace RenderTrim
         {
             foreach (var s in shadowRecs)
                 if (s.r != null && shadowsOn.Value) s.r.shadowCastingMode = ShadowCastingMode.Off;
-            if (vpoTagType != null && partOn.Value)
+            if (partOn.Value) DropVpoTags();
+        }
+
+        private static void DropVpoTags()
+        {
+            if (vpoTagType == null) return;
+            foreach (var pr in parts)
             {
-                foreach (var pr in parts)
-                {
-                    if (pr.ps == null) continue;
-                    var tag = pr.ps.GetComponent(vpoTagType);
-                    if (tag == null) continue;
-                    // Destroyed at once, so the tag does not cull once more this frame; its cull is undone
-                    // and PartTick culls again from the recorded emission.
-                    UnityEngine.Object.DestroyImmediate(tag);
-                    var em = pr.ps.emission;
-                    em.enabled = pr.origEmit;
-                    if (pr.origRate > 0f) em.rateOverTimeMultiplier = pr.origRate;
-                }
+                if (pr.ps == null) continue;
+                var tag = pr.ps.GetComponent(vpoTagType);
+                if (tag == null) continue;
+                // Destroyed at once, so the tag does not cull once more this frame; its cull is undone
+                // and PartTick culls again from the recorded emission.
+                UnityEngine.Object.DestroyImmediate(tag);
+                var em = pr.ps.emission;
+                em.enabled = pr.origEmit;
+                if (pr.origRate > 0f) em.rateOverTimeMultiplier = pr.origRate;
             }
         }
 

@@ -122,6 +122,13 @@ namespace PerformanceFixes.Tests
             Engine.Run(60);
             Assert.Null(f.GetComponent<VPOParticleOptimizerTag>());
             Assert.False(f.GetComponent<ParticleSystem>().emission.enabled);
+            // the replacement off at runtime: VPO's tag is back; on again: RenderTrim takes it off and culls
+            RenderTrimTests.Entry<bool>("4. Particles", "ReplaceVpoParticleTags").Value = false;
+            Engine.Run(2);
+            Assert.NotNull(f.GetComponent<VPOParticleOptimizerTag>());
+            RenderTrimTests.Entry<bool>("4. Particles", "ReplaceVpoParticleTags").Value = true;
+            Engine.Run(60);
+            Assert.Null(f.GetComponent<VPOParticleOptimizerTag>());
             cam.transform.position = new Vector3(190f, 0f, 0f);
             Engine.Run(60);
             Assert.True(f.GetComponent<ParticleSystem>().emission.enabled);

@@ -288,6 +288,13 @@ namespace PerformanceFixes.Tests
             Engine.Run(90);
             Assert.Equal(ShadowCastingMode.Off, near.shadowCastingMode);
             Assert.Equal(ShadowCastingMode.On, far.shadowCastingMode);
+            // the master switch off at runtime gives the shadow back; on again trims it again
+            Entry<bool>("0. General", "Enabled").Value = false;
+            Engine.Run(2);
+            Assert.Equal(ShadowCastingMode.On, near.shadowCastingMode);
+            Entry<bool>("0. General", "Enabled").Value = true;
+            Engine.Run(90);
+            Assert.Equal(ShadowCastingMode.Off, near.shadowCastingMode);
         }
 
         [Fact]

@@ -96,7 +96,7 @@ internal static class Prewarm
             bool inLoad = black && lwOn.Value;
             if (!inLoad && !bpOn.Value && !lwOn.Value) return;
             // normal play: only when no heavy GC/ownership work in progress
-            if (!inLoad && !Plugin.CleanupLoading() && Time.unscaledTime - playerSeen < 1f) return;
+            if (!inLoad && (Plugin.CleanupLoading() || Time.unscaledTime - playerSeen < 1f)) return;
             // While black, the item cap is a fixed 400 instead of MaxItemsPerFrame.
             Work(p, inLoad ? lwBudget.Value : bpBudget.Value, inLoad ? 400 : bpMax.Value);
         }

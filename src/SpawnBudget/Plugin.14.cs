@@ -356,13 +356,22 @@ namespace SpawnBudget
             // Only one async pre-instantiate runs at a time, and at most 8 ready clones are kept.
             if (preOps.Count >= 1)
                 return false;
-            if (preReady.Count >= 8)
-                return false;
             GameObject asset = LocAsset(hash);
             if (asset == null)
                 return false;
             if (!LocIsHeavyAsset(hash, asset))
                 return false;
+            if (preReady.Count >= 8)
+            {
+                int evict = preReady.Keys.First();
+                GameObject old = preReady[evict];
+                preReady.Remove(evict);
+                if (old != null)
+                {
+                    try { UnityEngine.Object.Destroy(old); }
+                    catch { }
+                }
+            }
             // The source asset is deactivated for the async clone and reactivated in finally, so
             // the shared prefab is always left as it was found.
             bool wasActive = asset.activeSelf;

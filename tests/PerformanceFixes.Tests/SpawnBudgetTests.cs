@@ -22,7 +22,7 @@ namespace PerformanceFixes.Tests
 
         static int Index(string[] lines, string start) => Array.FindIndex(lines, l => l.StartsWith(start));
 
-        // ---- issue 8: a result of the joined jobs ----
+        // ---- a result of the joined jobs ----
 
         [Fact]
         public void First_stats_report_comes_at_60_seconds_in_game()

@@ -144,7 +144,7 @@ namespace PerformanceFixes.Tests
             Assert.Equal("none othersOff=SpawnBudget,RemovalCap", Overlap.Summary());
 
             // FGN saving its file writes its own values, and keeps ours in memory
-            var fgn = (BaseUnityPlugin)BepInEx.Bootstrap.Chainloader.PluginInfos["com.Fire.FiresGhettoNetworkMod"].Instance;
+            var fgn = BepInEx.Bootstrap.Chainloader.PluginInfos["com.Fire.FiresGhettoNetworkMod"].Instance;
             fgn.Config.Save();
             string fgnCfg = File.ReadAllText(fgn.Config.ConfigFilePath);
             Assert.Contains("Enable Time-Slice Instantiation = true", fgnCfg);

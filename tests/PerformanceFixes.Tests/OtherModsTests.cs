@@ -27,7 +27,7 @@ namespace PerformanceFixes.Tests
 
         static int Instances(SpawnBudgetWorld w) => w.Scene.m_instances.Count;
 
-        static BaseUnityPlugin Vpo => (BaseUnityPlugin)Chainloader.PluginInfos[VpoPlugin.GUID].Instance;
+        static BaseUnityPlugin Vpo => Chainloader.PluginInfos[VpoPlugin.GUID].Instance;
 
         static void RunUntil(Func<bool> done, int frames)
         {

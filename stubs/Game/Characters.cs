@@ -528,7 +528,7 @@ public partial class ItemDrop : MonoBehaviour
         public bool m_pickedUp;
         public GameObject m_dropPrefab;
 
-        public ItemData Clone() { var c = (ItemData)MemberwiseClone(); return c; }
+        public ItemData Clone() { return (ItemData)MemberwiseClone(); }
     }
 
     public static List<ItemDrop> s_instances = new List<ItemDrop>();

@@ -230,7 +230,7 @@ namespace PerformanceFixes.Tests
             Directory.CreateDirectory(partial);
             var meta = new byte[8];
             BitConverter.GetBytes(ZNet.World.m_seed).CopyTo(meta, 0);
-            BitConverter.GetBytes(1).CopyTo(meta, 4);
+            BitConverter.GetBytes(Minimap.c_cacheVersion).CopyTo(meta, 4);
             File.WriteAllBytes(good + "cacheMinimapMask", new byte[65536]);
             File.WriteAllBytes(good + "cacheMinimapBiome", new byte[65536]);
             File.WriteAllBytes(good + "cacheMinimapHeight", new byte[262144]);
@@ -251,7 +251,7 @@ namespace PerformanceFixes.Tests
         static byte[] Inner(byte[] mapData)
         {
             var pkg = new ZPackage(mapData);
-            Assert.Equal(8, pkg.ReadInt());
+            Assert.Equal(Minimap.MAPVERSION, pkg.ReadInt());
             return pkg.ReadCompressedPackage().GetArray();
         }
 

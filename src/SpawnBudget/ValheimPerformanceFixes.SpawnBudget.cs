@@ -101,7 +101,7 @@ namespace SpawnBudget
 
         // --- (d) location templates that drop the networked copies that were switched off ----------
 
-#if SMALLER_COPY // left out of the build: Plugin.13.cs holds the fuller SlEntry and PathPlan (README)
+#if SMALLER_COPY // left out of the build: Plugin.Fields.cs holds the fuller SlEntry and PathPlan (README)
         private class SlEntry
         {
             public int hash;

@@ -18,7 +18,7 @@ namespace SpawnBudget
             float dtA = Mathf.Clamp(nowA - cmbLastT, 0f, 0.5f);
             cmbLastT = nowA;
             UpdatePressure(dtA);
-            double adaptive = AdOn.Value ? (double)Mathf.Lerp(AdLen.Value, AdAgg.Value, AdT()) : (double)BudgetMs.Value;
+            double adaptive = AdOn.Value ? Mathf.Lerp(AdLen.Value, AdAgg.Value, AdT()) : BudgetMs.Value;
             SpawnBudgetPressure.BudgetMs = (float)adaptive;
             if (nowA >= nextAdLog)
             {

@@ -75,7 +75,7 @@ namespace SpawnBudget
                 // arrival. For example, with ArBudget 20, a base budget of 4, ArRamp 2 s and 0.5 s
                 // elapsed, Lerp gives 16, so 16 ms is used.
                 if (ArRamp.Value > 0f && since < ArRamp.Value)
-                    budget = Math.Max(budget, (double)Mathf.Lerp(ArBudget.Value, (float)budget, since / ArRamp.Value));
+                    budget = Math.Max(budget, Mathf.Lerp(ArBudget.Value, (float)budget, since / ArRamp.Value));
             }
             try
             {

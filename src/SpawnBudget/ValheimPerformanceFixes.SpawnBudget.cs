@@ -471,7 +471,7 @@ namespace SpawnBudget
             slSw.Restart();
             // During loading the gates are skipped and the budget is tripled, e.g. 2 ms becomes 6
             // ms. The 0.5 ms floor keeps a step from getting no time.
-            double budget = Math.Max(0.5, (double)SlWorkMs.Value) * (urgent ? 3 : 1);
+            double budget = Math.Max(0.5, SlWorkMs.Value) * (urgent ? 3 : 1);
             try
             {
                 if (pick.state == SlState.Wanted)

@@ -20,10 +20,10 @@ namespace SpawnBudget
                     catch { }
                 return true;
             }
-            bool loading = InGame();
+            bool inGame = InGame();
             // ---------- arrival: between area-force and spawn-in, let the mod own the frame ----------
             bool arrival = false;
-            if (!loading)
+            if (!inGame)
             {
                 if (!ArOn.Value || !ArrivalOk()) { arrivalWas = false; if (PbOn()) { try { PbScan(currentNearObjects, currentDistantObjects); } catch { } } return true; }
                 arrival = true;
@@ -50,13 +50,13 @@ namespace SpawnBudget
                 }
             }
             NewFrame();
-            if (loading || arrival) { try { Prewarm(currentDistantObjects); Prewarm(currentNearObjects); } catch { } }
-            if (loading && ValheimPerformanceFixes.Overlap.Yield(ValheimPerformanceFixes.Feature.SpawnBudget))
+            if (inGame || arrival) { try { Prewarm(currentDistantObjects); Prewarm(currentNearObjects); } catch { } }
+            if (inGame && ValheimPerformanceFixes.Overlap.Yield(ValheimPerformanceFixes.Feature.SpawnBudget))
             {   // another owner-aware poster owns this hitching frame; yield it
                 sOvYield++; ovT0 = frameSw.Elapsed.TotalMilliseconds; ovFrame = Time.frameCount;
                 return true;
             }
-            if (loading && !engagedLogged) { engagedLogged = true; Log("budget ENGAGED (in-game, player spawned)"); }
+            if (inGame && !engagedLogged) { engagedLogged = true; Log("budget ENGAGED (in-game, player spawned)"); }
             try { CountPendDist(currentDistantObjects); }
             catch { }
             double t0 = frameSw.Elapsed.TotalMilliseconds;

@@ -805,8 +805,7 @@ public partial class Plugin : ValheimPerformanceFixes.ModuleBehaviour
 					}
 				}
 				finally { if (batch) { try { dnsEndD.Invoke(); } catch { } } }
-				TimeSpan wt = sw.Elapsed;
-				double ft = wt.TotalMilliseconds;
+				double ft = sw.Elapsed.TotalMilliseconds;
 				if (ft > sDgMaxFrame) sDgMaxFrame = ft;
 				// The whole frame, rooms and context included, is charged to the world budget.
 				WbCharge(ft);
@@ -865,8 +864,7 @@ public partial class Plugin : ValheimPerformanceFixes.ModuleBehaviour
 			loadedRooms.Invoke(dg) = null;
 			try { releaseD.Invoke(dg); }
 			catch (System.Exception e) { Log("ReleaseHeldReferences threw: " + (e?.ToString())); }
-			TimeSpan sn = sw.Elapsed;
-			snapMs = sn.TotalMilliseconds;
+			snapMs = sw.Elapsed.TotalMilliseconds;
 			// The snap is charged to the world budget only with DgSnapOwn.
 			if (DgSnapOwn != null && DgSnapOwn.Value) WbCharge(snapMs);
 			if (snapMs > sDgSnapMax) sDgSnapMax = snapMs;

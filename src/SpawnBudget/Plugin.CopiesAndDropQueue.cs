@@ -249,7 +249,7 @@ namespace SpawnBudget
             }
             return growCache = teach;
         }
-        private static string Stats212()
+        private static string CopiesStats()
         {
             return "copies cap prebuilt=" + PrebuildCap() + " reserve=" + ResMaxV()
                 + (GrowOn != null && GrowOn.Value ? " (grow " + GrowCopies() + ")" : "")

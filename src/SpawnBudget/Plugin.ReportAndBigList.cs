@@ -163,15 +163,15 @@ namespace SpawnBudget
                .Append(" | slimLocations ").Append(slOk ? "on" : "off for this session (checked before building)")
                .Append(" | ").Append(ArStats())
                .Append(" | ").Append(RenderTrim.Plugin.GcStats237())
-              .Append("\n   copies: ").Append(Stats212())
+              .Append("\n   copies: ").Append(CopiesStats())
               .Append(" | ").Append(DropQueueStats())
               .Append(" | ").Append(CollectStats())
               .Append("\n   memory smoothing: ").Append(RenderTrim.GcSmooth.Stats())
-              .Append("\n   reserve: ").Append(Stats238())
+              .Append("\n   reserve: ").Append(ReserveStats())
               .Append(" | ").Append(RenderTrim.Plugin.Stats238())
               .Append(" | ").Append(MinimapCache.SaveFix.Stats238())
               .Append(" | ").Append(Overlap.RecheckStats())
-              .Append("\n   ramFloor/hold: ").Append(Stats239())
+              .Append("\n   ramFloor/hold: ").Append(RamFloorStats())
               .Append(" | ").Append(RenderTrim.Plugin.Stats239())
               .Append(" | ").Append(MinimapCache.SaveFix.Stats239());
             // The full text is already in sb, so per-interval counters can be zeroed from here on

@@ -68,7 +68,7 @@ namespace SpawnBudget
             }
         }
 
-        private static string Stats239()
+        private static string RamFloorStats()
         {
             return "lowRam floor=" + FreeFloorMB() + "MB skippedUseless=" + sMemSkipUseless +
                 " protected=" + sMemProtected +
@@ -83,7 +83,7 @@ namespace SpawnBudget
             resQueue.Clear();
             refilled.Clear();
         }
-        private static string Stats238()
+        private static string ReserveStats()
         {
             float b = ResBudgetMB();
             return "copies ready=" + preReady.Count + " building=" + preOps.Count + "/" + ResMaxV() + " est " +

@@ -84,7 +84,7 @@ namespace SpawnBudget
         static int lastPendDistStale;
         static float nextAdLog;
         static readonly Dictionary<ZDO, float> distSeen = new Dictionary<ZDO, float>(); // first-seen-pending time per distant ZDO
-        static readonly Dictionary<ZDO, float> distSeen2 = new Dictionary<ZDO, float>();
+        static readonly Dictionary<ZDO, float> distSeenNext = new Dictionary<ZDO, float>();
         static float nextPendCount;
         static ConfigEntry<bool> ArOn;
         static ConfigEntry<float> ArBudget,
@@ -834,7 +834,7 @@ namespace SpawnBudget
             float stale = PendStale.Value;
             int fresh = 0,
                 stuck = 0;
-            distSeen2.Clear();
+            distSeenNext.Clear();
             for (int i = 0; i < dist.Count; i++)
             {
                 ZDO z = dist[i];
@@ -843,16 +843,16 @@ namespace SpawnBudget
                 float fs;
                 if (!distSeen.TryGetValue(z, out fs))
                     fs = t;
-                distSeen2[z] = fs;
+                distSeenNext[z] = fs;
                 if (stale > 0f && (t - fs) > stale)
                     stuck++;
                 else
                     fresh++;
             }
             distSeen.Clear();
-            foreach (KeyValuePair<ZDO, float> kv in distSeen2)
+            foreach (KeyValuePair<ZDO, float> kv in distSeenNext)
                 distSeen[kv.Key] = kv.Value;
-            distSeen2.Clear();
+            distSeenNext.Clear();
             lastPendDist = fresh;
             lastPendDistStale = stuck;
         }

@@ -241,13 +241,13 @@ namespace SpawnBudget
             // example, a 600 MB budget with a 40 MB average gives 15 copies, and with no copies it
             // gives 600/48 = 12, both under the default limit of 16.
             float avg = n > 0 ? Math.Max(24f, sum / n) : 48f;
-            int teach = Mathf.Clamp((int)(bud / avg), 0, GrowMaxV());
-            if (!growLogged && teach > 0)
+            int copies = Mathf.Clamp((int)(bud / avg), 0, GrowMaxV());
+            if (!growLogged && copies > 0)
             {
                 growLogged = true;
-                Log("copy limits grow with memory: budget " + bud.ToString("0") + " MB / about " + avg.ToString("0") + " MB per copy -> up to " + teach + " copies (GrowMaxCopies " + GrowMaxV() + "; every copy still has to fit the budget)");
+                Log("copy limits grow with memory: budget " + bud.ToString("0") + " MB / about " + avg.ToString("0") + " MB per copy -> up to " + copies + " copies (GrowMaxCopies " + GrowMaxV() + "; every copy still has to fit the budget)");
             }
-            return growCache = teach;
+            return growCache = copies;
         }
         private static string CopiesStats()
         {
@@ -513,7 +513,7 @@ namespace SpawnBudget
             if (dist == null) { lastPendDist = 0; return; }
             float stale = PendStale.Value;
             int fresh = 0, old = 0;
-            distSeen2.Clear();
+            distSeenNext.Clear();
             for (int i = 0; i < dist.Count; i++)
             {
                 ZDO z = dist[i];
@@ -522,14 +522,14 @@ namespace SpawnBudget
                 // First-seen times carry over only for ZDOs still pending. The map is rebuilt each
                 // count so created or removed ZDOs fall out.
                 if (!distSeen.TryGetValue(z, out f)) f = now;
-                distSeen2[z] = f;
+                distSeenNext[z] = f;
                 // A stale setting of zero or less counts everything as fresh. Stale ones are kept
                 // out of lastPendDist, so an old backlog does not raise pressure.
                 if (stale > 0f && now - f > stale) old++; else fresh++;
             }
             distSeen.Clear();
-            foreach (KeyValuePair<ZDO, float> kv in distSeen2) distSeen[kv.Key] = kv.Value;
-            distSeen2.Clear();
+            foreach (KeyValuePair<ZDO, float> kv in distSeenNext) distSeen[kv.Key] = kv.Value;
+            distSeenNext.Clear();
             lastPendDist = fresh;
             lastPendDistStale = old;
         }

@@ -146,7 +146,7 @@ namespace SpawnBudget
                     {
                         Vector3 refPos = ZNet.instance.GetReferencePosition();
                         tmpD.Clear();
-                        long ph2 = 0;
+                        long distHash = 0;
                         for (int i = 0; i < currentDistantObjects.Count; i++)
                         {
                             ZDO z = currentDistantObjects[i];
@@ -156,9 +156,9 @@ namespace SpawnBudget
                             // use full 3D distance.
                             z.m_tempSortValue = d.x * d.x + d.z * d.z;   // sort horizontally
                             tmpD.Add(z);
-                            ph2 += z.m_uid.GetHashCode();
+                            distHash += z.m_uid.GetHashCode();
                         }
-                        List<ZDO> ds = (BlKeep != null && BlKeep.Value) ? distBl.Order(tmpD, ph2, cmpD, refPos, BlMeters.Value, BlFrames.Value) : SortNow(tmpD, cmpD);
+                        List<ZDO> ds = (BlKeep != null && BlKeep.Value) ? distBl.Order(tmpD, distHash, cmpD, refPos, BlMeters.Value, BlFrames.Value) : SortNow(tmpD, cmpD);
                         int nDist = 0;
                         for (int i = 0; i < ds.Count; i++)
                         {

@@ -347,7 +347,7 @@ namespace SpawnBudget
             }
             catch (Exception e) { Log("CreateObject timer patch failed: " + e); }
 
-            // b. time-slice terrain rebuilds
+            // time-slice terrain rebuilds
             try
             {
                 h.Patch(AccessTools.DeclaredMethod(typeof(Heightmap), "Regenerate"),
@@ -373,7 +373,7 @@ namespace SpawnBudget
             try { BakeInit(h); }
             catch (Exception e) { Log("terrain collider bake setup failed: " + e.Message); }
 
-            // c. spread locations
+            // spread locations
             try
             {
                 h.Patch(AccessTools.DeclaredMethod(typeof(ZoneSystem), "ShouldDelayProxyLocationSpawning"),
@@ -458,7 +458,7 @@ namespace SpawnBudget
             }
             catch (Exception e) { Log("location patch failed: " + e); }
 
-            // d. postpone client zone spawns
+            // postpone client zone spawns
             try
             {
                 h.Patch(AccessTools.DeclaredMethod(typeof(ZoneSystem), "SpawnZone"),
@@ -468,7 +468,7 @@ namespace SpawnBudget
             }
             catch (Exception e) { Log("zone patch failed: " + e); }
 
-            // e. dungeon room placement spread
+            // dungeon room placement spread
             try
             {
                 var dgInfo = Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(DungeonGenerator), "Spawn"));
@@ -548,7 +548,7 @@ namespace SpawnBudget
             }
             catch (Exception e) { dgOk = false; Log("dungeon patch failed, vanilla dungeon spawning: " + e); }
 
-            // f: save safety: flush-before-save on the save and shutdown methods
+            // save safety: flush-before-save on the save and shutdown methods
             HookFlush(h, typeof(ZNet), "SaveWorld", "FlushSaveWorld");
             HookFlush(h, typeof(ZNet), "Save",      "FlushSave");
             HookFlush(h, typeof(ZNet), "Shutdown",  "FlushNetShutdown");
@@ -563,7 +563,7 @@ namespace SpawnBudget
                 if (mn != null) try { h.Patch(mn, prefix: new HarmonyMethod(typeof(Plugin), nameof(SaveTimePre)) { priority = Priority.First },
                                                      finalizer: new HarmonyMethod(typeof(Plugin), nameof(SaveTimeFin))); }
                 catch (Exception e) { Log("save timer patch on " + mn.Name + " failed: " + e.Message); }
-            // f2: save safety: commit gate, zone generation tracking
+            // save safety: commit gate, zone generation tracking
             try
             {
                 // GenPre is First, while ZonePre is Last on the same SpawnZone, so generation

@@ -99,7 +99,7 @@ namespace SpawnBudget
                 " guesses=" + sGuessSeeded + " kept=" + sGuessKept + " dropped=" + sGuessDropped;
         }
 
-        // --- (d) location templates that drop the networked copies that were switched off ----------
+        // --- location templates that drop the networked copies that were switched off ----------
 
 #if SMALLER_COPY // left out of the build: Plugin.Fields.cs holds the fuller SlEntry and PathPlan (README)
         private class SlEntry

@@ -296,9 +296,9 @@ namespace SpawnBudget
                 MethodInfo logout = AccessTools.DeclaredMethod(typeof(Game), "Logout");
                 // Logout and teleport flush held drops before the game acts, so none are left in a
                 // closed world or an old zone.
-                if (logout != null) h.Patch(logout, prefix: new HarmonyMethod(typeof(Plugin), "DqLogoutPre") { priority = 800 });
+                if (logout != null) h.Patch(logout, prefix: new HarmonyMethod(typeof(Plugin), "DqLogoutPre") { priority = Priority.First });
                 MethodInfo tp = AccessTools.DeclaredMethod(typeof(Player), "TeleportTo");
-                if (tp != null) h.Patch(tp, prefix: new HarmonyMethod(typeof(Plugin), "DqTeleportPre") { priority = 800 });
+                if (tp != null) h.Patch(tp, prefix: new HarmonyMethod(typeof(Plugin), "DqTeleportPre") { priority = Priority.First });
                 Log("drop queue patch ok (enabled=" + DqOn.Value + ", combat " + DqItemsCombat.Value + " items / " + DqMsCombat.Value
                     + " ms, else " + DqItems.Value + " items / " + DqMs.Value + " ms, max hold " + DqMaxDelay.Value + " s)");
             }

@@ -68,7 +68,7 @@ namespace SpawnBudget
             }
         }
 
-        private static string Stats239()
+        private static string RamFloorStats()
         {
             return "lowRam floor=" + FreeFloorMB() + "MB skippedUseless=" + sMemSkipUseless +
                 " protected=" + sMemProtected +
@@ -83,7 +83,7 @@ namespace SpawnBudget
             resQueue.Clear();
             refilled.Clear();
         }
-        private static string Stats238()
+        private static string ReserveStats()
         {
             float b = ResBudgetMB();
             return "copies ready=" + preReady.Count + " building=" + preOps.Count + "/" + ResMaxV() + " est " +
@@ -99,9 +99,9 @@ namespace SpawnBudget
                 " guesses=" + sGuessSeeded + " kept=" + sGuessKept + " dropped=" + sGuessDropped;
         }
 
-        // --- (d) location templates that drop the networked copies that were switched off ----------
+        // --- location templates that drop the networked copies that were switched off ----------
 
-#if SMALLER_COPY // left out of the build: Plugin.13.cs holds the fuller SlEntry and PathPlan (README)
+#if SMALLER_COPY // left out of the build: Plugin.Fields.cs holds the fuller SlEntry and PathPlan (README)
         private class SlEntry
         {
             public int hash;
@@ -471,7 +471,7 @@ namespace SpawnBudget
             slSw.Restart();
             // During loading the gates are skipped and the budget is tripled, e.g. 2 ms becomes 6
             // ms. The 0.5 ms floor keeps a step from getting no time.
-            double budget = Math.Max(0.5, (double)SlWorkMs.Value) * (urgent ? 3 : 1);
+            double budget = Math.Max(0.5, SlWorkMs.Value) * (urgent ? 3 : 1);
             try
             {
                 if (pick.state == SlState.Wanted)

@@ -20,10 +20,10 @@ namespace SpawnBudget
                     catch { }
                 return true;
             }
-            bool loading = InGame();
+            bool inGame = InGame();
             // ---------- arrival: between area-force and spawn-in, let the mod own the frame ----------
             bool arrival = false;
-            if (!loading)
+            if (!inGame)
             {
                 if (!ArOn.Value || !ArrivalOk()) { arrivalWas = false; if (PbOn()) { try { PbScan(currentNearObjects, currentDistantObjects); } catch { } } return true; }
                 arrival = true;
@@ -50,13 +50,13 @@ namespace SpawnBudget
                 }
             }
             NewFrame();
-            if (loading || arrival) { try { Prewarm(currentDistantObjects); Prewarm(currentNearObjects); } catch { } }
-            if (loading && ValheimPerformanceFixes.Overlap.Yield(ValheimPerformanceFixes.Feature.SpawnBudget))
+            if (inGame || arrival) { try { Prewarm(currentDistantObjects); Prewarm(currentNearObjects); } catch { } }
+            if (inGame && ValheimPerformanceFixes.Overlap.Yield(ValheimPerformanceFixes.Feature.SpawnBudget))
             {   // another owner-aware poster owns this hitching frame; yield it
                 sOvYield++; ovT0 = frameSw.Elapsed.TotalMilliseconds; ovFrame = Time.frameCount;
                 return true;
             }
-            if (loading && !engagedLogged) { engagedLogged = true; Log("budget ENGAGED (in-game, player spawned)"); }
+            if (inGame && !engagedLogged) { engagedLogged = true; Log("budget ENGAGED (in-game, player spawned)"); }
             try { CountPendDist(currentDistantObjects); }
             catch { }
             double t0 = frameSw.Elapsed.TotalMilliseconds;
@@ -75,7 +75,7 @@ namespace SpawnBudget
                 // arrival. For example, with ArBudget 20, a base budget of 4, ArRamp 2 s and 0.5 s
                 // elapsed, Lerp gives 16, so 16 ms is used.
                 if (ArRamp.Value > 0f && since < ArRamp.Value)
-                    budget = Math.Max(budget, (double)Mathf.Lerp(ArBudget.Value, (float)budget, since / ArRamp.Value));
+                    budget = Math.Max(budget, Mathf.Lerp(ArBudget.Value, (float)budget, since / ArRamp.Value));
             }
             try
             {
@@ -146,7 +146,7 @@ namespace SpawnBudget
                     {
                         Vector3 refPos = ZNet.instance.GetReferencePosition();
                         tmpD.Clear();
-                        long ph2 = 0;
+                        long distHash = 0;
                         for (int i = 0; i < currentDistantObjects.Count; i++)
                         {
                             ZDO z = currentDistantObjects[i];
@@ -156,9 +156,9 @@ namespace SpawnBudget
                             // use full 3D distance.
                             z.m_tempSortValue = d.x * d.x + d.z * d.z;   // sort horizontally
                             tmpD.Add(z);
-                            ph2 += z.m_uid.GetHashCode();
+                            distHash += z.m_uid.GetHashCode();
                         }
-                        List<ZDO> ds = (BlKeep != null && BlKeep.Value) ? distBl.Order(tmpD, ph2, cmpD, refPos, BlMeters.Value, BlFrames.Value) : SortNow(tmpD, cmpD);
+                        List<ZDO> ds = (BlKeep != null && BlKeep.Value) ? distBl.Order(tmpD, distHash, cmpD, refPos, BlMeters.Value, BlFrames.Value) : SortNow(tmpD, cmpD);
                         int nDist = 0;
                         for (int i = 0; i < ds.Count; i++)
                         {

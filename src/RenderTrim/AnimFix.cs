@@ -55,11 +55,11 @@ namespace RenderTrim
                 // Only the local player: the attack and timer state is a single static shared by
                 // all calls, so handling other players would mix their attack states.
                 if (!fixOn.Value || __instance == null || __instance != Player.m_localPlayer) return;
-                var anim = animRef != null ? animRef((Character)__instance) : null;
+                var anim = animRef != null ? animRef(__instance) : null;
                 if (anim == null) return;
                 // Counts as attacking if either InAttack or a non-null m_currentAttack says so, so
                 // any attack one check alone misses still counts.
-                bool attacking = __instance.InAttack() || (curAttack != null && curAttack((Humanoid)__instance) != null);
+                bool attacking = __instance.InAttack() || (curAttack != null && curAttack(__instance) != null);
                 if (attacking)
                 {
                     // A new or chained attack clears the timer, so the grace period restarts from

@@ -356,7 +356,7 @@ namespace RenderTrim
             // The slice is the base plus whatever spare time the extra step leaves, but never more
             // than MaxSliceMs. If MaxSliceMs is below the base, the base still wins. Example: base
             // 3, max 5, spare 3.83, step 2 gives min(5, 3 + 1.83) = 4.83 ms.
-            double needed = Math.Min(Math.Max((double)maxMs.Value, desired), desired + Math.Max(0, spare - step));
+            double needed = Math.Min(Math.Max(maxMs.Value, desired), desired + Math.Max(0, spare - step));
             SetSlice((ulong)(needed * 1e6));
             // The 0.05 ms tolerance keeps frames at about the base slice out of the raised count.
             if (needed > desired + 0.05) { sRaisedFrames++; sRaisedSum += needed; }

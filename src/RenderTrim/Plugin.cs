@@ -332,9 +332,9 @@ namespace RenderTrim
                 || Application.isBatchMode)
             {
                 // Headless dedicated server: none of this is needed and the block below would throw out of Awake.
-                try { DropFix.Init(Config, new HarmonyLib.Harmony(Plugin.GUID), s => Logger.LogInfo((object)s)); }
-                catch (System.Exception xe) { Logger.LogWarning((object)("[Drop Fixes] init failed: " + xe.Message)); }
-                Logger.LogInfo((object)"RenderTrim: headless/dedicated server - disabled (only [12. Drop Fixes] runs)");
+                try { DropFix.Init(Config, new HarmonyLib.Harmony(Plugin.GUID), s => Logger.LogInfo(s)); }
+                catch (System.Exception xe) { Logger.LogWarning("[Drop Fixes] init failed: " + xe.Message); }
+                Logger.LogInfo("RenderTrim: headless/dedicated server - disabled (only [12. Drop Fixes] runs)");
                 enabled = false;
                 return;
             }
@@ -752,7 +752,7 @@ namespace RenderTrim
         {
             string line = DateTime.Now.ToString("HH:mm:ss.fff") + " " + s;
             // BepInEx gets the bare text. Only the file line carries the clock time.
-            Logger.LogInfo((object)s);
+            Logger.LogInfo(s);
             try { log?.WriteLine(line); } catch { }
         }
 
@@ -2573,7 +2573,7 @@ namespace RenderTrim
 
         internal static void AdLog(string m)
         {
-            try { I.Logger.LogInfo((object)m); } catch { }
+            try { I.Logger.LogInfo(m); } catch { }
         }
 
         // ------------------------------------------------------------------ stats / census

@@ -392,7 +392,7 @@ namespace RenderTrim
                 // Only the text is replaced. AcceptableValues and Tags
                 // (ConfigurationManagerAttributes such as Order and ReadOnly) are carried over. A
                 // null old description gives no range and an empty tag array.
-                f.SetValue(entry, new ConfigDescription(text, old?.AcceptableValues, (object[])old?.Tags ?? new object[0]));
+                f.SetValue(entry, new ConfigDescription(text, old?.AcceptableValues, old?.Tags ?? new object[0]));
             }
         }
     }

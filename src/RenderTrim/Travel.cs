@@ -161,8 +161,8 @@ namespace RenderTrim
         // when that is possible, otherwise falls back to the vanilla full Apply().
         static void FogApply(Texture2D tex)
         {
-            // The cast to UnityEngine.Object makes the null test also catch a destroyed texture.
-            if (!rectSet || (UnityEngine.Object)tex == null) { Full(tex); return; }
+            // Unity's null test also catches a destroyed texture.
+            if (!rectSet || tex == null) { Full(tex); return; }
             // Each rectangle is used once; the next Explore must set a new one.
             rectSet = false;
             try

@@ -331,10 +331,9 @@ namespace RenderTrim
                     if (ValheimPerformanceFixes.PerformanceFixesPlugin.SpawnBudgetLoaded)
                     {
                         // SpawnBudget lives in the same cfg under its own sections.
-                        ConfigFile sc = cfg;
                         // This returns only the count of SB rows whose prefixed key exists.
-                        int sn = SetAll(sc, SB, p, "Spawn Budget - ");
-                        sc.Save();
+                        int sn = SetAll(cfg, SB, p, "Spawn Budget - ");
+                        cfg.Save();
                         spawn = "SpawnBudget " + sn + " values";
                     }
                     else spawn = "SpawnBudget not loaded";

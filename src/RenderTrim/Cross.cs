@@ -287,7 +287,7 @@ namespace RenderTrim
                 if (m == null) { Plugin.I.L("[Mod Throttles] " + type + "." + meth + " not found (mod absent?)"); return; }
                 // Priority 800 places these prefixes ahead of default-priority ones. Returning
                 // false skips the original update.
-                h.Patch(m, prefix: new HarmonyMethod(typeof(ModThrottles), pre) { priority = 800 });
+                h.Patch(m, prefix: new HarmonyMethod(typeof(ModThrottles), pre) { priority = Priority.First });
                 Plugin.I.L("[Mod Throttles] hooked " + type + "." + meth);
             }
             catch (Exception e) { Plugin.I.L("[Mod Throttles] " + type + " hook failed: " + e.Message); }

@@ -630,7 +630,7 @@ namespace RenderTrim
                 // after most postfixes, so the measured time covers other mods' work on Show as
                 // well.
                 harmony.Patch(AccessTools.DeclaredMethod(typeof(InventoryGui), "Show"),
-                    prefix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.ShowTimePre)) { priority = 800 },
+                    prefix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.ShowTimePre)) { priority = Priority.First },
                     postfix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.ShowTimePost)) { priority = -1 });
             }
             catch (Exception e1) { L("inventory open timer patch FAILED: " + e1.Message); }
@@ -639,7 +639,7 @@ namespace RenderTrim
                 var hideM = AccessTools.DeclaredMethod(typeof(InventoryGui), "Hide");
                 if (hideM != null)
                     harmony.Patch(hideM,
-                        prefix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.HidePre)) { priority = 800 });
+                        prefix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.HidePre)) { priority = Priority.First });
                 else L("inventory close hold: InventoryGui.Hide not found");
             }
             catch (Exception e1) { L("inventory close hold patch FAILED: " + e1.Message); }
@@ -658,7 +658,7 @@ namespace RenderTrim
                 // A second postfix on Show at priority 0. It runs before the -1 timing postfix
                 // added above.
                 harmony.Patch(AccessTools.DeclaredMethod(typeof(InventoryGui), "Show"),
-                    postfix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.ShowPost)) { priority = 0 });
+                    postfix: new HarmonyMethod(typeof(InvPreload), nameof(InvPreload.ShowPost)) { priority = Priority.Last });
             }
             catch (Exception e1) { L("inventory first-open safety patch FAILED: " + e1.Message); }
             VpoUnload.Init(harmony);
@@ -674,7 +674,7 @@ namespace RenderTrim
                 // Ordered before the prefix registered under that Harmony ID, so this check gets
                 // the first chance to handle the drop.
                 harmony.Patch(AccessTools.DeclaredMethod(typeof(ItemDrop), "TerrainCheck"),
-                    prefix: new HarmonyMethod(typeof(ItemSnap), nameof(ItemSnap.Pre)) { priority = 800, before = new[] { "com.Fire.FiresGhettoNetworkMod" } });
+                    prefix: new HarmonyMethod(typeof(ItemSnap), nameof(ItemSnap.Pre)) { priority = Priority.First, before = new[] { "com.Fire.FiresGhettoNetworkMod" } });
                 L("item terrain snap patch ok (enabled=" + terrainSnapOn.Value + ")");
             }
             catch (Exception e1) { L("item terrain snap patch FAILED: " + e1.Message); }

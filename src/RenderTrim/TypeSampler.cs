@@ -53,8 +53,8 @@ namespace RenderTrim
         {
             // Priority 800 equals Harmony's Priority.First, so the clock starts before the other
             // prefixes and their time is counted as well.
-            var pre = new HarmonyMethod(typeof(TypeSampler).GetMethod("Pre", BindingFlags.Static | BindingFlags.NonPublic)) { priority = 800 };
-            var post = new HarmonyMethod(typeof(TypeSampler).GetMethod("Post", BindingFlags.Static | BindingFlags.NonPublic)) { priority = 0 };
+            var pre = new HarmonyMethod(typeof(TypeSampler).GetMethod("Pre", BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.First };
+            var post = new HarmonyMethod(typeof(TypeSampler).GetMethod("Post", BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Last };
             var hooked = new System.Text.StringBuilder();
             var remaining = new System.Text.StringBuilder();
             foreach (string raw in list.Split(','))

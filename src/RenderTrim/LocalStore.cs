@@ -92,12 +92,12 @@ namespace RenderTrim
         {
             if (e == null) return;
             string sec = e.Definition.Section;
-            if (sec.StartsWith("Spawn Budget - ", StringComparison.Ordinal))
+            if (sec.StartsWith(ValheimPerformanceFixes.Sections.SB, StringComparison.Ordinal))
             {
                 // SpawnBudget changes are ignored until Start sets sbHooked.
                 if (!sbHooked) return;
                 // The stored section has the prefix removed; ApplyTo adds it back when matching.
-                Record("spawnbudget", e, sec.Substring("Spawn Budget - ".Length));
+                Record("spawnbudget", e, sec.Substring(ValheimPerformanceFixes.Sections.SB.Length));
             }
             else if (ValheimPerformanceFixes.Sections.IsRenderTrim(sec)) Record("rendertrim", e, sec);
         }
@@ -146,7 +146,7 @@ namespace RenderTrim
                 {
                     int a = ApplyTo("rendertrim", rt);
                     int s = 0;
-                    if (ValheimPerformanceFixes.PerformanceFixesPlugin.SpawnBudgetLoaded) s = ApplyTo("spawnbudget", rt, "Spawn Budget - ");
+                    if (ValheimPerformanceFixes.PerformanceFixesPlugin.SpawnBudgetLoaded) s = ApplyTo("spawnbudget", rt, ValheimPerformanceFixes.Sections.SB);
                     log("Local settings: " + vals.Count + " remembered, re-applied " + a + " RenderTrim + " + s + " SpawnBudget values (" + path + ")");
                 }
                 // SpawnBudget recording only starts after the re-apply above, and only when

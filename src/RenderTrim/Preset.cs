@@ -332,7 +332,7 @@ namespace RenderTrim
                     {
                         // SpawnBudget lives in the same cfg under its own sections.
                         // This returns only the count of SB rows whose prefixed key exists.
-                        int sn = SetAll(cfg, SB, p, "Spawn Budget - ");
+                        int sn = SetAll(cfg, SB, p, ValheimPerformanceFixes.Sections.SB);
                         cfg.Save();
                         spawn = "SpawnBudget " + sn + " values";
                     }

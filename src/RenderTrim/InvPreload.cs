@@ -214,7 +214,7 @@ namespace RenderTrim
             if (ms >= 8) Plugin.I?.LFile("inventory open: InventoryGui.Show took " + ms.ToString("0.0") + " ms");
         }
 
-        // ------------------------------------------------------- pass 235
+        // ------------------------------------------------------- open effects
         // The prefabs behind the open/close/set-group/move EffectLists are
         // instantiated once under an inactive holder and destroyed again, so
         // their first real creation is cheaper; then their sound clips are loaded.
@@ -309,7 +309,7 @@ namespace RenderTrim
             return s;
         }
 
-        // --------------------------------------------------------------- pass 235
+        // --------------------------------------------------------------- real open
         // Real open behind the black screen: how long Show takes, and how many
         // frames the layout passes need before they go quiet.
         private static int sPassNear0, sPassNotYet; // did the frame settle within settleMs?
@@ -547,7 +547,7 @@ namespace RenderTrim
             pendingCheck = true;
         }
 
-        // pass 233: part = 0 both halves, 1 = Show part only, 2 = update part only
+        // part = 0 both halves, 1 = Show part only, 2 = update part only
         internal static string Run(InventoryGui inv, Player pl, bool craftUnused, int part = 0)
         {
             // running stays set for the whole warm-up, so the Show and Hide hooks ignore it, even

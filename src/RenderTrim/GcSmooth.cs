@@ -81,7 +81,7 @@ namespace RenderTrim
 
             capOn = cfg.Bind(S, "CapAwareBudget", true, "Works with a frame cap / vsync: a frame counts as calm when it lasted at most 1.15x the frame budget, and spare time is taken from the CPU time the frame really used (update + render) instead of the capped frame time. Uses at most half of the spare time, and the extra step size adapts (halves when a step overran 2x, grows back slowly). Off = the old rule (spare = budget - last frame - 1 ms).");
             typeOn = cfg.Bind(S, "TypeSampler", false, "Diagnostics: measure time and managed garbage of the per-object update methods (equipment visuals, smoke, footsteps, sounds, water, crafting stations and known mod hooks on equipment visuals) and list calls/min, ms/min and MB/min per method in the periodic stats, plus how many players / armor stands / creatures have equipment visuals. Takes effect at the next start.");
-            typeHooks = cfg.Bind(S, "TypeSamplerHooks", "VisEquipment.CustomUpdate,VisEquipment.UpdateVisuals,VisEquipment.UpdateEquipmentVisuals,VisEquipment.UpdateBaseModel,VisEquipment.UpdateColors,Smoke.CustomUpdate,SmokeSpawner.CustomUpdate,FootStep.CustomUpdate,ZSFX.CustomUpdate,WaterVolume.UpdateMaterials,WaterVolume.UpdateFloaters,InstanceRenderer.CustomUpdate,WaterTrigger.CustomUpdate,CraftingStation.CustomUpdate,InventorySlots.InventorySlotsPlugin.UpdateCustomEquipmentVisualsFromZdo,Balrond.Equipment.EquipmentVisualService.RepairArmorBones,Balrond.Features.ShadowPersonPlayerShaderPatches.Repair,PlayerColors.BalrondPlayerCustomization.LateUpdate,PlayerColors.BalrondPlayerCustomization.RefreshEyesBinding,PlayerColors.BalrondPlayerCustomization.BindEyesRenderer", "Namespace.Type.Method list the per-type sampler measures (methods that are not found are skipped). Takes effect at the next start.");
+            typeHooks = cfg.Bind(S, "TypeSamplerHooks", TypeSampler.DefaultHooks, "Namespace.Type.Method list the per-type sampler measures (methods that are not found are skipped). Takes effect at the next start.");
 
             // Turning the feature off gives the slice back at once, not at the next frame.
             adOn.SettingChanged += (s, e) => { if (!adOn.Value) RestoreSlice(); };
@@ -356,7 +356,7 @@ namespace RenderTrim
             // The slice is the base plus whatever spare time the extra step leaves, but never more
             // than MaxSliceMs. If MaxSliceMs is below the base, the base still wins. Example: base
             // 3, max 5, spare 3.83, step 2 gives min(5, 3 + 1.83) = 4.83 ms.
-            double needed = Math.Min(Math.Max((double)maxMs.Value, desired), desired + Math.Max(0, spare - step));
+            double needed = Math.Min(Math.Max(maxMs.Value, desired), desired + Math.Max(0, spare - step));
             SetSlice((ulong)(needed * 1e6));
             // The 0.05 ms tolerance keeps frames at about the base slice out of the raised count.
             if (needed > desired + 0.05) { sRaisedFrames++; sRaisedSum += needed; }

@@ -331,10 +331,9 @@ namespace RenderTrim
                     if (ValheimPerformanceFixes.PerformanceFixesPlugin.SpawnBudgetLoaded)
                     {
                         // SpawnBudget lives in the same cfg under its own sections.
-                        ConfigFile sc = cfg;
                         // This returns only the count of SB rows whose prefixed key exists.
-                        int sn = SetAll(sc, SB, p, "Spawn Budget - ");
-                        sc.Save();
+                        int sn = SetAll(cfg, SB, p, ValheimPerformanceFixes.Sections.SB);
+                        cfg.Save();
                         spawn = "SpawnBudget " + sn + " values";
                     }
                     else spawn = "SpawnBudget not loaded";
@@ -392,7 +391,7 @@ namespace RenderTrim
                 // Only the text is replaced. AcceptableValues and Tags
                 // (ConfigurationManagerAttributes such as Order and ReadOnly) are carried over. A
                 // null old description gives no range and an empty tag array.
-                f.SetValue(entry, new ConfigDescription(text, old?.AcceptableValues, (object[])old?.Tags ?? new object[0]));
+                f.SetValue(entry, new ConfigDescription(text, old?.AcceptableValues, old?.Tags ?? new object[0]));
             }
         }
     }

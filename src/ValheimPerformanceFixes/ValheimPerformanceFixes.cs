@@ -108,8 +108,7 @@ namespace ValheimPerformanceFixes
                 // Branches that targeted the old instruction must land on the call, and try/catch
                 // boundaries on it must stay in place. Without this the result fails the label
                 // check or is invalid.
-                var mov = ins.MoveLabelsFrom(result[i]).MoveBlocksFrom(result[i]);
-                result[i] = mov;
+                result[i] = ins.MoveLabelsFrom(result[i]).MoveBlocksFrom(result[i]);
                 hit++;
             }
             // Exactly the expected count, or nothing changes. Both zero matches and extra matches

@@ -383,9 +383,8 @@ namespace ValheimPerformanceFixes.Lean
             int n;
             contactExpect.TryGetValue(PatchGuard.Name(original), out n);
             bool done;
-            var list = PatchGuard.ReplaceCalls(ins, ci => Lean.IsCall(ci, get), rep, n,
+            return PatchGuard.ReplaceCalls(ins, ci => Lean.IsCall(ci, get), rep, n,
                 "contact buffer " + PatchGuard.Name(original), Lean.L, out done);
-            return list;
         }
 
         // Reads the contacts into a reused array of the exact count; anything

@@ -57,7 +57,7 @@ namespace ValheimPerformanceFixes
                 var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var body = new StringBuilder();
                 body.AppendLine("## Settings copied on first run from the old standalone plugin config files.");
-                int copied = 0, files_ = 0;
+                int copied = 0, copiedFiles = 0;
                 // Sources are served in list order, so an earlier module takes a file before a
                 // later one can compete for it.
                 foreach (Source s in sources)
@@ -102,7 +102,7 @@ namespace ValheimPerformanceFixes
                         }
                         body.AppendLine(k[1] + " = " + k[2]);
                     }
-                    files_++; copied += bestKeys.Count;
+                    copiedFiles++; copied += bestKeys.Count;
                     log.LogInfo("Config migration: copied " + bestKeys.Count.ToString() + " settings from " +
                         Path.GetFileName(best) + " (" + s.Module + ")");
                 }
@@ -118,7 +118,7 @@ namespace ValheimPerformanceFixes
                 // Reading the written file back lets settings bound afterwards take the copied
                 // values instead of defaults.
                 cfg.Reload();
-                log.LogInfo("Config migration: " + copied.ToString() + " settings from " + files_.ToString() +
+                log.LogInfo("Config migration: " + copied.ToString() + " settings from " + copiedFiles.ToString() +
                     " old file(s) copied into " + Path.GetFileName(cfg.ConfigFilePath) +
                     ". The old files were left untouched and are no longer read.");
             }

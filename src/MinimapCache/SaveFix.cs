@@ -411,26 +411,26 @@ internal static class SaveFix
 			if (!Active || bypassSave || __instance.IsShuttingDown() || Player.m_localPlayer == null) { __state = Stopwatch.StartNew(); lastMapWhy = ""; return true; }
 			// Only server-RPC and timer saves may be skipped or deferred. Every other save only
 			// goes through the screen-end check.
-			bool wanted = isFromRpc || inTimer;
+			bool periodic = isFromRpc || inTimer;
 			string kind = isFromRpc ? "server rpc" : (inTimer ? "timer" : "other");
 
 			// save-at-screen-end: the character save and the loading screen are not synchronised; a
 			// save that lands while the screen is ending lands on the first visible frames, so the
 			// in-game "hitch" appears. Run it during the still-black frames (HoldScreen) or later.
 			runWhy = null;
-			if (!wanted && ScreenMode() != "Off")
+			if (!periodic && ScreenMode() != "Off")
 			{
 				Player pl = Player.m_localPlayer;
-				float now0 = Time.realtimeSinceStartup;
+				float now = Time.realtimeSinceStartup;
 				float alpha = ScreenAlpha();
 				// Refreshes lastBlackAt first, so a still-black screen counts as 0 s since black.
 				ScreenWatch();
 				// While the player is still asleep, teleporting or dead, the save is not treated
 				// as a screen-end save.
 				bool screenPath = !pl.IsSleeping() && !pl.IsTeleporting() && !pl.IsDead()
-					&& (alpha > 0.01f || now0 - lastBlackAt <= 1f);
+					&& (alpha > 0.01f || now - lastBlackAt <= 1f);
 				if (inWake && !pl.IsDead()) { screenPath = true; sWakeSaves++; }   // game just woke the player up
-				lastDecide = "alpha=" + alpha.ToString("0.00") + " sinceBlack=" + (lastBlackAt < 0f ? "never" : (now0 - lastBlackAt).ToString("0.0") + "s") + (inWake ? " wake-up" : "") + (screenPath ? " -> screen end" : " -> normal");
+				lastDecide = "alpha=" + alpha.ToString("0.00") + " sinceBlack=" + (lastBlackAt < 0f ? "never" : (now - lastBlackAt).ToString("0.0") + "s") + (inWake ? " wake-up" : "") + (screenPath ? " -> screen end" : " -> normal");
 				if (screenPath) {
 					// Below alpha 0.5 the screen is already visibly fading, so holding it would
 					// not hide the save.
@@ -442,7 +442,7 @@ internal static class SaveFix
 					} else {   // Delay mode or already mostly faded: save after the screen is gone
 						// Only the first request starts the pending save. Later ones merge into
 						// it.
-						if (screenPendingSince < 0f) { screenPendingSince = now0; sScreenDelayed++; sDelayedAll++;
+						if (screenPendingSince < 0f) { screenPendingSince = now; sScreenDelayed++; sDelayedAll++;
 							L.LogMessage("SaveHitchFix: save at the end of a loading / teleport / sleep screen moved to " + ScreenDelay.Value.ToString("0.0") + " s after the screen is gone"); }
 						// A merged request that wanted the logout point keeps that wish.
 						screenPendingLogout |= setLogoutPoint;
@@ -452,7 +452,7 @@ internal static class SaveFix
 				}
 			}
 
-			if (wanted) {
+			if (periodic) {
 				float now = Time.realtimeSinceStartup;
 				// Example: with a 20 s window, a save that ended at 100 s skips a timer save at
 				// 115 s but not one at 121 s.
@@ -527,15 +527,14 @@ internal static class SaveFix
 		if (g == null || g.IsShuttingDown()) { pendingSince = -1f; return; }
 		if (Player.m_localPlayer == null) return;
 		string why;
-		// Here active means calm, i.e. not in combat.
-		bool active = !InCombat(out why);
-		if (!active) calmSince = -1f;
+		bool outOfCombat = !InCombat(out why);
+		if (!outOfCombat) calmSince = -1f;
 		else if (calmSince < 0f) calmSince = now;
 		// Example: with Defer 30 and pendingSince 100 s, the save runs by 130 s even if combat
 		// goes on.
 		bool cap = now - pendingSince >= Defer.Value;
 		// Requires 2 s of continuous calm. Any combat tick resets calmSince.
-		bool calm = active && now - calmSince >= 2f;
+		bool calm = outOfCombat && now - calmSince >= 2f;
 		if (!cap && !calm) return;
 		L.LogMessage("SaveHitchFix: running deferred " + pendingWhy + " save after " + (now - pendingSince).ToString("0.0") + " s (" + (cap ? "cap reached" : "combat over") + ")");
 		// Lets SavePre pass this save straight through instead of deferring it again.

@@ -173,12 +173,12 @@ namespace RiverheimCache
                     w.Write(flags); WType(m.DeclaringType); w.Write(m.MetadataToken);
                     return;
                 }
-                if (o is Array arr0)
+                if (o is Array arr)
                 {
                     // Rank and lengths are written with the header, not with the contents, so the
                     // reader can allocate the array before anything refers to it.
-                    w.Write(arr0.Rank);
-                    for (int r = 0; r < arr0.Rank; r++) w.Write(arr0.GetLength(r));
+                    w.Write(arr.Rank);
+                    for (int r = 0; r < arr.Rank; r++) w.Write(arr.GetLength(r));
                 }
                 if (IsDict(k) || IsSet(k))
                 {

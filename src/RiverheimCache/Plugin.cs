@@ -262,7 +262,7 @@ namespace RiverheimCache
                         // The renderer is built from the round-tripped data, the same way a HIT
                         // builds it, so this proves a HIT would give the same world as the
                         // pipeline.
-                        if (!SamplesEqual(real, built, SamplePoints.Value, out var why2)) { L.LogError("cache-built renderer differs from computed (" + why2 + "); not caching"); File.WriteAllText(path + ".bad", why2); return; }
+                        if (!SamplesEqual(real, built, SamplePoints.Value, out var renderDiff)) { L.LogError("cache-built renderer differs from computed (" + renderDiff + "); not caching"); File.WriteAllText(path + ".bad", renderDiff); return; }
                         WriteFile(path, key, payload, sha);
                         Prune(path);
                         L.LogMessage(string.Format("Riverheim cache SAVED {0:0.0} MB in {1}ms (round-trip + {2} samples OK): {3}", payload.Length / 1048576.0, sw.ElapsedMilliseconds, SamplePoints.Value, path));
@@ -350,12 +350,12 @@ namespace RiverheimCache
         {
             try
             {
-                var draft = Path.GetFileName(keep);
+                var keepName = Path.GetFileName(keep);
                 // For a name like "world_42_ab12cd34ef567890.rhc" the prefix is "world_42_". Every
                 // cache file for the same world name and seed, under other keys, is deleted.
                 // Anything starting with the kept path, such as its .verified or .bad marker, is
                 // left alone.
-                var baseName = draft.Substring(0, draft.LastIndexOf('_') + 1);
+                var baseName = keepName.Substring(0, keepName.LastIndexOf('_') + 1);
                 foreach (var f in Directory.GetFiles(Path.GetDirectoryName(keep), baseName + "*"))
                     if (!f.StartsWith(keep)) TryDel(f);
             }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using HarmonyLib;
-using BepInEx.Bootstrapping;
+using BepInEx.Bootstrap;
 using UnityEngine;
 
 namespace DropNSpawnCache

@@ -279,17 +279,17 @@ internal static class SaveFix
 			try { vanilla = (byte[])mGetMapData.Invoke(__instance, null); }
 			finally { bypassMap = false; }
 			long vMs = sw.ElapsedMilliseconds;
-			var r0 = new ZPackage(vanilla);
-			int magic = r0.ReadInt();
-			byte[] vinner = r0.ReadCompressedPackage().GetArray();
+			var vp = new ZPackage(vanilla);
+			int ver = vp.ReadInt();
+			byte[] vinner = vp.ReadCompressedPackage().GetArray();
 			var fast = Payload(__instance.m_textureSize, exp.Length, ws, wo, tail);
 			// 8 is the version Wrap writes, and the inner bytes must match exactly.
-			bool ok = magic == 8 && Same(vinner, fast);
+			bool ok = ver == 8 && Same(vinner, fast);
 			fastOk = ok;
 			// Seeds the cache with the vanilla bytes even when the check failed, so the cache
 			// works without the fast path.
 			Store(new MapState { a = ws, b = wo, tail = tail, size = __instance.m_textureSize, len = exp.Length }, (byte[])vanilla.Clone());
-			L.LogMessage("SaveHitchFix: join self-check " + (ok ? "PASSED" : "FAILED (version " + magic + ", vanilla " + vinner.Length + " vs fast " + fast.Length + " bytes) - fast path OFF this session, cache still on") +
+			L.LogMessage("SaveHitchFix: join self-check " + (ok ? "PASSED" : "FAILED (version " + ver + ", vanilla " + vinner.Length + " vs fast " + fast.Length + " bytes) - fast path OFF this session, cache still on") +
 				"; vanilla GetMapData took " + vMs + " ms, check total " + sw.ElapsedMilliseconds + " ms (behind loading screen)");
 		} catch (Exception e) { fastOk = false; L.LogWarning("SaveHitchFix: join self-check error, fast path OFF: " + e.Message); }
 	}

@@ -365,14 +365,14 @@ internal static class SaveFix
 	static float lastBlackAt = -999f, screenPendingSince = -1f;
 	static int holdUntilFrame = -1;   // keep the screen black until this frame
 	static bool inWake;
-	static int sScreenHeld, sScreenDelayed; static long sScreenHeldMs;   // reset by Stats238
+	static int sScreenHeld, sScreenDelayed; static long sScreenHeldMs;   // reset by ScreenSaveStats
 	static int sWakeSaves, sHeldAll, sDelayedAll;                          // totals since start
 	static string lastDecide;
 
 	static void WakePre() { inWake = true; }
 	static Exception WakeFin(Exception __exception) { inWake = false; return __exception; }
 
-	internal static string Stats239() { return "saves wakeUp=" + sWakeSaves + " heldBehindScreen=" + sHeldAll + " movedAfterScreen=" + sDelayedAll + " (since start)"; }
+	internal static string SaveTotalStats() { return "saves wakeUp=" + sWakeSaves + " heldBehindScreen=" + sHeldAll + " movedAfterScreen=" + sDelayedAll + " (since start)"; }
 
 	// fade alpha of the loading overlay (teleport, sleep, loading); 0 when idle
 	static float ScreenAlpha()
@@ -394,7 +394,7 @@ internal static class SaveFix
 
 	static string ScreenMode() { return ScreenSave != null ? ScreenSave.Value : "Off"; }
 
-	internal static string Stats238()
+	internal static string ScreenSaveStats()
 	{
 		string s = "saveAtScreenEnd " + ScreenMode() + " heldBehindScreen=" + sScreenHeld + (sScreenHeld > 0 ? " avg=" + (sScreenHeldMs / sScreenHeld) + "ms" : "") + " delayed=" + sScreenDelayed;
 		// Per-report counters are reset on each read. The sHeldAll-style totals keep counting.

@@ -284,7 +284,7 @@ namespace RenderTrim
             return s;
         }
 
-        internal static string Stats235()
+        internal static string FallbackStats()
         {
             string s = "glyph textsReplaced=" + sReplaced + " fallbackFont=" + (symbol != null ? symbolName : symbolTried ? "none" : "-")
                 + " fontsWithFallback=" + sFallbacks + " fixedOnWarning=" + sTickFixed;

@@ -295,7 +295,7 @@ namespace RenderTrim
             return "sounds " + audioWarm + " " + sw.ElapsedMilliseconds + "ms";
         }
 
-        internal static string Stats235()
+        internal static string RealOpenStats()
         {
             string s = "opens=" + sRealOpens
                 + (sRealOpens > 0 ? " avgShow=" + (sRealShowSum / sRealOpens).ToString("0") + "ms" : "")
@@ -365,7 +365,7 @@ namespace RenderTrim
             return sb.Append("ms)").ToString();
         }
 
-        internal static string Stats234()
+        internal static string LayoutStats()
         {
             string s = "layoutSettled=" + sRealSettled + " stillRebuildingAtMax=" + sRealMaxHit + " lastPasses=" + realLast;
             sRealSettled = sRealMaxHit = 0;

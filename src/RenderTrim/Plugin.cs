@@ -728,7 +728,7 @@ namespace RenderTrim
             }
         }
 
-        internal static string GcStats237()
+        internal static string WorldGcStats()
         {
             // Reading the line resets the roll-up, so each stats line covers only the time since
             // the previous call.
@@ -1731,7 +1731,7 @@ namespace RenderTrim
 
         // ------------------------------------------------------------------ stats lines
 
-        internal static string Stats238()
+        internal static string GcSliceStats()
         {
             // These counters are cumulative and never reset here.
             return "gcSlice " + gcSliceState + " | spawnHold runs=" + sSpawnHolds
@@ -1739,11 +1739,11 @@ namespace RenderTrim
                 + " | " + InvSplit.Stats();
         }
 
-        internal static string Stats235()
+        internal static string ScreenGcStats()
         {
             string s = "gc behindEveryScreen ran=" + sScreenGc + (sScreenGc > 0 ? " avg=" + (sScreenGcMs / sScreenGc) + "ms" : "")
                 + " skippedSmall=" + sScreenGcSmall + " skippedJustRan=" + sScreenGcRecent
-                + " | realOpen " + InvPreload.Stats235() + " | " + GlyphFix.Stats235();
+                + " | realOpen " + InvPreload.RealOpenStats() + " | " + GlyphFix.FallbackStats();
             // Interval counters: reset after each read.
             sScreenGcRecent = sScreenGcSmall = sScreenGc = 0;
             sScreenGcMs = 0L;
@@ -1798,20 +1798,20 @@ namespace RenderTrim
             return true;
         }
 
-        internal static string Stats234()
+        internal static string IdleGcStats()
         {
             Plugin p = I;
             string s = "idleGc notDuringPlay=" + sGcIdleDeferred + " behindScreen=" + sGcIdleBehind
                 + " | owedGc underPauseMenu=" + sGcOwedMenu + " skippedSmallHeap=" + sGcOwedSkipped
                 + (p != null ? " owedNow=" + (p.gcUiOwed ? "ui" : "") + (p.gcIdleOwed ? "idle" : "") + (!p.gcUiOwed && !p.gcIdleOwed ? "none" : "") : "")
-                + " | realOpen " + InvPreload.Stats234()
+                + " | realOpen " + InvPreload.LayoutStats()
                 + " | glyph cachedStepBeforeInventory=" + (p != null && p.glyphEarly ? "ran" : "not yet");
             // Interval counters: reset after each read.
             sGcOwedSkipped = sGcOwedMenu = sGcIdleBehind = sGcIdleDeferred = 0;
             return s;
         }
 
-        internal static string Stats233()
+        internal static string HoldStats()
         {
             Plugin p = I;
             string s = "hold extended=" + sHoldExtended + " gaveUpAfter=" + (sHoldWall > 0d ? sHoldWall.ToString("0.0") + "s" : "-")
@@ -1966,7 +1966,7 @@ namespace RenderTrim
             return false;
         }
 
-        internal static string Stats239()
+        internal static string SpawnHoldStats()
         {
             return "spawnHold runs=" + sSpawnHolds + " teleportHolds=" + sTpHolds + " waitedForObjects=" + sPendWaits
                 + (sPendMax > 0 ? " mostWaiting=" + sPendMax : "")

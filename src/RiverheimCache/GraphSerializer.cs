@@ -200,6 +200,9 @@ namespace RiverheimCache
                 if (t.IsEnum) t = Enum.GetUnderlyingType(t);
                 if (t.IsPrimitive) { WPrim(w, t, v); return; }
                 if (t == typeof(decimal)) { w.Write((decimal)v); return; }
+                // A boxed nullable is null or its underlying value: a has-value flag, then the value.
+                var nu = Nullable.GetUnderlyingType(t);
+                if (nu != null) { w.Write(v != null); if (v != null) WVal(nu, v); return; }
                 if (t.IsValueType)
                 {
                     // Structs are written inline field by field with no id, so two equal struct
@@ -391,6 +394,8 @@ namespace RiverheimCache
                     // For a method on a generic declaring type, rebinds the resolved method to the
                     // closed type.
                     if (dt.IsGenericType) mi = (MethodInfo)MethodBase.GetMethodFromHandle(mi.MethodHandle, dt.TypeHandle);
+                    // As the writer: the token must name a method of dt itself, outside the core library.
+                    if (mi.DeclaringType != dt || dt.Assembly == typeof(object).Assembly) throw new InvalidDataException("delegate method " + mi);
                     // flags non-zero: target is the compiler's singleton for an empty display class (captured nothing).
                     object target = flags == 0 ? null
                         : dt.GetField("<>9", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
@@ -419,6 +424,8 @@ namespace RiverheimCache
                 if (t.IsEnum) return Enum.ToObject(t, RPrim(r, Enum.GetUnderlyingType(t)));
                 if (t.IsPrimitive) return RPrim(r, t);
                 if (t == typeof(decimal)) return r.ReadDecimal();
+                var nu = Nullable.GetUnderlyingType(t);
+                if (nu != null) return r.ReadBoolean() ? RVal(nu) : null;
                 if (t.IsValueType)
                 {
                     var o = FormatterServices.GetUninitializedObject(t);

@@ -236,6 +236,7 @@ namespace PerformanceFixes.Tests
             public Biome biome;
             public decimal money;
             public Rfloat2 at;
+            public int? count;
         }
 
         public class Holder { public object value; }
@@ -248,7 +249,7 @@ namespace PerformanceFixes.Tests
         [Fact]
         public void Graph_serializer_round_trips_shared_and_cyclic_graphs_exactly()
         {
-            var a = new Node { name = "a", values = new[] { 1, 2, 3 }, grid = new int[2, 3], biome = Biome.Swamp, money = 1.5m, at = new Rfloat2(1, 2) };
+            var a = new Node { name = "a", values = new[] { 1, 2, 3 }, grid = new int[2, 3], biome = Biome.Swamp, money = 1.5m, at = new Rfloat2(1, 2), count = 4 };
             var b = new Node { name = "b", next = a };
             a.next = b;
             a.grid[1, 2] = 7;
@@ -268,7 +269,7 @@ namespace PerformanceFixes.Tests
             Assert.Equal(new[] { 1, 2, 3 }, a2.values);
             Assert.Equal(7, a2.grid[1, 2]);
             Assert.Contains(5, a2.set);
-            Assert.Equal((Biome.Swamp, 1.5m, 2.0), (a2.biome, a2.money, a2.at.y));
+            Assert.Equal((Biome.Swamp, 1.5m, 2.0, 4, (int?)null), (a2.biome, a2.money, a2.at.y, a2.count, ((Node)back[1]).count));
             Assert.Equal(bytes, GraphSerializer.Serialize(back));
 
             Assert.ThrowsAny<Exception>(() => GraphSerializer.Deserialize(bytes.Concat(new byte[] { 0 }).ToArray()));
